@@ -54,6 +54,9 @@ namespace ZenvaTra
                  && v != null && (v is bool b ? b : v.ToString().ToLowerInvariant() == "true"
                                   || v.ToString() == "1");
         }
+        // Flips developer mode (On), writes cfg["entwickler_modus"] and saves the config.
+        public static void Toggle(Dictionary<string, object> cfg, string vaultDir, out bool changed)
+        { throw new NotImplementedException(); }
     }
 
     // Gedaechtnis zum Mitgeben: was der Nutzer Spirit zu merken gibt, steht danach

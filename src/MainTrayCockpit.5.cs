@@ -324,7 +324,7 @@ namespace ZenvaTra
           RefreshConnections();
         });
         // The Tailscale state is read in the background so the page opens without waiting for it.
-        ThreadPool.QueueUserWorkItem(delegate(object x) { UpdateTailscaleRow(tsRow); });
+        ThreadPool.QueueUserWorkItem(delegate(object x) { TailscaleZeilePruefen(tsRow); });
         _connDevOnly = false;
 
         AddConnSection(Lang.T("App", "App"));
@@ -376,7 +376,7 @@ namespace ZenvaTra
           AddConnRow(2, "👋 " + hname + Lang.T(" can help you", " kann dir helfen"),
             (hfrg ? Lang.T("May also confirm approvals. ", "Darf auch Freigaben bestätigen. ") : Lang.T("Sees approvals, cannot confirm them. ", "Sieht Freigaben, darf sie nicht bestätigen. ")) +
             Lang.T("Every action is logged and reported to you.", "Jede Aktion wird protokolliert und dir gemeldet."),
-            Lang.T("Remove helper", "Helfer entfernen"), delegate { MobileServer.RemoveHelper(_vaultDir, _cfg, hid); LogLine(Lang.T("Helper removed: ", "Helfer entfernt: ") + hname); RefreshConnections(); });
+            Lang.T("Remove helper", "Helfer entfernen"), delegate { HelferEntfernen(hid, hname); });
         }
       }
 

@@ -182,7 +182,7 @@ namespace ZenvaTra {
     CoreGuard.AuditLog(_vault,"GELB","freund","neuer Freund "+neuName);
     FrChatAdd(neuId,"system","info",Lang.T("You are now friends.","Ihr seid jetzt befreundet."));
     Notify2(_vault,"Spirit",Lang.T("👋 "+neuName+" is now your friend in the Spirit Community.","👋 "+neuName+" ist jetzt dein Freund in der Spirit Community."),"info",new string[]{"New friend","Neuer Freund"},new string[]{neuName+" is now your friend.",neuName+" ist jetzt dein Freund."});
-    var cb=lp; if(cb!=null) try{cb();}catch{}
+    var cb=Changed; if(cb!=null) try{cb();}catch{}
     Json(s,200,new Dictionary<string,object>{{"ok",true},{"token",token},{"name",MeinName()}}); return true; }
    // Rückverbindung: der Eingeladene bestätigt, wir stellen ihm ein Token aus
    if (path == "/api/freund/bestaetigen") {
@@ -209,7 +209,7 @@ namespace ZenvaTra {
     if (txt.Length==0) { Json(s,400,new Dictionary<string,object>{{"ok",false}}); return true; }
     FrChatAdd(fid,"freund","nachricht",txt);
     Notify2(_vault,fn,ChatStore.Short(txt,140),"info",new string[]{"Message from "+fn,"Nachricht von "+fn},new string[]{txt,txt});
-    var cb=lp; if(cb!=null) try{cb();}catch{}
+    var cb=Changed; if(cb!=null) try{cb();}catch{}
     Json(s,200,new Dictionary<string,object>{{"ok",true}}); return true; }
    if (FeedFreundRoute(s, path, _in, fid, fn)) return true;
    if (RechenkraftRoute(s, path, _in, fid, fn)) return true;
@@ -253,7 +253,7 @@ namespace ZenvaTra {
      catch{ antwort=Lang.T("I can't answer right now.","Ich kann gerade nicht antworten."); }}finally{ CoreGuard.HelferChat=false; BrainRouter.HelferName=null; }
     FrChatAdd(fid,"freund","frage",q); FrChatAdd(fid,"ich","antwort",antwort);
     Notify2(_vault,"Spirit",Lang.T(fn+"'s Spirit asked: "+ChatStore.Short(q,80), "Der Spirit von "+fn+" hat gefragt: "+ChatStore.Short(q,80)),"info",new string[]{"Spirit-to-Spirit","Spirit-to-Spirit"},new string[]{q+"\n→ "+antwort,q+"\n→ "+antwort});
-    var cb=lp; if(cb!=null) try{cb();}catch{}
+    var cb=Changed; if(cb!=null) try{cb();}catch{}
     Json(s,200,new Dictionary<string,object>{{"ok",true},{"antwort",antwort},{"von",me}}); return true; }
    // Unknown paths under /api/freund/ are answered here, so no later route handler ever sees them.
    Json(s,404,new Dictionary<string,object>{{"ok",false}});

@@ -206,7 +206,7 @@ namespace ZenvaTra
             FrChatAdd(rid, "system", "info", Lang.T("You are now friends.", "Ihr seid jetzt befreundet."));
             // The callback is copied to a local first, so a concurrent change cannot null it
             // between the check and the call; its exceptions are ignored.
-            var f2 = lp; if (f2 != null) { try { f2(); } catch { } }
+            var f2 = Changed; if (f2 != null) { try { f2(); } catch { } }
             return new Dictionary<string, object> { { "ok", true }, { "id", rid }, { "name", fname } };
         }
 

@@ -113,7 +113,7 @@ public static partial class MobileServer {
             }
             // lp is copied to a local first, so a concurrent change between the null check and the
             // call cannot cause a null call.
-            Action f = lp;
+            Action f = Changed;
             if (f != null) { try { f(); } catch {} }
         } catch {}
     }
@@ -386,7 +386,7 @@ public static partial class MobileServer {
     }
 
     public static string RelayUrl(string vaultDir, Dictionary<string, object> cfg) {
-        return RelayHost + "/r/" + RelayId(vaultDir, cfg) + "/";
+        return RelayHostWahl() + "/r/" + RelayId(vaultDir, cfg) + "/";
     }
 
     public static void RelayStart(string vaultDir, Dictionary<string, object> cfg, Action<string> log) {
@@ -445,7 +445,7 @@ public static partial class MobileServer {
     }
 
     static HttpWebRequest RelayReq(string path, int timeoutMs) {
-        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(RelayHost + "/pc/" + _relayId + path);
+        HttpWebRequest req = (HttpWebRequest)WebRequest.Create(RelayHostWahl() + "/pc/" + _relayId + path);
         req.Method = "POST";
         req.Timeout = timeoutMs;
         req.ReadWriteTimeout = timeoutMs;
@@ -483,7 +483,7 @@ public static partial class MobileServer {
                     { "status", "offen" } };
                 Directory.CreateDirectory(Path.GetDirectoryName(file));
                 File.AppendAllText(file, new JavaScriptSerializer().Serialize(item) + "\n", CoreGuard.Utf8NoBom);
-                Action f = lp;
+                Action f = Changed;
                 if (f != null) { try { f(); } catch {} }
             }
             return id;
@@ -561,7 +561,7 @@ public static partial class MobileServer {
                 // written back exactly as read.
                 if (path != "nicht_gefunden") File.WriteAllLines(file, lines, CoreGuard.Utf8NoBom);
             }
-            Action f = lp;
+            Action f = Changed;
             if (f != null) { try { f(); } catch {} }
         } catch {}
         return path;

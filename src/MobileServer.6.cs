@@ -42,7 +42,7 @@ namespace ZenvaTra
                         RelayState = "online";
                         // The connect message is logged only once per loop run, even if the state
                         // later flips offline and back online.
-                        if (!reported && _log != null) { _log("Spirit-Bruecke verbunden: " + RelayHost + "/r/" + _relayId + "/"); reported = true; }
+                        if (!reported && _log != null) { _log("Spirit-Bruecke verbunden: " + RelayHostWahl() + "/r/" + _relayId + "/"); reported = true; }
                     }
                     wait = 2;
                     var arr = ser.DeserializeObject(json) as object[];
@@ -479,7 +479,7 @@ namespace ZenvaTra
             lock (_lock) { RemoveDevice(vaultDir, cfg, key); }
             CoreGuard.AuditLog(vaultDir, "GELB", "helfer_entfernt", name + " (" + von + ")");
             SpiritHelfer.MeldeF(vaultDir, () => Lang.T(name + " was removed as helper (" + von + ") - access ended immediately.", name + " wurde als Helfer entfernt (" + von + ") - der Zugang ist sofort beendet."), false);
-            Action l = lp; if (l != null) { try { l(); } catch { } }
+            Action l = Changed; if (l != null) { try { l(); } catch { } }
             return true;
         }
 
@@ -549,7 +549,7 @@ namespace ZenvaTra
                 string nm2 = SpiritHelfer.Name(_dev);
                 lock (_lock) { RemoveDevice(_vault, _cfg, _devHash); }
                 SpiritHelfer.MeldeF(_vault, () => Lang.T(nm2 + " ended the helper access.", nm2 + " hat den Helfer-Zugang beendet."), false);
-                Action lp2 = lp; if (lp2 != null) { try { lp2(); } catch { } }
+                Action lp2 = Changed; if (lp2 != null) { try { lp2(); } catch { } }
                 Json(s, 200, new Dictionary<string, object> { { "ok", true } });
                 return;
             }

@@ -108,7 +108,7 @@ namespace ZenvaTra {
         HelferChatMerken(hc.Id);  // Druecker/Chat-Button muessen den Spirit-Chat zeigen - auch ueber Mobilfunk
         SpiritHelfer.Protokoll(_vault, "CHAT " + hn + " (" + hc.Id + "): " + ChatStore.Short(text, 120));
         if (maNeu) SpiritHelfer.MeldeF(_vault, () => hn + Lang.T(" is chatting with Spirit (helper chat - no access to your notes or files). You can read it in your chats.", " chattet mit Spirit (Helfer-Chat - ohne Zugriff auf deine Notizen und Dateien). Du kannst ihn in deinen Chats lesen."), false);
-        var hoSt = lp;
+        var hoSt = Changed;
         if (hoSt != null) { try { hoSt(); } catch { } }
         return new Dictionary<string, object> { { "ok", true }, { "id", hc.Id }, { "answer", hAnt }, { "brain", hWho ?? "" }, { "offline", offline }, { "helfer", true } };
       }
@@ -133,7 +133,7 @@ namespace ZenvaTra {
         if (_liveLang == "de" || (string.IsNullOrEmpty(_liveLang) && Tts.LooksGerman(Voice.Clean(text ?? "")))) beh = true;
         var ansDoc = beh ? "Hier ist dein Dokument: " + doc["name"] + ". Tipp auf „Öffnen“, dann siehst du es." : "Here is your document: " + doc["name"] + ". Tap “Open” to see it.";
         lock (_chatLock) { c.Messages.Add(new string[] { "user", text }); c.Messages.Add(new string[] { "assistant", ansDoc }); ChatStore.Save(_vault, c); }
-        var ovD = lp; if (ovD != null) { try { ovD(); } catch { } }
+        var ovD = Changed; if (ovD != null) { try { ovD(); } catch { } }
         return new Dictionary<string, object> { { "ok", true }, { "id", c.Id }, { "answer", ansDoc }, { "brain", Lang.T("Spirit documents", "Spirit-Dokumente") }, { "offline", false }, { "docs", new List<object> { doc } } };
       }
       var hist = new List<string[]>(c.Messages);
@@ -171,7 +171,7 @@ namespace ZenvaTra {
         c.Messages.Add(new string[] { "assistant", ant });
         ChatStore.Save(_vault, c);
       }
-      var st = lp; if (st != null) { try { st(); } catch { } }
+      var st = Changed; if (st != null) { try { st(); } catch { } }
       var r = new Dictionary<string, object> { { "ok", true }, { "id", c.Id }, { "answer", ant }, { "brain", free ? Lang.T("Vault (free)", "Unterlagen") : (who ?? "") }, { "offline", offline && !free } };
       // Uebergabe an eine grosse KI (Claude-Chat): das Handy bekommt einen Link zum Weiterfragen.
       try {

@@ -151,7 +151,7 @@ namespace ZenvaTra
                     // so ein Auftrag trägt meine Anweisung – er muss zu mir gehören.
                     if (internet) { PnFehler("abgelehnt (Browser-Download): " + name); continue; }
                     string an = D(d, "antwort_an"), von = D(d, "von");
-                    if (!an.StartsWith("100.") || !EigenesGeraet(an))
+                    if (!an.StartsWith("100.") || !GleichesKonto(an))
                     { PnFehler("abgelehnt (kein eigenes Geraet): " + name + " " + an); continue; }
                     Dictionary<string, object> job = d;
                     new System.Threading.Thread(delegate ()
@@ -285,7 +285,7 @@ namespace ZenvaTra
                 if (!PnUpdateAn() || string.IsNullOrEmpty(ip) || !ip.StartsWith("100.")) return;
                 if (string.IsNullOrEmpty(seineVersion) || VersionVergleich(seineVersion, "2.64.1") >= 0) return;
                 // Updates nur an eigene Geräte
-                if (!EigenesGeraet(ip)) return;
+                if (!GleichesKonto(ip)) return;
                 string key = ip + "|2.64.1";
                 lock (_pnLock)
                 {

@@ -17,37 +17,37 @@ namespace ZenvaTra
 {
     public partial class MainTrayCockpit : Form
     {
-        private sealed partial class gs
+        private sealed partial class EinrichtungsAssistent
         {
-            internal sealed partial class gt
+            internal sealed partial class GehirnWahl
             {
-                public void OnLocalBrainClick(object param0, EventArgs param1)
+                public void LokalKlick(object param0, EventArgs param1)
                 {
                     BrainRouter.LocalStatus();
                     // LastLocalUp is read after the LocalStatus call above. If the local server is
                     // down, the install page opens and the brain setting is left unchanged.
                     if (!BrainRouter.LastLocalUp) { try { Process.Start("https://lmstudio.ai/"); }catch{} s3.Text=Lang.T("Install LM Studio, then click again","LM Studio installieren, dann nochmal"); s3.ForeColor=Look.Muted; return; }
-                    arr.arb._cfg["gehirn"]="lokal"; CoreGuard.SaveConfig(arr.arb._vaultDir,arr.arb._cfg); s3.Text="✓ "+Lang.T("Ready","Fertig"); s3.ForeColor=Look.Mint; arr.gehirnOk();
+                    assistent.cockpit._cfg["gehirn"]="lokal"; CoreGuard.SaveConfig(assistent.cockpit._vaultDir,assistent.cockpit._cfg); s3.Text="✓ "+Lang.T("Ready","Fertig"); s3.ForeColor=Look.Mint; assistent.gehirnOk();
                 }
-                public void RunCloudLogin(object param0)
+                public void GoogleAnmelden(object param0)
                 {
                     string err;
                     var result = new CloudLoginResult();
                     result.owner = this;
-                    result.scope = arr;
+                    result.scope = assistent;
                     // Runs off the UI thread; the result is marshalled back with BeginInvoke,
                     // because Apply touches controls.
                     result.key=OpenRouterLogin.Run(out err);
                     // No model lookup is done when login returned no key.
                     result.model = result.key!=null ? OpenRouterLogin.BestFreeModel() : "";
                     // BeginInvoke throws if the form's handle is gone; the result is then dropped.
-                    try { arr.f.BeginInvoke((Action)result.Apply); } catch {}
+                    try { assistent.f.BeginInvoke((Action)result.Apply); } catch {}
                 }
 
                 internal sealed class CloudLoginResult
                 {
-                    public gs.gt owner;
-                    public gs scope;
+                    public GehirnWahl owner;
+                    public EinrichtungsAssistent scope;
                     public string key;
                     public string model;
                     public CloudLoginResult() {}
@@ -55,23 +55,23 @@ namespace ZenvaTra
                     {
                         // A null key means login did not finish, and the config is left untouched.
                         if(key==null) { owner.s1.Text=Lang.T("Not finished – click again","Nicht fertig – nochmal klicken"); owner.s1.ForeColor=Color.FromArgb(251,113,133); return; }
-                        { var cl=BrainRouter.Cloud(scope.arb._cfg); cl["anbieter"]="openrouter"; cl["api_key"]=key; cl["modell"]=model; cl["api_basis"]="https://openrouter.ai/api/v1"; }
+                        { var cl=BrainRouter.Cloud(scope.cockpit._cfg); cl["anbieter"]="openrouter"; cl["api_key"]=key; cl["modell"]=model; cl["api_basis"]="https://openrouter.ai/api/v1"; }
                         // Also stored under "openrouter" in the key store; a failure there does
                         // not stop the switch to cloud.
-                        try { { var ks=BrainRouter.KeyStore(scope.arb._cfg); ks["openrouter"]=key; } } catch {}
-                        scope.arb._cfg["gehirn"]="cloud"; CoreGuard.SaveConfig(scope.arb._vaultDir,scope.arb._cfg); owner.s1.Text="✓ "+Lang.T("Ready","Fertig"); owner.s1.ForeColor=Look.Mint; scope.gehirnOk();
-                        try { scope.arb.UpdateBrainLabel(); scope.arb.RefreshStatus(); } catch {}
+                        try { { var ks=BrainRouter.KeyStore(scope.cockpit._cfg); ks["openrouter"]=key; } } catch {}
+                        scope.cockpit._cfg["gehirn"]="cloud"; CoreGuard.SaveConfig(scope.cockpit._vaultDir,scope.cockpit._cfg); owner.s1.Text="✓ "+Lang.T("Ready","Fertig"); owner.s1.ForeColor=Look.Mint; scope.gehirnOk();
+                        try { scope.cockpit.UpdateBrainLabel(); scope.cockpit.RefreshStatus(); } catch {}
                     }
                 }
             }
-            internal sealed class PairScope
+            internal sealed class HandySeite
             {
-                public gs scope;
-                public Label statusLabel;
-                public PairScope() {}
-                public void OnPairClick(object param0, EventArgs param1)
+                public EinrichtungsAssistent assistent;
+                public Label s;
+                public HandySeite() {}
+                public void QrZeigen(object param0, EventArgs param1)
                 {
-                    try { scope.arb.PairMobileApp(); statusLabel.Text="✓"; } catch {}
+                    try { assistent.cockpit.PairMobileApp(); s.Text="✓"; } catch {}
                 }
             }
         }

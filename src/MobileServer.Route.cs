@@ -1,0 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+
+namespace ZenvaTra
+{
+    public static partial class MobileServer
+    {
+        // --- lock objects ---
+        static readonly object _lock = new object();
+        static readonly object _rkLock = new object();
+        static readonly object _frLock = new object();
+        static readonly object _feedLock = new object();
+        static readonly object _pnLock = new object();
+        static readonly object _noteLock = new object();
+        static readonly object _eintippLock = new object();
+        static readonly object _freigabeLock = new object();
+        static readonly object _chatLock = new object();
+
+        // --- relay ---
+        public static volatile string RelayState = "off";   // "off", "connecting", "online", "offline", "key rejected"
+        static DateTime RelayOkAt = DateTime.MinValue;       // last good poll
+
+        // --- pairing and helper invites (one slot each, 10 minutes) ---
+        static string _pairCode = "";
+        static DateTime _pairUntil = DateTime.MinValue;
+        static string _helpCode = "";
+        static DateTime _helpUntil = DateTime.MinValue;
+        static string _helpName = "";
+        static string _helpArt = "";
+
+        // --- friends, feed, computing power ---
+        static string _frCode = "";
+        static DateTime _frUntil = DateTime.MinValue;
+        static string _frPendingId = "";
+        static DateTime _feedHolZeit = DateTime.MinValue;
+        static readonly Dictionary<string, DateTime> _rkNein = new Dictionary<string, DateTime>();
+        static int _rkLaeuft;          // Interlocked
+        static int _gpuGb = -1;        // -1 = not asked yet
+
+        // --- chat support ---
+        static readonly Dictionary<string, Dictionary<string, object>> _msgIdCache = new Dictionary<string, Dictionary<string, object>>();
+        static readonly List<string> _msgIdReihenfolge = new List<string>();
+        static readonly Dictionary<string, string[]> _teile = new Dictionary<string, string[]>();   // mid -> {heard, text}
+        static readonly Dictionary<string, DateTime> _teileZeit = new Dictionary<string, DateTime>();
+        static readonly Random _witzRnd = new Random();
+        static readonly string[] WitzThemen = { "Alltag" };   // joke topics; indexed at random, so never empty
+        static readonly Regex WitzFrage = new Regex("(?!)");  // a request for a joke; pattern open (matches nothing)
+
+        // --- phone apps ---
+        static readonly string[][] HandyKatalog = new string[0][];   // rows {id, name, icon, "pkg1|pkg2"}; "whatsapp" expected
+        static readonly Regex NutzZeile = new Regex("(?!)");       // a line of "dumpsys usagestats": group 1 package, group 2 time; pattern open
+        static DateTime _handyGeschaut = DateTime.MinValue;
+
+        // --- status questions (PcStatusAntwort); patterns open (match nothing) ---
+        static readonly Regex PcFrageRx = new Regex("(?!)");     // a question about which PCs Spirit runs on / which are on
+        static readonly Regex KiFrageRx = new Regex("(?!)");     // a question about the AI itself (model, ...)
+        static readonly Regex StatusWortRx = new Regex("(?!)");  // status words (läuft, online, verbunden, an, aus)
+
+        // --- browser bridge, direct URL, brain timer ---
+        static readonly string[] BrueckeIds = new string[0];      // ids of the known browser extension
+        static DateTime _directChecked = DateTime.MinValue;
+        static DateTime _gehirnZuletzt = DateTime.MinValue;
+
+        // --- PC network over Tailscale ---
+        static readonly Dictionary<string, object> _pnHallo = new Dictionary<string, object>();
+        static readonly Dictionary<string, DateTime> _pnGesehen = new Dictionary<string, DateTime>();
+        static readonly Dictionary<string, DateTime> _pnErreicht = new Dictionary<string, DateTime>();
+        static readonly Dictionary<string, KeyValuePair<bool, DateTime>> _pnWhois = new Dictionary<string, KeyValuePair<bool, DateTime>>();
+        static readonly Dictionary<string, Dictionary<string, object>> _pnJobs = new Dictionary<string, Dictionary<string, object>>();
+        static readonly Dictionary<string, DateTime> _pnRechnenNein = new Dictionary<string, DateTime>();
+        static readonly Dictionary<string, DateTime> _pnUpdGesendet = new Dictionary<string, DateTime>();
+        static readonly List<string> _pnFehler = new List<string>();
+        static int _pnUpdLaeuft;       // Interlocked
+        static DateTime _pnHalloZeit = DateTime.MinValue;
+        static DateTime _pnGetFehlerZeit = DateTime.MinValue;
+        static DateTime WachBis = DateTime.MinValue;
+
+        // --- methods ---
+        // The HTTP dispatcher called by Handle for every request.
+        static void Route(Stream s, string method, string path, Dictionary<string, string> q, Dictionary<string, string> h, byte[] body, string remoteAddr) { throw new NotImplementedException(); }
+        static void PcNetzStart() { throw new NotImplementedException(); }                                // timer: PnHalloSenden + PnDateiEingang
+        static void VorvertonungStart() { throw new NotImplementedException(); }                          // speech pre-rendering into TTS_Cache
+        static string PnEingang() { throw new NotImplementedException(); }                                // inbox folder for "tailscale file get"
+        static string PnTs(string args, int ms) { throw new NotImplementedException(); }                  // tailscale output, or null on failure
+        static bool PnDateiSenden(string ip, string name, string json) { throw new NotImplementedException(); }
+        static void PnFehler(string text) { throw new NotImplementedException(); }                        // adds a time-stamped line to _pnFehler
+        static bool AusDemInternet(string path) { throw new NotImplementedException(); }                  // file carries a browser download mark
+        static void PnAusfuehren(Dictionary<string, object> job, string von, Action<string> fertig) { throw new NotImplementedException(); }   // runs a job from an own PC; fertig(result json)
+        static void PnAuftragPerDatei(Dictionary<string, object> job) { throw new NotImplementedException(); }                                 // sends a job to job["pc"]
+    }
+}
