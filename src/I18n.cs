@@ -56,7 +56,12 @@ namespace ZenvaTra
         }
         // Flips developer mode (On), writes cfg["entwickler_modus"] and saves the config.
         public static void Toggle(Dictionary<string, object> cfg, string vaultDir, out bool changed)
-        { throw new NotImplementedException(); }
+        {
+            On = !On;
+            cfg["entwickler_modus"] = On;
+            changed = true;
+            try { CoreGuard.SaveConfig(vaultDir, cfg); } catch { }
+        }
     }
 
     // Gedaechtnis zum Mitgeben: was der Nutzer Spirit zu merken gibt, steht danach

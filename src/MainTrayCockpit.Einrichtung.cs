@@ -11,8 +11,16 @@ namespace ZenvaTra
     public partial class MainTrayCockpit
     {
         // Developer toggle on the Help page (MainTrayCockpit.7.cs).
-        void ShowNotice(string text) { throw new NotImplementedException(); }
-        void RebuildChatButtons() { throw new NotImplementedException(); }
+        void ShowNotice(string text)
+        {
+            try { _tray.ShowBalloonTip(3000, "AI Spirit", text, ToolTipIcon.Info); } catch { }
+        }
+        // Shows or hides what only developer mode has: the side bar's extra pages and the vault-only chat option.
+        void RebuildChatButtons()
+        {
+            if (_chkFree != null && _chkSpeak != null) { _chkFree.Visible = SpiritDev.On; _chkSpeak.Left = SpiritDev.On ? 348 : 0; }
+            LayoutSide();
+        }
 
         // Actions of the first-run setup BaueEinrichtung (MainTrayCockpit.9.cs).
         void EinrichtungOrt(Action gehirnOk, string ziel = null) { throw new NotImplementedException(); }   // vault location; ziel = chosen folder

@@ -48,18 +48,29 @@ namespace ZenvaTra
         static readonly Dictionary<string, string[]> _teile = new Dictionary<string, string[]>();   // mid -> {heard, text}
         static readonly Dictionary<string, DateTime> _teileZeit = new Dictionary<string, DateTime>();
         static readonly Random _witzRnd = new Random();
-        static readonly string[] WitzThemen = { "Alltag" };   // joke topics; indexed at random, so never empty
-        static readonly Regex WitzFrage = new Regex("(?!)");  // a request for a joke; pattern open (matches nothing)
+        static readonly string[] WitzThemen = { "Alltag", "Tiere", "Computer", "Essen", "Urlaub", "Schule", "Sport", "Familie", "Wetter", "Musik" };   // joke topics; indexed at random, so never empty
+        static readonly Regex WitzFrage = new Regex(@"(?i)\b(witz\w*|joke\w*|lustig\w*|funny)\b");  // a request for a joke
 
         // --- phone apps ---
-        static readonly string[][] HandyKatalog = new string[0][];   // rows {id, name, icon, "pkg1|pkg2"}; "whatsapp" expected
-        static readonly Regex NutzZeile = new Regex("(?!)");       // a line of "dumpsys usagestats": group 1 package, group 2 time; pattern open
+        static readonly string[][] HandyKatalog = {   // rows {id, name, icon, "pkg1|pkg2"}
+            new[] { "whatsapp", "WhatsApp", "💬", "com.whatsapp|com.whatsapp.w4b" },
+            new[] { "gmail", "Gmail", "✉️", "com.google.android.gm" },
+            new[] { "telegram", "Telegram", "✈️", "org.telegram.messenger" },
+            new[] { "outlook", "Outlook", "📧", "com.microsoft.office.outlook" },
+            new[] { "facebook", "Facebook", "👍", "com.facebook.katana" },
+            new[] { "messenger", "Messenger", "💭", "com.facebook.orca" },
+            new[] { "instagram", "Instagram", "📷", "com.instagram.android" },
+            new[] { "spotify", "Spotify", "🎵", "com.spotify.music" },
+            new[] { "netflix", "Netflix", "🎬", "com.netflix.mediaclient" },
+            new[] { "amazon", "Amazon", "📦", "com.amazon.mShop.android.shopping" },
+            new[] { "youtube", "YouTube", "▶️", "com.google.android.youtube" } };
+        static readonly Regex NutzZeile = new Regex(@"package=(\S+)\s+totalTimeUsed=""([\d:]+)""");   // a line of "dumpsys usagestats": group 1 package, group 2 [H:]MM:SS
         static DateTime _handyGeschaut = DateTime.MinValue;
 
         // --- status questions (PcStatusAntwort); patterns open (match nothing) ---
-        static readonly Regex PcFrageRx = new Regex("(?!)");     // a question about which PCs Spirit runs on / which are on
-        static readonly Regex KiFrageRx = new Regex("(?!)");     // a question about the AI itself (model, ...)
-        static readonly Regex StatusWortRx = new Regex("(?!)");  // status words (läuft, online, verbunden, an, aus)
+        static readonly Regex PcFrageRx = new Regex(@"(?i)\b(pcs?|computer\w*|rechner\w*|laptops?|ger(ä|ae)te?n?|devices?|machines?)\b");     // a question about which PCs Spirit runs on / which are on
+        static readonly Regex KiFrageRx = new Regex(@"(?i)\b(ki|ai|modell\w*|models?|gehirn|brain|llm|geheimnis|secret|prompt)\b");     // a question about the AI itself (model, ...)
+        static readonly Regex StatusWortRx = new Regex(@"(?i)\b(l(ä|ae)uf\w*|running|online|offline|verbunden|connected|an|aus|on|off|eingeschaltet|wach)\b");  // status words (läuft, online, verbunden, an, aus)
 
         // --- browser bridge, direct URL, brain timer ---
         static readonly string[] BrueckeIds = new string[0];      // ids of the known browser extension

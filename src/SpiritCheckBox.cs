@@ -1,9 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace ZenvaTra
@@ -11,5 +6,31 @@ namespace ZenvaTra
     // Check box drawn in Spirit's style: UserPaint, OnPaint -> SpiritBoxPaint.Draw (mind_window.cs).
     public class SpiritCheckBox : CheckBox
     {
+        private bool _hover;
+
+        public SpiritCheckBox()
+        {
+            SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
+            Cursor = Cursors.Hand;
+        }
+
+        protected override void OnMouseEnter(EventArgs e)
+        {
+            _hover = true;
+            Invalidate();
+            base.OnMouseEnter(e);
+        }
+
+        protected override void OnMouseLeave(EventArgs e)
+        {
+            _hover = false;
+            Invalidate();
+            base.OnMouseLeave(e);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            SpiritBoxPaint.Draw(e.Graphics, this, Checked, _hover, Focused && ShowFocusCues);
+        }
     }
 }

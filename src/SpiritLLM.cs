@@ -1,17 +1,26 @@
 using System;
-using System.Collections.Generic;
-using System.Drawing;
 using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 namespace ZenvaTra
 {
     // Local AI checks for the in-cockpit setup.
     public static class SpiritLLM
     {
-        public static bool KiDa() { throw new NotImplementedException(); }          // a local AI answers
-        public static bool OllamaBereit() { throw new NotImplementedException(); }  // Ollama installed or running
+        // A local AI answers: LM Studio or Ollama lists a model.
+        public static bool KiDa()
+        {
+            try { return BrainRouter.LocalModels().Count > 0 || BrainRouter.EffectiveLocal(null) != null; } catch { return false; }
+        }
+
+        // Ollama is installed or its port is open.
+        public static bool OllamaBereit()
+        {
+            try
+            {
+                if (File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs\\Ollama\\ollama.exe"))) return true;
+                return BrainRouter.PortOffenOeffentlich(11434);
+            }
+            catch { return false; }
+        }
     }
 }
