@@ -265,35 +265,7 @@ namespace ZenvaTra {
                         { "serverInfo", new Dictionary<string,object> { { "name", "spirit-core-engine" }, { "version", "2.64.1" } } }
                     };
                 } else if (method == "tools/list") {
-                    object[] baseTools = new object[] {
-                        MakeToolDef("spirit_system_status", "Prueft Status und freigegebene Ordner (GRUEN)"),
-                        MakeToolDef("spirit_search_files", "Durchsucht Dateien im lokalen Datentresor (GRUEN)"),
-                        MakeToolDef("spirit_read_file", "Liest erlaubte Textdatei aus dem Datentresor (GRUEN)"),
-                        MakeToolDef("spirit_write_draft", "Speichert Entwurf in 03_KI_Arbeitsordner mit Backup (GELB)"),
-                        MakeToolDef("spirit_mask_or_invoice", "Tarnkappe und Rechnungs-Leser (GRUEN)"),
-                        MakeToolDef("spirit_request_red_action", "Fordert Freigabe-Code fuer kritische Aktion an (ROT)"),
-                        MakeToolDef("spirit_investigate", "Fragt das lokale Sprachmodell (LM Studio/Ollama) mit Wissen aus dem Datentresor (GRUEN)"),
-                        MakeToolDef("spirit_ask_local_ai", "Fragt das lokale Sprachmodell auf der Grafikkarte mit Wissen aus dem Datentresor (GRUEN)"),
-                        MakeToolDef("spirit_open_url", "Oeffnet eine Webseite (nur http/https, keine lokalen Adressen) im Browser (GRUEN)"),
-                        MakeToolDef("spirit_list_programs", "Listet die vom Nutzer freigegebenen Programme (GRUEN)"),
-                        MakeToolDef("spirit_start_program", "Startet ein Programm aus der Freigabe-Liste - nur per Name (GELB)"),
-                        MakeToolDef("spirit_ask_cloud_ai", "Fragt eine Cloud-KI per API-Schluessel des Nutzers, Text wird vorher getarnt (GELB, Tageslimit)"),
-                        MakeToolDef("spirit_post_message", "Schreibt auf das KI-Gespraechsbrett; Spirit vermittelt an lokal/claude/gemini/chatgpt/mensch (GRUEN)"),
-                        MakeToolDef("spirit_read_board", "Liest Nachrichten vom KI-Gespraechsbrett (GRUEN)")
-                    };
-                    var list = new List<object>(baseTools);
-                    foreach (string[] st in Studio.ToolList) list.Add(Studio.McpDef(st[0]));
-                    list.Add(PhoneLink.McpDef("spirit_phone"));
-                    list.Add(Creator.McpDef());
-                    list.Add(PcControl.McpDef());
-                    list.Add(SpiritGraph.McpDef());
-                    list.Add(Services.McpDef());
-                    list.Add(StoryMode.McpDef());
-                    list.Add(Inbox.McpDef());
-                    list.Add(WhatsApp.McpDef());
-                    list.Add(Audiobook.McpDef());
-                    foreach (var mdef in SpiritMail.McpDefs()) list.Add(mdef);
-                    resp["result"] = new Dictionary<string, object> { { "tools", list.ToArray() } };
+                    resp["result"] = new Dictionary<string, object> { { "tools", ToolDefs() } };
                 } else if (method == "prompts/list") {
                     resp["result"] = new Dictionary<string,object> { { "prompts", SpiritMode.List() } };
                 } else if (method == "prompts/get") {
@@ -318,6 +290,39 @@ namespace ZenvaTra {
                 stdout.Flush();
             }
             return 0;
+        }
+
+        // The tool list of tools/list; ToolBrain offers the same tools to a chat model.
+        public static object[] ToolDefs() {
+            object[] baseTools = new object[] {
+                MakeToolDef("spirit_system_status", "Prueft Status und freigegebene Ordner (GRUEN)"),
+                MakeToolDef("spirit_search_files", "Durchsucht Dateien im lokalen Datentresor (GRUEN)"),
+                MakeToolDef("spirit_read_file", "Liest erlaubte Textdatei aus dem Datentresor (GRUEN)"),
+                MakeToolDef("spirit_write_draft", "Speichert Entwurf in 03_KI_Arbeitsordner mit Backup (GELB)"),
+                MakeToolDef("spirit_mask_or_invoice", "Tarnkappe und Rechnungs-Leser (GRUEN)"),
+                MakeToolDef("spirit_request_red_action", "Fordert Freigabe-Code fuer kritische Aktion an (ROT)"),
+                MakeToolDef("spirit_investigate", "Fragt das lokale Sprachmodell (LM Studio/Ollama) mit Wissen aus dem Datentresor (GRUEN)"),
+                MakeToolDef("spirit_ask_local_ai", "Fragt das lokale Sprachmodell auf der Grafikkarte mit Wissen aus dem Datentresor (GRUEN)"),
+                MakeToolDef("spirit_open_url", "Oeffnet eine Webseite (nur http/https, keine lokalen Adressen) im Browser (GRUEN)"),
+                MakeToolDef("spirit_list_programs", "Listet die vom Nutzer freigegebenen Programme (GRUEN)"),
+                MakeToolDef("spirit_start_program", "Startet ein Programm aus der Freigabe-Liste - nur per Name (GELB)"),
+                MakeToolDef("spirit_ask_cloud_ai", "Fragt eine Cloud-KI per API-Schluessel des Nutzers, Text wird vorher getarnt (GELB, Tageslimit)"),
+                MakeToolDef("spirit_post_message", "Schreibt auf das KI-Gespraechsbrett; Spirit vermittelt an lokal/claude/gemini/chatgpt/mensch (GRUEN)"),
+                MakeToolDef("spirit_read_board", "Liest Nachrichten vom KI-Gespraechsbrett (GRUEN)")
+            };
+            var list = new List<object>(baseTools);
+            foreach (string[] st in Studio.ToolList) list.Add(Studio.McpDef(st[0]));
+            list.Add(PhoneLink.McpDef("spirit_phone"));
+            list.Add(Creator.McpDef());
+            list.Add(PcControl.McpDef());
+            list.Add(SpiritGraph.McpDef());
+            list.Add(Services.McpDef());
+            list.Add(StoryMode.McpDef());
+            list.Add(Inbox.McpDef());
+            list.Add(WhatsApp.McpDef());
+            list.Add(Audiobook.McpDef());
+            foreach (var mdef in SpiritMail.McpDefs()) list.Add(mdef);
+            return list.ToArray();
         }
 
         static Dictionary<string, object> PropStr(string desc) { return new Dictionary<string, object>{ { "type", "string" }, { "description", desc } }; }

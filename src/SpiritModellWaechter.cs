@@ -1,17 +1,34 @@
 using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
+using System.Threading;
 
 namespace ZenvaTra
 {
-    // Background watcher that keeps the local model in step with the chosen brain.
-    // Called at every start (Program.cs) without try: it must return at once and never throw.
+    // Background watcher that keeps the local model in step with the chosen brain: while the local
+    // brain (or "lokal_zuerst") is chosen and the local server is down, it starts LM Studio / Ollama
+    // again with the chosen model (SpiritLokalHeilen). Called at every start without try: returns at once.
     public static class SpiritModellWaechter
     {
-        public static void Start(string vault) { }
+        static Timer _timer;
+
+        public static void Start(string vault)
+        {
+            try
+            {
+                if (_timer != null || string.IsNullOrEmpty(vault)) return;
+                _timer = new Timer(delegate { Pruefen(vault); }, null, 60000, 5 * 60000);
+            }
+            catch { }
+        }
+
+        static void Pruefen(string vault)
+        {
+            try
+            {
+                var cfg = CoreGuard.LoadOrCreateConfig(vault);
+                bool lokal = BrainRouter.Mode(cfg) == "lokal" || BrainRouter.S(cfg, "lokal_zuerst").ToLowerInvariant() == "true";
+                if (lokal && SpiritLokalHeilen.Installiert()) SpiritLokalHeilen.Versuchen(BrainRouter.S(cfg, "lokal_modell"), vault, false);
+            }
+            catch { }
+        }
     }
 }
