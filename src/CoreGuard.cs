@@ -186,12 +186,12 @@ namespace ZenvaTra {
         {
             try {
                 string full = System.IO.Path.GetFullPath(candidatePath);
-                string low = full.ToLowerInvariant();
+                string low = full.ToLowerInvariant().Replace('/', '\\');
                 for (int i = 0; i < ForbiddenSegments.Length; i++) if (low.Contains(ForbiddenSegments[i])) return false;
                 
                 List<string> roots = GetAllowedRoots(vaultDir, cfg);
                 for (int i = 0; i < roots.Count; i++) {
-                    string prefix = roots[i].TrimEnd('\\') + "\\";
+                    string prefix = roots[i].TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
                     if (full.Equals(roots[i], StringComparison.OrdinalIgnoreCase) || full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return true;
                 }
             } catch { }
@@ -600,17 +600,17 @@ namespace ZenvaTra {
                         try { allFiles = System.IO.Directory.GetFiles(root, "*.*", System.IO.SearchOption.AllDirectories); }
                         catch { continue; }
                         for (int fi = 0; fi < allFiles.Length && suchUhr.ElapsedMilliseconds < 6000 && aufgenommen < 6000; fi++) {
-                            string f = allFiles[fi];
+                            string f = allFiles[fi], fw = f.Replace('/', '\\');
                             if (f.Contains("_Done") || f.Contains("99_Sicherheits_Papierkorb")) continue;
                             if (!CoreGuard.IsPathAllowed(f, vaultDir, cfg)) continue;
                             // Eigenen Chat-Verlauf, Sprach-Cache und die Stimm-Profile NIE in die Tresor-Suche.
-                            if (f.IndexOf("\\02_Spirit_Brain_Memory\\Chats\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                f.IndexOf("\\TTS_Cache\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                f.IndexOf("\\02_Spirit_Brain_Memory\\Voice\\", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                            if (fw.IndexOf("\\02_Spirit_Brain_Memory\\Chats\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                fw.IndexOf("\\TTS_Cache\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                fw.IndexOf("\\02_Spirit_Brain_Memory\\Voice\\", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                             if (Regex.IsMatch(f, @"\.(dll|exe|bin|webm|wav|mp3|mp4|essentialsound|js|css|map|pyc|tmp|lnk|ico|ttf|woff2?)$", RegexOptions.IgnoreCase)) continue;
                             // Quell-Archiv und Rohexporte nicht in die Tresor-Suche
-                            if (f.IndexOf("\\Spirit_Akten\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                f.IndexOf("\\00_Spirit_Gehirn\\", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                            if (fw.IndexOf("\\Spirit_Akten\\", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                                fw.IndexOf("\\00_Spirit_Gehirn\\", StringComparison.OrdinalIgnoreCase) >= 0) continue;
 
                             string fname = System.IO.Path.GetFileName(f);
                             if (IsSpiritSystemFile(fname)) {

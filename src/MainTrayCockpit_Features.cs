@@ -200,6 +200,8 @@ namespace ZenvaTra
             // bar is added. The cards below are the fallback when it added nothing.
             if (pg.Controls.Count > 0)
             {
+                // The Takeout status goes under the import page as well.
+                _importStatus = Look.L("", 0, 0, 820, 24, 9.5F, false, Look.Mint); _importStatus.Dock = DockStyle.Bottom; pg.Controls.Add(_importStatus);
                 ZurueckLeiste(pg);
                 return;
             }

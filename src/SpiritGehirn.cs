@@ -476,7 +476,7 @@ namespace ZenvaTra {
                 if (!p.StartsWith(vfull, StringComparison.OrdinalIgnoreCase) || (ext != ".md" && ext != ".txt") || !File.Exists(p)) return new Dictionary<string, object> { { "ok", false } };
                 // Folders named 06_Diary, Diary or Tagebuch are refused at any depth, checked on
                 // the normalized path.
-                if (Regex.IsMatch(p, @"\\(06_Diary|Diary|Tagebuch)\\", RegexOptions.IgnoreCase)) return new Dictionary<string, object> { { "ok", false } };
+                if (Regex.IsMatch(p, @"[\\/](06_Diary|Diary|Tagebuch)[\\/]", RegexOptions.IgnoreCase)) return new Dictionary<string, object> { { "ok", false } };
                 string txt = File.ReadAllText(p, Encoding.UTF8);
                 // Only a frontmatter block at the very start is removed.
                 txt = Regex.Replace(txt, @"^---\s*\n[\s\S]*?\n---\s*\n", ""); // Frontmatter raus
