@@ -184,7 +184,7 @@ public static partial class MobileServer {
         };
     }
 
-    static bool DienstStarten(string py, string skript) {
+    internal static bool DienstStarten(string py, string skript) {
         try {
             if (!File.Exists(py) || !File.Exists(skript)) return false;
             string pyw = Path.Combine(Path.GetDirectoryName(py), "pythonw.exe");

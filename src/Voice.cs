@@ -518,7 +518,7 @@ namespace ZenvaTra {
             try { foreach (InstalledVoice v in Synth().GetInstalledVoices()) { if (v.Enabled) list.Add(v.VoiceInfo.Name + " (" + v.VoiceInfo.Culture.Name + ")"); } } catch { }
             return list;
         }
-        private static bool LooksGerman(string t) {
+        internal static bool LooksGerman(string t) {
             string lt = " " + t.ToLowerInvariant() + " ";
             int h = 0;
             foreach (string w in new[] { " der ", " die ", " und ", " ist ", " ich ", " nicht ", " du ", " das ", " mit ", " für ", "ä", "ö", "ü", "ß" }) if (lt.Contains(w)) h++;
