@@ -477,6 +477,7 @@ namespace ZenvaTra
                     // Speaks with an empty config at rate 1.0 and German forced on, so the result
                     // does not depend on the user's voice settings.
                     byte[] wav2 = Voice.ToWav(args[1], new Dictionary<string, object>(), 1.0);
+                    if (wav2 == null) { Console.WriteLine(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "ok", false }, { "heard", "" }, { "error", Lang.T("Nothing to speak.", "Nichts zu sprechen.") } })); return 0; }
                     string twav = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "spirit_stt_test.wav");
                     System.IO.File.WriteAllBytes(twav, wav2);
                     string serr = "";
