@@ -117,7 +117,7 @@ namespace ZenvaTra
             int nst = 0;
             try
             {
-                string p = Path.Combine(mem, "spirit_persoenlichkeit.md");
+                string p = SpiritStil.Datei(vault);
                 if (File.Exists(p))
                     foreach (string z in File.ReadAllLines(p, Encoding.UTF8))
                         if (z.Trim().StartsWith("- ")) nst++;

@@ -228,10 +228,10 @@ public static class SpiritPersona {
   /// </summary>
   public static void Setze(string question, string vaultDir) { Plaudern = false; _vault = vaultDir; try { Plaudern = !CoreGuard.HelferChat && IstPlaudern(question); } catch { } }
 
-  // Gelernter Schreibstil: Listenzeilen aus spirit_persoenlichkeit.md im Vault-Ordner, 20 s gecacht.
+  // Gelernter Schreibstil: Listenzeilen aus dem Stil-Profil (SpiritStil.Datei), 20 s gecacht.
   private static string Profil() {
     string v = _vault ?? ""; if (v.Length == 0) return "";
-    string f = Path.Combine(Path.Combine(v, "02_Spirit_Brain_Memory"), "spirit_persoenlichkeit.md");
+    string f = SpiritStil.Datei(v);
     lock (_lock) {
       // The cache is shared by all threads and keyed by file path; a different vault reloads at
       // once, otherwise the file is reread every 20 s.
