@@ -160,9 +160,9 @@ namespace ZenvaTra {
     string neuId;
     if (!CodePruefen(Str(_in,"code"), out neuId)) { Json(s,403,new Dictionary<string,object>{{"ok",false},{"error",Lang.T("Invitation invalid or expired - ask for a new one.","Einladung ungültig oder abgelaufen – bitte um eine neue.")}}); return true; }
     string neuName=ChatStore.Short(Str(_in,"name"),40); string neuBasis=Str(_in,"base"); string rueck=Str(_in,"rueck");
-    // The base must be either a relay room on the hub or a local loopback port. The callback below
+    // The base must be either a room on the relay or a local loopback port. The callback below
     // posts to this address, so no other host is accepted.
-    if (neuName.Length==0 || !Regex.IsMatch(neuBasis,@"^(https://hub\.example/r/[A-Za-z0-9]{16,40}|http://127\.0\.0\.1:\d{2,5})$") || rueck.Length<8) { Json(s,400,new Dictionary<string,object>{{"ok",false},{"error","bad request"}}); return true; }
+    if (neuName.Length==0 || !Regex.IsMatch(neuBasis,@"^("+Regex.Escape(RelayHostWahl())+@"/r/[A-Za-z0-9]{16,40}|http://127\.0\.0\.1:\d{2,5})$") || rueck.Length<8) { Json(s,400,new Dictionary<string,object>{{"ok",false},{"error","bad request"}}); return true; }
     string token=Rnd(40);
     // Only the hash of the token is stored as the key. The plain token goes back to the caller
     // once, in the reply.

@@ -177,7 +177,7 @@ namespace ZenvaTra
         // Link eines Freundes annehmen: Handschlag bei ihm, dann lokal als Freund speichern.
         public static Dictionary<string, object> FreundAnnehmen(string link)
         {
-            var m = System.Text.RegularExpressions.Regex.Match((link ?? "").Trim(), @"^(https://connect\.peer-bridge\.example/r/[A-Za-z0-9]{16,40}|http://127\.0\.0\.1:\d{2,5})/?#freund=(F[A-Za-z0-9]{15})$");
+            var m = System.Text.RegularExpressions.Regex.Match((link ?? "").Trim(), @"^(" + System.Text.RegularExpressions.Regex.Escape(RelayHostWahl()) + @"/r/[A-Za-z0-9]{16,40}|http://127\.0\.0\.1:\d{2,5})/?#freund=(F[A-Za-z0-9]{15})$");
             if (!m.Success) return new Dictionary<string, object> { { "ok", false }, { "error", Lang.T("That is not a Spirit friend link.", "Das ist kein Spirit-Freundes-Link.") } };
             string theirBase = m.Groups[1].Value, code = m.Groups[2].Value;
             // Comparing against our own base keeps a user from befriending themselves with their
