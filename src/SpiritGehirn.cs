@@ -20,9 +20,9 @@ namespace ZenvaTra {
         // Füllwörter ohne Aussagewert
         static readonly Regex Fuell = new Regex(@"^(dein|deine|deinem|deinen|deiner|direkt|ganzen|irgendwie|langsam|lokalen|eingegebener|information|erstellen|contact|displayname|contentmetadata|langsam|wirklich|einfach|nochmal|meinem|meinen|meiner|unsere|unseren|keine|keinen|welche|welcher|dieses|diesem|diesen|wurde|wurden|worden|sollte|sollten|könnte|koennte|hatte|hätte|haette|waren|wäre|waere)$", RegexOptions.IgnoreCase);
         public static List<KeyValuePair<string, List<string>>> Auswahl(string vault, int max) {
-            // The trailing backslash makes the prefix check stop at a folder boundary. Without it,
+            // The trailing separator makes the prefix check stop at a folder boundary. Without it,
             // a sibling folder such as "Vault2" would also match "Vault".
-            string vfull = Path.GetFullPath(vault).TrimEnd('\\') + "\\";
+            string vfull = Path.GetFullPath(vault).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             var treffer = new List<KeyValuePair<string, List<string>>>();
             // Only entries from SpiritGraph.Eintraege(3000, 2) are considered. The key prefix
             // gives the kind: "p:" names, "t:" tags, "l:" links and "k:" topics.
@@ -95,7 +95,7 @@ namespace ZenvaTra {
             // This is a reverse index from each note to all selected keys that occur in it. It is
             // used below to find related pages.
             foreach (var kv in auswahl) foreach (var f in kv.Value) { HashSet<string> s; if (!rueckindex.TryGetValue(f, out s)) { s = new HashSet<string>(); rueckindex[f] = s; } s.Add(kv.Key); }
-            string vfull = Path.GetFullPath(vault).TrimEnd('\\') + "\\";
+            string vfull = Path.GetFullPath(vault).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             int geschr = 0;
             var index = new StringBuilder("---\nspirit_auto: true\n---\n# 🧠 Spirit-Gehirn\n\nDas weiß Spirit – automatisch aus deinen Notizen verknüpft (Stand " + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + "). Dein Tagebuch wird nie gelesen.\n\n");
             foreach (string art in new[] { "Namen", "Themen", "Tags", "Verknuepfungen" }) {
@@ -315,7 +315,7 @@ namespace ZenvaTra {
         /// <summary>Eine Karte je Kategorie + eine je Person/Dokument in ihrem Ordner; alte, verwaiste Karten werden aussortiert.</summary>
         static int SchreibenKI(string vault) {
             string ordner = Path.Combine(vault, Ordner); Directory.CreateDirectory(ordner); ObsidianEinrichten(vault);
-            string vfull = Path.GetFullPath(vault).TrimEnd('\\') + "\\";
+            string vfull = Path.GetFullPath(vault).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             var kat = NachKategorie(vault);
             string besitzer = BesitzerName(); string besitzerD = Sicher(besitzer);
             var ziele = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -470,7 +470,7 @@ namespace ZenvaTra {
             try {
                 // Both paths are normalized before the prefix check, so ".." segments cannot leave
                 // the vault.
-                string vfull = Path.GetFullPath(vault).TrimEnd('\\') + "\\";
+                string vfull = Path.GetFullPath(vault).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
                 string p = Path.GetFullPath(pfad ?? "");
                 string ext = Path.GetExtension(p).ToLowerInvariant();
                 if (!p.StartsWith(vfull, StringComparison.OrdinalIgnoreCase) || (ext != ".md" && ext != ".txt") || !File.Exists(p)) return new Dictionary<string, object> { { "ok", false } };
