@@ -26,12 +26,20 @@ namespace ZenvaTra {
         // Helfer-Chat-Kennung: ThreadStatic = threadgebunden. Der Chat setzt sie.
         [ThreadStatic] public static bool HelferChat = false;
 
+        // The vault place chosen in the setup (a file outside the vault), or null.
+        public static string VaultOrtDatei() { return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AI-Spirit", "tresor_ort.txt"); }
+        static string GewaehlterOrt()
+        {
+            try { string f = VaultOrtDatei(); if (System.IO.File.Exists(f)) { string o = System.IO.File.ReadAllText(f).Trim(); if (o.Length > 0) return o; } } catch { }
+            return null;
+        }
+
         public static string EnsureVault(string customRoot)
         {
             string envRoot = System.Environment.GetEnvironmentVariable("SPIRIT_VAULT_ROOT");
             string use = !string.IsNullOrEmpty(customRoot) ? customRoot :
                          !string.IsNullOrEmpty(envRoot) ? envRoot :
-                         System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Spirit_Core_Datentresor");
+                         GewaehlterOrt() ?? System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Spirit_Core_Datentresor");
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(use, "01_Importierte_Lebensdaten", "Bereinigte_Archive"));
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(use, "02_Spirit_Brain_Memory"));
             System.IO.Directory.CreateDirectory(System.IO.Path.Combine(use, "03_KI_Arbeitsordner"));

@@ -32,8 +32,8 @@ namespace ZenvaTra {
             Label kopf = Look.L("", 28, 20, 660, 40, 17f, true, Color.White);
             Label unter = Look.L("", 30, 64, 660, 44, 10.5f, false, Look.Muted);
             Label schritt = Look.L("", 30, 0, 400, 20, 9f, true, Look.Cyan);   // z.B. „Schritt 2 von 4“
-            Panel inhalt = new Panel();                     // hier erscheinen die Schritt-Karte und die Bereichs-Karten
-            inhalt.SetBounds(28, 112, 664, 370);
+            FlowLayoutPanel inhalt = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };   // hier erscheinen die Schritt-Karte und die Bereichs-Karten, untereinander
+            inhalt.SetBounds(28, 112, 684, 370);
             inhalt.BackColor = Look.Bg;
 
             Button weiter = Look.B(Lang.T("Next  ›", "Weiter  ›"), 532, 500, 160, Color.FromArgb(2, 132, 199));
@@ -104,9 +104,10 @@ namespace ZenvaTra {
                 // and their click handlers.
                 inhalt.Controls.Clear();
                 zurueck.Visible = (seite > 0);
-                // Next is hidden from page 5 on. Skip exists only on steps 1 to 4, and Back on
-                // every page but the overview.
-                weiter.Visible = (seite < 5);
+                // Next is hidden on page 5 and becomes "Finish" on the last page. Skip exists only
+                // on steps 1 to 4, and Back on every page but the overview.
+                weiter.Visible = (seite != 5);
+                weiter.Text = seite == 6 ? Lang.T("Finish", "Fertig") : Lang.T("Next  ›", "Weiter  ›");
                 spaeter.Visible = (seite >= 1 && seite <= 4);
 
                 if (seite == 0) {
@@ -219,8 +220,8 @@ namespace ZenvaTra {
                     Color.FromArgb(219, 39, 119), delegate(Object s, EventArgs e) { OeffneEinstellungen(); });
             };
 
-            // Next and Skip move forward in exactly the same way. Only their visibility differs.
-            weiter.Click += delegate(Object s, EventArgs e) { if (seite < 6) { seite = seite + 1; zeigen(); } };
+            // Next and Skip move forward in exactly the same way; on the last page Next finishes the setup.
+            weiter.Click += delegate(Object s, EventArgs e) { if (seite < 6) { seite = seite + 1; zeigen(); } else { _cfg["setup_done"] = true; CoreGuard.SaveConfig(_vaultDir, _cfg); f.Close(); } };
             spaeter.Click += delegate(Object s, EventArgs e) { if (seite < 6) { seite = seite + 1; zeigen(); } };
             zurueck.Click += delegate(Object s, EventArgs e) { if (seite > 0) { seite = seite - 1; zeigen(); } };
             // The running flag is cleared however the dialog closes, and the app returns to the

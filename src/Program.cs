@@ -170,7 +170,7 @@ namespace ZenvaTra
                     Application.DoEvents();
                     using (var bmp = new Bitmap(demo.Width, demo.Height))
                     {
-                        demo.DrawToBitmap(bmp, new Rectangle(0, 0, demo.Width, demo.Height));
+                        UiSnapshot.Zeichnen(demo, bmp);
                         bmp.Save(args[1]);
                     }
                     // Environment.Exit ends the process even if the form or background threads

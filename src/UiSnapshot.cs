@@ -8,6 +8,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
@@ -15,6 +16,29 @@ namespace ZenvaTra {
     public static class UiSnapshot {
         [DllImport("user32.dll")]
         private static extern bool PrintWindow(IntPtr hwnd, IntPtr hdc, uint flags);
+
+        // Mono's DrawToBitmap paints only the control itself: there every visible child is drawn
+        // into the picture as well, back to front.
+        public static void Zeichnen(Control c, Bitmap bmp) {
+            if (Type.GetType("Mono.Runtime") == null) { c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height)); return; }
+            using (Bitmap b = Bild(c)) using (Graphics g = Graphics.FromImage(bmp)) g.DrawImage(b, 0, 0);
+        }
+        static Bitmap Bild(Control c) {
+            Bitmap b = new Bitmap(Math.Max(1, c.Width), Math.Max(1, c.Height));
+            c.DrawToBitmap(b, new Rectangle(0, 0, c.Width, c.Height));
+            // The client area's offset inside the control (border, title bar).
+            Point o = Point.Empty;
+            try { Point aussen = c.Parent != null ? c.Parent.PointToScreen(c.Location) : c.Location; Point innen = c.PointToScreen(Point.Empty); o = new Point(innen.X - aussen.X, innen.Y - aussen.Y); } catch { }
+            using (Graphics g = Graphics.FromImage(b)) {
+                g.SetClip(new Rectangle(o, c.ClientSize));
+                for (int i = c.Controls.Count - 1; i >= 0; i--) {
+                    Control k = c.Controls[i];
+                    if (!k.Visible || k.Width <= 0 || k.Height <= 0) continue;
+                    using (Bitmap kb = Bild(k)) g.DrawImage(kb, o.X + k.Left, o.Y + k.Top);
+                }
+            }
+            return b;
+        }
 
         public static int Run(string outPng, Form f) {
             f.StartPosition = FormStartPosition.CenterScreen;
@@ -44,12 +68,15 @@ namespace ZenvaTra {
                         // Runs when PrintWindow returns false or throws, so the PNG gets the
                         // DrawToBitmap result instead.
                         if (!got) {
-                            f.DrawToBitmap(bmp, new Rectangle(0, 0, f.Width, f.Height));
+                            Zeichnen(f, bmp);
                         }
                         bmp.Save(outPng, ImageFormat.Png);
                     }
                 } catch { }
-                Application.Exit();
+                // A dialog still open over the window (the first-run setup) is closed first, so that
+                // the exit reaches the main message loop and not only the dialog's own (Mono).
+                foreach (Form o in new System.Collections.Generic.List<Form>(Application.OpenForms.Cast<Form>())) if (o != f && o.Modal) o.Close();
+                f.BeginInvoke(new Action(Application.Exit));
             };
             t.Start();
             // Blocks until Application.Exit in the tick handler ends the message loop.
