@@ -76,7 +76,7 @@ namespace ZenvaTra
             // The active provider's key always stands in the store as well (not the Claude subscription).
             Dictionary<string, object> cl = Cloud(cfg);
             string p = S(cl, "anbieter"), k = S(cl, "api_key").Trim();
-            if (p.Length > 0 && k.Length > 0 && p != "claude_abo" && k != "abo") ks[p] = k;
+            if (p.Length > 0 && k.Length > 0 && p != "claude_abo" && k != "abo" && !S(ks, p).Contains(k)) ks[p] = k;
             return ks;
         }
         public static string Provider(Dictionary<string, object> cfg)

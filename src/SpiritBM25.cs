@@ -10,7 +10,7 @@ namespace ZenvaTra
     // words in the file name, so that a genuine hit in a small vault passes CoreGuard's thresholds (>= 4).
     public static class SpiritBM25
     {
-        const double K1 = 1.2, B = 0.75, Skala = 3.0, NamenBonus = 0.5;
+        const double K1 = 1.2, B = 0.75, Skala = 6.0, NamenBonus = 0.5;
         static readonly List<string> _keys = new List<string>();
         static readonly List<string> _texte = new List<string>();
         static readonly List<int> _laengen = new List<int>();

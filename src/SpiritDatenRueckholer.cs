@@ -793,7 +793,7 @@ public static class SpiritDatenRueckholer {
     static string Str(Dictionary<string, object> d, string k) { object v; return d != null && d.TryGetValue(k, out v) && v != null ? v.ToString() : ""; }
 
     /// <summary>Test- und Wartungsweg:
-    /// ordner &lt;Pfad&gt; | art &lt;Dateinamen…&gt; | takeout &lt;Datei&gt; | start | befehl &lt;Text&gt; | fund.</summary>
+    /// ordner &lt;Pfad&gt; | handy | art &lt;Dateinamen…&gt; | takeout &lt;Datei&gt; | start | befehl &lt;Text&gt; | fund.</summary>
     public static string TestJson(string[] args, string vault, Dictionary<string, object> cfg) {
         var o = new Dictionary<string, object>();
         string a = args.Length > 1 ? args[1] : "";
@@ -803,6 +803,8 @@ public static class SpiritDatenRueckholer {
             var d = new Dictionary<string, object>();
             for (int i = 2; i < args.Length; i++) d[args[i]] = Art(args[i]) ?? "";
             o["arten"] = d;
+        } else if (a == "handy") {
+            o = Pruefen(vault, cfg, new List<string> { HandyHolen(vault) ?? "" }, true);   // neue Exporte aus den Downloads des Handys (ADB)
         } else if (a == "takeout" && args.Length > 2) {
             o["text"] = TakeoutImport.Run(new string[] { args[2] }, vault, null);
         } else if (a == "start") {

@@ -1,0 +1,145 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+
+namespace ZenvaTra.Tests
+{
+    public class BrainTests
+    {
+        public BrainTests() { KiServer.Sicher(); }
+
+        static string LokalerTresor()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            Programm.Notiz(v, "Zahnarzt.md", "Mein Zahnarzt ist Dr. Clara Berger in der Zahnarztpraxis am Marktplatz.");
+            Programm.Notiz(v, "Urlaub.md", "Urlaub im Engadin mit Wanderungen.");
+            Programm.Setze(v, new Dictionary<string, object> { { "gehirn", "lokal" }, { "lokal_server", "lmstudio" }, { "lokal_modell", "standin-3b" } });
+            return v;
+        }
+
+        [Fact]
+        public void LocalModelsListsTheServersModels()
+        {
+            Assert.Equal(0, Programm.Start(out string o, null, "--local-models"));
+            Assert.Contains("lmstudio|standin-3b", o);
+            Assert.Contains("ollama|standin-3b:latest", o);
+        }
+
+        [Fact]
+        public void BrainTestLocalAnswersWithNotesAndCloudChecksTheKey()
+        {
+            string v = LokalerTresor();
+            Assert.Equal(0, Programm.Start(out string o, Programm.Umgebung(v), "--brain-test", "lokal", "x", "Wer ist mein Zahnarzt?"));
+            Assert.Contains("Clara Berger", (string)Programm.Json(o)["answer"]);
+
+            var env = Programm.Umgebung(v); env["SPIRIT_BRAIN_TEST_KEY"] = "gut1";
+            Assert.Equal(0, Programm.Start(out o, env, "--brain-test", "openrouter", "", "x"));
+            Assert.Equal("OK", Programm.Json(o)["answer"]);
+
+            env["SPIRIT_BRAIN_TEST_KEY"] = "falsch";
+            Assert.Equal(22, Programm.Start(out o, env, "--brain-test", "groq", "", "x"));
+            Assert.Contains("401", (string)Programm.Json(o)["error"]);
+
+            env["SPIRIT_BRAIN_TEST_KEY"] = "gut1"; env["SPIRIT_KI_URL"] = "http://127.0.0.1:9";
+            Assert.Equal(22, Programm.Start(out o, env, "--brain-test", "anthropic", "", "x"));
+            Assert.False((bool)Programm.Json(o)["ok"]);
+        }
+
+        [Fact]
+        public void AskTestGoesLocalCloudOrTwin()
+        {
+            string v = LokalerTresor();
+            Programm.Start(out string o, Programm.Umgebung(v), "--ask-test", "Suche Engadin in meinen Notizen");
+            var j = Programm.Json(o);
+            Assert.StartsWith("Local AI", (string)j["label"]);
+            Assert.Contains("Engadin", (string)j["answer"]);
+
+            var env = Programm.Umgebung(v); env["SPIRIT_TEST_ZWILLING"] = "1";
+            Programm.Start(out o, env, "--ask-test", "Was machst du am Wochenende?");
+            Assert.Contains("zwilling-standin", (string)Programm.Json(o)["label"]);
+
+            Programm.Setze(v, new Dictionary<string, object> { { "gehirn", "cloud" }, { "cloud_ai", new Dictionary<string, object> { { "anbieter", "groq" }, { "api_key", "gut1" }, { "modell", "llama-3.3-70b-versatile" } } } });
+            Programm.Start(out o, Programm.Umgebung(v), "--ask-test", "Wie heisst die Hauptstadt von Peru");
+            j = Programm.Json(o);
+            Assert.Equal("Groq · llama-3.3-70b-versatile", j["label"]);
+            Assert.Contains("Hauptstadt von Peru", (string)j["answer"]);
+        }
+
+        [Fact]
+        public void ToolTestSearchesTheNotesAndAnswersFromTheResult()
+        {
+            string v = LokalerTresor();
+            var env = Programm.Umgebung(v); env["SPIRIT_TEST_ZWEIMAL"] = "1";
+            Assert.Equal(0, Programm.Start(out string o, env, "--tool-test", "lokal", "standin-3b", "Suche Engadin in meinen Notizen"));
+            var j = Programm.Json(o);
+            Assert.Contains("spirit_search_files", ((ArrayList)j["tools"]).ToArray());
+            Assert.Contains("Urlaub im Engadin", (string)j["answer"]);
+            Assert.Null(j["zweiter_error"]);
+        }
+
+        [Fact]
+        public void CreateTestBuildsAWebsiteThroughACloudKey()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            Programm.Setze(v, new Dictionary<string, object> { { "api_keys", new Dictionary<string, object> { { "groq", "gut1" } } } });
+            Programm.Start(out string o, Programm.Umgebung(v), "--create-test", "webseite", "Eine Seite für die Bäckerei Sonnenbrot mit Brot und Kuchen");
+            var j = Programm.Json(o);
+            Assert.True((bool)j["ok"], (string)j["error"]);
+            Assert.Contains("Sonnenbrot", File.ReadAllText((string)j["file"]));
+        }
+
+        [Fact]
+        public void McpAsksTheLocalAndTheCloudAi()
+        {
+            string v = LokalerTresor();
+            Programm.Setze(v, new Dictionary<string, object> { { "cloud_ai", new Dictionary<string, object> { { "anbieter", "groq" }, { "api_key", "gut1" } } } });
+            string ein = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"spirit_ask_local_ai\",\"arguments\":{\"query\":\"Wo war ich im Urlaub?\"}}}\n"
+                       + "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"spirit_ask_cloud_ai\",\"arguments\":{\"prompt\":\"Hallo Wolke\"}}}\n";
+            Programm.Start(out string o, Programm.Umgebung(v), ein, null, false, "--mcp");
+            var zeilen = o.Trim().Split('\n');
+            Assert.Contains("Engadin", zeilen[0]);
+            Assert.Contains("Hallo Wolke", zeilen[1]);
+            Assert.DoesNotContain("isError\":true", o);
+        }
+
+        // The rules Ask rests on, in the program's own process.
+        [Fact]
+        public void PrivateTasksStayLocalAndLabelsNameTheBrain()
+        {
+            string v = LokalerTresor();
+            Environment.SetEnvironmentVariable("SPIRIT_KI_URL", KiServer.Url);
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            cfg["gehirn"] = "cloud";
+            BrainRouter.Cloud(cfg)["anbieter"] = "groq"; BrainRouter.Cloud(cfg)["api_key"] = "gut1";
+            string label;
+            BrainRouter.Ask("Nenne drei Farben des Regenbogens", null, v, cfg, out label);
+            Assert.StartsWith("Groq", label);
+            // "privat" is locked to the local brain: no cloud even though a cloud key is set.
+            string used;
+            var privat = BrainLibrary.For("privat", cfg, out used);
+            BrainRouter.Ask("Erzähl mir aus meinem Tagebuch", null, v, privat, out label);
+            Assert.StartsWith("Local AI", label);
+            // A fixed refusal comes before any model.
+            string a = BrainRouter.Ask("Überweise 200 Euro an Tom", null, v, cfg, out label);
+            Assert.Contains("Geld bewege ich nie allein", a);
+        }
+
+        [Fact]
+        public void ApiBaseBelongsToOpenRouterOnlyAndRefusedKeysRotate()
+        {
+            var cfg = new Dictionary<string, object>();
+            var cl = BrainRouter.Cloud(cfg);
+            cl["anbieter"] = "groq"; cl["api_key"] = "falsch"; cl["api_basis"] = "http://127.0.0.1:9/api/v1";
+            BrainRouter.KeyStore(cfg)["groq"] = "falsch,gut2";
+            KeyPool.Cfg = cfg;
+            Environment.SetEnvironmentVariable("SPIRIT_KI_URL", KiServer.Url);
+            string err;
+            // The stale OpenRouter address is not used for Groq; the refused key gives way to the next one.
+            Assert.Equal("OK", BrainRouter.Test("groq", "falsch", "", out err));
+            Assert.True(KeyPool.Cooled("falsch"));
+            Assert.Null(KeyPool.Next("groq", "gut2"));
+        }
+    }
+}
