@@ -1,0 +1,84 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace ZenvaTra.Tests
+{
+    public class VoiceTests
+    {
+        static Dictionary<string, string> MitWhisper()
+        {
+            var env = Programm.Umgebung();
+            string home = Programm.NeuerOrdner("home");
+            var psi = new ProcessStartInfo("sh", "\"" + Path.Combine(Programm.Wurzel, "stubs", "whisper", "install.sh") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["HOME"] = home;
+            using (var p = Process.Start(psi)) p.WaitForExit();
+            env["HOME"] = home;
+            return env;
+        }
+
+        [Fact]
+        public void AusspracheTestSpeaksTableWordsTheGermanWay()
+        {
+            Programm.Start(out string o, null, "--aussprache-test", "Das Meeting mit dem Team");
+            var j = Programm.Json(o);
+            Assert.True(System.Convert.ToInt32(j["woerter"]) > 10);
+            Assert.Equal("Das Mieting mit dem Tiem", j["gesprochen"]);
+            Programm.Start(out o, null, "--aussprache-test", "Guten Morgen, Anna");
+            Assert.Equal("Guten Morgen, Anna", Programm.Json(o)["gesprochen"]);
+        }
+
+        [Fact]
+        public void SttTestSpeaksAndHearsAgainAndReportsAnEmptyText()
+        {
+            var env = MitWhisper();
+            Programm.Start(out string o, env, "--stt-test", "hello world");
+            var j = Programm.Json(o);
+            Assert.True((bool)j["ok"], (string)j["error"]);
+            Assert.NotEqual("", ((string)j["heard"]).Trim());
+            Assert.Equal(0, Programm.Start(out o, env, "--stt-test", ""));
+            Assert.False((bool)Programm.Json(o)["ok"]);
+        }
+
+        [Fact]
+        public void VoiceTestTranscribesARecording()
+        {
+            var env = MitWhisper();
+            string wav = Path.Combine(Programm.NeuerOrdner("wav"), "rec.wav");
+            using (var p = Process.Start(new ProcessStartInfo("espeak-ng", "-v en-us -w \"" + wav + "\" \"good morning, how are you today\"") { UseShellExecute = false })) p.WaitForExit();
+            Programm.Start(out string o, env, "--voice-test", wav);
+            var j = Programm.Json(o);
+            Assert.True((bool)j["ok"], (string)j["error"]);
+            Assert.Contains("you", (string)j["text"]);
+            Assert.Equal(1, Programm.Start(out o, null, "--install-whisper"));
+            Assert.False((bool)Programm.Json(o)["ok"]);
+        }
+
+        // The table's rules: N never, A always, K only beside another known word; case of the first letter.
+        [Fact]
+        public void PronunciationRolesAndCaseHold()
+        {
+            Assert.Equal("Koll, Fiedbeck bitte", Tts.Eindeutschen("Call, Feedback bitte"));
+            Assert.Equal("Ein Server", Tts.Eindeutschen("Ein Server"));
+            Assert.Equal("Klaud Sörver", Tts.Eindeutschen("Cloud Server"));
+            Assert.Equal("mieting um null Uhr", Tts.Eindeutschen("meeting um null Uhr"));
+            Assert.Equal("Spirit", Tts.Eindeutschen("Spirit"));
+            Assert.Equal("TEAM", Tts.Eindeutschen("TEAM"));
+        }
+
+        [Fact]
+        public void ResolveTakesAVoiceThatCanSpeakHere()
+        {
+            var cfg = new Dictionary<string, object> { { "tts_voice", "kokoro:martin" } };
+            Assert.Equal("win", Tts.Resolve(cfg, null));
+            cfg["svc_elevenlabs_key"] = "k"; cfg["tts_voice"] = "eleven";
+            Assert.Equal("eleven", Tts.Resolve(cfg, null));
+            cfg["svc_elevenlabs_on"] = "0";
+            Assert.Equal("win", Tts.Resolve(cfg, null));
+            Assert.NotNull(Tts.Select(cfg, "gemini:Puck", null, null));
+            Assert.Null(Tts.Select(cfg, "win", null, null));
+            Assert.Equal("win", cfg["tts_voice"]);
+        }
+    }
+}
