@@ -104,9 +104,9 @@ namespace ZenvaTra {
                 // and their click handlers.
                 inhalt.Controls.Clear();
                 zurueck.Visible = (seite > 0);
-                // Next is hidden on page 5 and becomes "Finish" on the last page. Skip exists only
-                // on steps 1 to 4, and Back on every page but the overview.
-                weiter.Visible = (seite != 5);
+                // Next leads through every page and becomes "Finish" on the last one. Skip exists
+                // only on steps 1 to 4, and Back on every page but the overview.
+                weiter.Visible = true;
                 weiter.Text = seite == 6 ? Lang.T("Finish", "Fertig") : Lang.T("Next  ›", "Weiter  ›");
                 spaeter.Visible = (seite >= 1 && seite <= 4);
 

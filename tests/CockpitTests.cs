@@ -1,0 +1,173 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ZenvaTra.Tests
+{
+    public class CockpitTests
+    {
+        // A picture of a page: written, of some size, and not one colour only.
+        static void Bild(string png)
+        {
+            Assert.True(File.Exists(png), png);
+            Assert.True(new FileInfo(png).Length > 15000, png);
+            using (var b = new Bitmap(png))
+            {
+                var farben = new HashSet<int>();
+                for (int x = 0; x < b.Width; x += 7) for (int y = 0; y < b.Height; y += 7) farben.Add(b.GetPixel(x, y).ToArgb());
+                Assert.True(farben.Count > 20, png + ": " + farben.Count + " colours");
+            }
+        }
+
+        [Fact]
+        public void SnapshotsShowTheirPages()
+        {
+            string d = Programm.NeuerOrdner("snap");
+            foreach (string n in new[] { "cockpit0", "cockpit4", "cockpit7", "cockpit8", "cockpitmy", "cockpiteinr3", "wizard1" })
+            {
+                string png = Path.Combine(d, n + ".png");
+                Assert.Equal(0, Programm.Start(out string o, null, null, null, true, "--ui-snapshot", n, png));
+                Bild(png);
+            }
+        }
+
+        [Fact]
+        public void PreviewDrawsTheCockpitAlsoCollapsed()
+        {
+            string d = Programm.NeuerOrdner("prev");
+            Assert.Equal(0, Programm.Start(out string o, null, null, null, true, "--ui-preview", Path.Combine(d, "a.png")));
+            Bild(Path.Combine(d, "a.png"));
+            Assert.Equal(0, Programm.Start(out o, null, null, null, true, "--ui-preview", Path.Combine(d, "b.png"), "entwickler", "eingeklappt"));
+            Bild(Path.Combine(d, "b.png"));
+        }
+
+        [Fact]
+        public void MadeUpKeysAndTheOnlineCheckAreRefused()
+        {
+            var lizenz = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Programm.Wurzel, "stubs", "lizenz", "lizenz_server.py") + "\" --port 18795") { UseShellExecute = false });
+            try
+            {
+                Programm.WarteAufPort(18795);
+                var env = Programm.Umgebung(); env["SPIRIT_LIZENZ_URL"] = "http://127.0.0.1:18795"; env["SPIRIT_LICENSE_STATE_DIR"] = Programm.NeuerOrdner("lic");
+                Assert.Equal(21, Programm.Start(out string o, env, "--activate", "SPIRIT-ABCD-EFGH-IJKL-MNOP"));
+                Assert.False((bool)Programm.Json(o)["ok"]);
+                Assert.Equal(21, Programm.Start(out o, env, "--license-online-check"));
+                Assert.False((bool)Programm.Json(o)["ok"]);
+                Assert.Equal(0, Programm.Start(out o, env, "--license-status"));
+                Assert.Equal("beta", Programm.Json(o)["status"]);
+                // The server itself refuses every key.
+                Assert.Equal(403, Programm.Http("POST", "http://127.0.0.1:18795/api/activate", null, "{\"key\":\"x\"}", out o));
+                Assert.Contains("\"ok\": false", o);
+            }
+            finally { try { lizenz.Kill(); } catch { } }
+        }
+
+        [Fact]
+        public void InstallSetupRegistersTheMcpServer()
+        {
+            var env = Programm.Umgebung(); string home = Programm.NeuerOrdner("home"); env["HOME"] = home;
+            Assert.Equal(0, Programm.Start(out string o, env, "--install-setup"));
+            foreach (string f in new[] { Path.Combine(home, ".config", "Claude", "claude_desktop_config.json"), Path.Combine(home, ".lmstudio", "mcp.json") })
+            {
+                string t = File.ReadAllText(f);
+                Assert.Contains("spirit-core-engine", t);
+                Assert.Contains("--mcp", t);
+            }
+        }
+
+        [Fact]
+        public void TrayStartOpensTheCockpitWithToolApiAndTaskFolder()
+        {
+            KiServer.Sicher();
+            string v = Programm.NeuerOrdner("vault");
+            Programm.Notiz(v, "Urlaub.md", "Urlaub im Engadin mit Wanderungen.");
+            for (int i = 0; i < 8; i++) Programm.Notiz(v, "Liste" + i + ".md", "Einkauf " + i + ": Milch, Brot, Äpfel");
+            Programm.Setze(v, new Dictionary<string, object> { { "setup_done", true }, { "http_port", 18786 }, { "gehirn", "lokal" } });
+            var cfg = Programm.Config(v);
+            var psi = new ProcessStartInfo("xvfb-run", "-a mono \"" + Programm.Exe + "\" --tray") { UseShellExecute = false };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all"; psi.EnvironmentVariables["SPIRIT_VAULT_ROOT"] = v;
+            psi.EnvironmentVariables["SPIRIT_LICENSE_STATE_DIR"] = Programm.NeuerOrdner("lic"); psi.EnvironmentVariables["HOME"] = Programm.NeuerOrdner("home");
+            psi.EnvironmentVariables["SPIRIT_NEXUS_ROOT"] = Programm.Bin;
+            var p = Process.Start(psi);
+            try
+            {
+                Programm.WarteAufPort(18786, 60);
+                string r;
+                Assert.Equal(401, Programm.Http("POST", "http://127.0.0.1:18786/api/tool", null, "{\"tool\":\"spirit_search_files\",\"arguments\":{\"query\":\"Engadin\"}}", out r));
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:18786/api/tool");
+                req.Method = "POST"; req.Headers["Authorization"] = "Bearer " + cfg["api_token"];
+                byte[] b = Encoding.UTF8.GetBytes("{\"tool\":\"spirit_search_files\",\"arguments\":{\"query\":\"Engadin\"}}");
+                using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+                using (var resp = req.GetResponse()) using (var sr = new StreamReader(resp.GetResponseStream())) Assert.Contains("Urlaub.md", sr.ReadToEnd());
+                string auftrag = Path.Combine((string)cfg["drive_handoff_dir"], "01_New_Tasks", "TASK_test.json");
+                File.WriteAllText(auftrag, "{\"id\":\"t1\",\"action\":\"search\",\"query\":\"Engadin\"}");
+                string ergebnis = Path.Combine((string)cfg["drive_handoff_dir"], "02_Results", "RESULT_t1.md");
+                for (int i = 0; i < 100 && !File.Exists(ergebnis); i++) Thread.Sleep(200);
+                Assert.Contains("Urlaub.md", File.ReadAllText(ergebnis));
+            }
+            finally
+            {
+                try { Process.Start("pkill", "-f \"Spirit-Core-Engine.exe --tray\"").WaitForExit(); } catch { }
+                try { p.Kill(); } catch { }
+            }
+        }
+
+        // The first-run setup: the cards stand one below the other, Next walks the pages, Finish records setup_done.
+        [Fact]
+        public void SetupPagesFlowAndFinishRecordsTheSetup()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            CoreGuard.EnsureVault(v);
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            MainTrayCockpit.UiPreview = true;
+            using (var cp = new MainTrayCockpit(v, cfg, false))
+            {
+                Form f = cp.BaueEinrichtung(0);
+                var inhalt = f.Controls.OfType<FlowLayoutPanel>().Single();
+                f.Show(); Application.DoEvents();
+                var tops = inhalt.Controls.Cast<Control>().Select(c => c.Top).ToList();
+                Assert.Equal(3, tops.Count);
+                Assert.Equal(3, tops.Distinct().Count());
+                Button weiter = f.Controls.OfType<Button>().First(x => x.Text.StartsWith("Next") || x.Text.StartsWith("Weiter"));
+                Button zurueck = f.Controls.OfType<Button>().First(x => x.Text.Contains("Back") || x.Text.Contains("Zurück"));
+                Assert.False(zurueck.Visible);
+                for (int i = 0; i < 6; i++) weiter.PerformClick();
+                Assert.True(weiter.Text == "Finish" || weiter.Text == "Fertig");
+                Assert.Equal(4, inhalt.Controls.Count);
+                zurueck.PerformClick();
+                Assert.False(weiter.Text == "Finish" || weiter.Text == "Fertig");
+                weiter.PerformClick(); weiter.PerformClick();
+                Assert.True((bool)cfg["setup_done"]);
+                Assert.Equal(true, Programm.Config(v)["setup_done"]);
+            }
+        }
+
+        [Fact]
+        public void TelegramButtonsObeyOnlyTheOwner()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            CoreGuard.EnsureVault(v);
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            cfg["ampel"] = "rot"; cfg["tg_owner_id"] = "42";
+            var tg = new TelegramSmartChannel(v, cfg, s => { });
+            CoreGuard.ExecuteTool("spirit_request_red_action", new Dictionary<string, object> { { "operation", "pc_control" }, { "target", "Formular" } }, v, cfg);
+            string code = ((Dictionary<string, object>)cfg["pending_red_actions"]).Keys.Single();
+            MethodInfo knopf = typeof(TelegramSmartChannel).GetMethod("HandleButton", BindingFlags.Instance | BindingFlags.NonPublic);
+            Func<string, string, object[]> drueck = (von, data) => new object[] { new Dictionary<string, object> { { "id", "1" }, { "data", data }, { "from", new Dictionary<string, object> { { "id", von } } } } };
+            knopf.Invoke(tg, drueck("99", "day:" + code.TrimStart('#')));
+            Assert.True(((Dictionary<string, object>)cfg["pending_red_actions"]).ContainsKey(code));
+            Assert.False(PcControl.Active(v));
+            knopf.Invoke(tg, drueck("42", "day:" + code.TrimStart('#')));
+            Assert.False(((Dictionary<string, object>)cfg["pending_red_actions"]).ContainsKey(code));
+            Assert.Equal(23, PcControl.AllowedUntil(v).Hour);
+        }
+    }
+}
