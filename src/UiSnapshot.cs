@@ -17,10 +17,13 @@ namespace ZenvaTra {
         [DllImport("user32.dll")]
         private static extern bool PrintWindow(IntPtr hwnd, IntPtr hdc, uint flags);
 
-        // Mono's DrawToBitmap paints only the control itself: there every visible child is drawn
-        // into the picture as well, back to front.
+        // Mono's DrawToBitmap paints only the control itself: there a window on the screen is copied
+        // from the screen, one off the screen gets every visible child drawn in, back to front.
         public static void Zeichnen(Control c, Bitmap bmp) {
             if (Type.GetType("Mono.Runtime") == null) { c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height)); return; }
+            // A window on the screen is taken from the screen (Mono draws list contents only there).
+            Rectangle r = c.Parent == null ? c.Bounds : c.RectangleToScreen(c.ClientRectangle);
+            if (c.Visible && Screen.PrimaryScreen.Bounds.Contains(r)) { using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(r.Location, Point.Empty, r.Size); return; }
             using (Bitmap b = Bild(c)) using (Graphics g = Graphics.FromImage(bmp)) g.DrawImage(b, 0, 0);
         }
         static Bitmap Bild(Control c) {
@@ -40,6 +43,14 @@ namespace ZenvaTra {
             return b;
         }
 
+        static bool Wegschieben(Form f) {
+            bool weg = false;
+            if (Type.GetType("Mono.Runtime") == null) return false;
+            foreach (Form o in Application.OpenForms.Cast<Form>().ToList())
+                if (o != f && o.Visible && o.Left > -4000) { o.Location = new Point(-5000, -5000); weg = true; }
+            return weg;
+        }
+
         public static int Run(string outPng, Form f) {
             f.StartPosition = FormStartPosition.CenterScreen;
             f.TopMost = true;
@@ -48,6 +59,8 @@ namespace ZenvaTra {
             t.Tick += delegate {
                 // Stop first so the capture runs only once.
                 t.Stop();
+                // A screen copy must not show a dialog over the window: it is moved aside first.
+                if (Wegschieben(f)) { t.Start(); return; }
                 try {
                     using (Bitmap bmp = new Bitmap(f.Width, f.Height)) {
                         bool got = false;

@@ -83,8 +83,22 @@ namespace ZenvaTra.Tests
             }
         }
 
+        static Process Cockpit(string v, params string[] args)
+        {
+            var psi = new ProcessStartInfo("mono", "\"" + Programm.Exe + "\" " + string.Join(" ", args)) { UseShellExecute = false };
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all"; psi.EnvironmentVariables["SPIRIT_VAULT_ROOT"] = v;
+            psi.EnvironmentVariables["SPIRIT_LICENSE_STATE_DIR"] = Programm.NeuerOrdner("lic"); psi.EnvironmentVariables["HOME"] = Programm.NeuerOrdner("home");
+            psi.EnvironmentVariables["SPIRIT_NEXUS_ROOT"] = Programm.Bin;
+            return Process.Start(psi);
+        }
+        static string Xdotool(string args)
+        {
+            using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            { string o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
+        }
+
         [Fact]
-        public void TrayStartOpensTheCockpitWithToolApiAndTaskFolder()
+        public void PlainStartAnswersAChatAndWorksOffTheTaskFolder()
         {
             KiServer.Sicher();
             string v = Programm.NeuerOrdner("vault");
@@ -92,32 +106,52 @@ namespace ZenvaTra.Tests
             for (int i = 0; i < 8; i++) Programm.Notiz(v, "Liste" + i + ".md", "Einkauf " + i + ": Milch, Brot, Äpfel");
             Programm.Setze(v, new Dictionary<string, object> { { "setup_done", true }, { "http_port", 18786 }, { "gehirn", "lokal" } });
             var cfg = Programm.Config(v);
-            var psi = new ProcessStartInfo("xvfb-run", "-a mono \"" + Programm.Exe + "\" --tray") { UseShellExecute = false };
-            psi.EnvironmentVariables["MONO_IOMAP"] = "all"; psi.EnvironmentVariables["SPIRIT_VAULT_ROOT"] = v;
-            psi.EnvironmentVariables["SPIRIT_LICENSE_STATE_DIR"] = Programm.NeuerOrdner("lic"); psi.EnvironmentVariables["HOME"] = Programm.NeuerOrdner("home");
-            psi.EnvironmentVariables["SPIRIT_NEXUS_ROOT"] = Programm.Bin;
-            var p = Process.Start(psi);
+            var p = Cockpit(v);
             try
             {
                 Programm.WarteAufPort(18786, 60);
-                string r;
-                Assert.Equal(401, Programm.Http("POST", "http://127.0.0.1:18786/api/tool", null, "{\"tool\":\"spirit_search_files\",\"arguments\":{\"query\":\"Engadin\"}}", out r));
-                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:18786/api/tool");
-                req.Method = "POST"; req.Headers["Authorization"] = "Bearer " + cfg["api_token"];
-                byte[] b = Encoding.UTF8.GetBytes("{\"tool\":\"spirit_search_files\",\"arguments\":{\"query\":\"Engadin\"}}");
-                using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
-                using (var resp = req.GetResponse()) using (var sr = new StreamReader(resp.GetResponseStream())) Assert.Contains("Urlaub.md", sr.ReadToEnd());
+                // The window settles (Mono creates it anew while the cockpit starts): then click into the chat box.
+                Thread.Sleep(12000);
+                string fenster = Xdotool("search --name \"Spirit Core Engine\"").Split('\n')[0];
+                var g = new Dictionary<string, int>();
+                foreach (string z in Xdotool("getwindowgeometry --shell " + fenster).Split('\n')) { var t = z.Split('='); if (t.Length == 2) g[t[0]] = int.Parse(t[1]); }
+                Xdotool("mousemove " + (g["X"] + g["WIDTH"] / 2) + " " + (g["Y"] + g["HEIGHT"] - 117) + " click 1");
+                Thread.Sleep(500);
+                Xdotool("type --delay 20 \"Suche Engadin in meinen Notizen\"");
+                Xdotool("key Return");
+                string chats = Path.Combine(v, "02_Spirit_Brain_Memory", "Chats"), text = "";
+                for (int i = 0; i < 100 && !text.Contains("assistant"); i++) { Thread.Sleep(200); foreach (string f in Directory.Exists(chats) ? Directory.GetFiles(chats, "*.json") : new string[0]) text = File.ReadAllText(f); }
+                Assert.Contains("Urlaub im Engadin", text);
                 string auftrag = Path.Combine((string)cfg["drive_handoff_dir"], "01_New_Tasks", "TASK_test.json");
                 File.WriteAllText(auftrag, "{\"id\":\"t1\",\"action\":\"search\",\"query\":\"Engadin\"}");
                 string ergebnis = Path.Combine((string)cfg["drive_handoff_dir"], "02_Results", "RESULT_t1.md");
                 for (int i = 0; i < 100 && !File.Exists(ergebnis); i++) Thread.Sleep(200);
                 Assert.Contains("Urlaub.md", File.ReadAllText(ergebnis));
             }
-            finally
+            finally { try { p.Kill(); } catch { } }
+        }
+
+        [Fact]
+        public void TrayStartServesTheLocalToolApi()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            Programm.Notiz(v, "Urlaub.md", "Urlaub im Engadin mit Wanderungen.");
+            for (int i = 0; i < 8; i++) Programm.Notiz(v, "Liste" + i + ".md", "Einkauf " + i + ": Milch, Brot, Äpfel");
+            Programm.Setze(v, new Dictionary<string, object> { { "setup_done", true }, { "http_port", 18787 } });
+            var cfg = Programm.Config(v);
+            var p = Cockpit(v, "--tray");
+            try
             {
-                try { Process.Start("pkill", "-f \"Spirit-Core-Engine.exe --tray\"").WaitForExit(); } catch { }
-                try { p.Kill(); } catch { }
+                Programm.WarteAufPort(18787, 60);
+                string r;
+                Assert.Equal(401, Programm.Http("POST", "http://127.0.0.1:18787/api/tool", null, "{\"tool\":\"spirit_search_files\",\"arguments\":{\"query\":\"Engadin\"}}", out r));
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:18787/api/tool");
+                req.Method = "POST"; req.Headers["Authorization"] = "Bearer " + cfg["api_token"];
+                byte[] b = Encoding.UTF8.GetBytes("{\"tool\":\"spirit_search_files\",\"arguments\":{\"query\":\"Engadin\"}}");
+                using (var s = req.GetRequestStream()) s.Write(b, 0, b.Length);
+                using (var resp = req.GetResponse()) using (var sr = new StreamReader(resp.GetResponseStream())) Assert.Contains("Urlaub.md", sr.ReadToEnd());
             }
+            finally { try { p.Kill(); } catch { } }
         }
 
         // The first-run setup: the cards stand one below the other, Next walks the pages, Finish records setup_done.
@@ -169,5 +203,43 @@ namespace ZenvaTra.Tests
             Assert.False(((Dictionary<string, object>)cfg["pending_red_actions"]).ContainsKey(code));
             Assert.Equal(23, PcControl.AllowedUntil(v).Hour);
         }
+
+        static object Feld(object o, string name) { return typeof(MainTrayCockpit).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
+        static object Rufe(object o, string name, params object[] a) { return typeof(MainTrayCockpit).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, a); }
+
+        // The running cockpit: the pages, the developer toggle on the version label, an approval.
+        [Fact]
+        public void CockpitShowsPagesTogglesAndApproves()
+        {
+            KiServer.Sicher();
+            string v = Programm.NeuerOrdner("vault");
+            Programm.Notiz(v, "Urlaub.md", "Urlaub im Engadin mit Wanderungen.");
+            for (int i = 0; i < 6; i++) Programm.Notiz(v, "Liste" + i + ".md", "Einkauf " + i + ": Milch, Brot");
+            CoreGuard.EnsureVault(v);
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            cfg["gehirn"] = "lokal"; cfg["setup_done"] = true; cfg["ampel"] = "rot";
+            MainTrayCockpit.UiPreview = true;
+            bool dev = SpiritDev.On;
+            using (var cp = new MainTrayCockpit(v, cfg, false))
+            {
+                cp.Show(); Application.DoEvents();
+                foreach (int seite in new[] { 7, 8, 9 }) { cp.ShowPage(seite); Application.DoEvents(); }
+                Label ver = null;
+                foreach (Control c in Alle(cp)) if (c is Label && c.Text.StartsWith("Spirit Core Engine v2.64.1") && !c.Text.Contains("Free") && c.Visible) ver = (Label)c;
+                MethodInfo klick = typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (int i = 0; i < 7; i++) klick.Invoke(ver, new object[] { EventArgs.Empty });
+                Assert.NotEqual(dev, SpiritDev.On);
+                Assert.Equal(SpiritDev.On, cfg["entwickler_modus"]);
+                SpiritDev.On = dev;
+                CoreGuard.ExecuteTool("spirit_request_red_action", new Dictionary<string, object> { { "operation", "pc_control" }, { "target", "Formular" } }, v, cfg);
+                string code = ((Dictionary<string, object>)cfg["pending_red_actions"]).Keys.Single();
+                Rufe(cp, "ShowRedForm", code, "pc_control", "x");
+                var rot = (Form)Feld(cp, "_redForm");
+                rot.Controls.OfType<Button>().First(b => b.Text.Contains("all day") || b.Text.Contains("heute immer")).PerformClick();
+                Assert.Equal(23, PcControl.AllowedUntil(v).Hour);
+                Assert.Empty((Dictionary<string, object>)cfg["pending_red_actions"]);
+            }
+        }
+        static IEnumerable<Control> Alle(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (Control x in Alle(k)) yield return x; } }
     }
 }
