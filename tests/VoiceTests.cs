@@ -80,5 +80,22 @@ namespace ZenvaTra.Tests
             Assert.Null(Tts.Select(cfg, "win", null, null));
             Assert.Equal("win", cfg["tts_voice"]);
         }
+
+        [Fact]
+        public void ReadAloudSpeaksThroughTheSystemVoice()
+        {
+            string d = Programm.NeuerOrdner("sprache");
+            System.Environment.SetEnvironmentVariable("SPIRIT_SPEECH_OUT", d);
+            try
+            {
+                Voice.Speak("Hallo, das ist ein Test.", new Dictionary<string, object>());
+                for (int i = 0; i < 100 && Directory.GetFiles(d, "*.wav").Length == 0; i++) System.Threading.Thread.Sleep(100);
+                byte[] wav = File.ReadAllBytes(Directory.GetFiles(d, "*.wav")[0]);
+                Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
+                Assert.Equal(wav.Length - 8, System.BitConverter.ToInt32(wav, 4));
+                Assert.True(wav.Length > 10000);
+            }
+            finally { System.Environment.SetEnvironmentVariable("SPIRIT_SPEECH_OUT", null); }
+        }
     }
 }
