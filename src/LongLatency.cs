@@ -1,11 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
-
 namespace ZenvaTra
 {
     // Receives the "changed" flag of the developer toggle: SpiritDev.Toggle(cfg, vault, out LongLatency.Changed)
