@@ -110,17 +110,22 @@ namespace ZenvaTra.Tests
             try
             {
                 Programm.WarteAufPort(18786, 60);
-                // The window settles (Mono creates it anew while the cockpit starts): then click into the chat box.
-                Thread.Sleep(12000);
-                string fenster = Xdotool("search --name \"Spirit Core Engine\"").Split('\n')[0];
-                var g = new Dictionary<string, int>();
-                foreach (string z in Xdotool("getwindowgeometry --shell " + fenster).Split('\n')) { var t = z.Split('='); if (t.Length == 2) g[t[0]] = int.Parse(t[1]); }
-                Xdotool("mousemove " + (g["X"] + g["WIDTH"] / 2) + " " + (g["Y"] + g["HEIGHT"] - 117) + " click 1");
-                Thread.Sleep(500);
-                Xdotool("type --delay 20 \"Suche Engadin in meinen Notizen\"");
-                Xdotool("key Return");
+                // The window settles (Mono creates it anew while the cockpit starts): then click into the
+                // chat box and type; a slow start gets another try.
                 string chats = Path.Combine(v, "02_Spirit_Brain_Memory", "Chats"), text = "";
-                for (int i = 0; i < 100 && !text.Contains("assistant"); i++) { Thread.Sleep(200); foreach (string f in Directory.Exists(chats) ? Directory.GetFiles(chats, "*.json") : new string[0]) text = File.ReadAllText(f); }
+                for (int versuch = 0; versuch < 3 && !text.Contains("assistant"); versuch++)
+                {
+                    Thread.Sleep(versuch == 0 ? 12000 : 4000);
+                    string fenster = Xdotool("search --name \"Spirit Core Engine\"").Split('\n')[0];
+                    var g = new Dictionary<string, int>();
+                    foreach (string z in Xdotool("getwindowgeometry --shell " + fenster).Split('\n')) { var t = z.Split('='); if (t.Length == 2) g[t[0]] = int.Parse(t[1]); }
+                    if (!g.ContainsKey("X")) continue;
+                    Xdotool("mousemove " + (g["X"] + g["WIDTH"] / 2) + " " + (g["Y"] + g["HEIGHT"] - 117) + " click 1");
+                    Thread.Sleep(500);
+                    Xdotool("type --delay 20 \"Suche Engadin in meinen Notizen\"");
+                    Xdotool("key Return");
+                    for (int i = 0; i < 60 && !text.Contains("assistant"); i++) { Thread.Sleep(200); foreach (string f in Directory.Exists(chats) ? Directory.GetFiles(chats, "*.json") : new string[0]) text = File.ReadAllText(f); }
+                }
                 Assert.Contains("Urlaub im Engadin", text);
                 string auftrag = Path.Combine((string)cfg["drive_handoff_dir"], "01_New_Tasks", "TASK_test.json");
                 File.WriteAllText(auftrag, "{\"id\":\"t1\",\"action\":\"search\",\"query\":\"Engadin\"}");
