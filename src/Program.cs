@@ -775,8 +775,9 @@ namespace ZenvaTra
 
                 bool hatArg = args != null && args.Length > 0 && args[0] == "--tray";
 
-                Application.EnableVisualStyles();
-                Application.SetCompatibleTextRenderingDefault(false);
+                // Without a display (Mono) these already fail; the check below then finds no window.
+                try { Application.EnableVisualStyles(); } catch { }
+                try { Application.SetCompatibleTextRenderingDefault(false); } catch { }
 
                 // Ohne Desktop läuft der Spirit im Hintergrund weiter.
                 bool sichtbar = Headless.CanCreateWindow();

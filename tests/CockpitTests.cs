@@ -246,5 +246,27 @@ namespace ZenvaTra.Tests
             }
         }
         static IEnumerable<Control> Alle(Control c) { foreach (Control k in c.Controls) { yield return k; foreach (Control x in Alle(k)) yield return x; } }
+
+        [Fact]
+        public void WithoutADisplayTheStartRunsHeadlessWithThePhoneServer()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            Programm.Setze(v, new Dictionary<string, object> { { "setup_done", true }, { "mobile_enabled", "true" }, { "mobile_port", "18788" } });
+            var psi = new ProcessStartInfo("mono", "\"" + Programm.Exe + "\"") { UseShellExecute = false };
+            psi.EnvironmentVariables.Remove("DISPLAY");
+            psi.EnvironmentVariables["MONO_IOMAP"] = "all"; psi.EnvironmentVariables["SPIRIT_VAULT_ROOT"] = v;
+            psi.EnvironmentVariables["SPIRIT_LICENSE_STATE_DIR"] = Programm.NeuerOrdner("lic");
+            string home = Programm.NeuerOrdner("home");
+            psi.EnvironmentVariables["HOME"] = home; psi.EnvironmentVariables["SPIRIT_NEXUS_ROOT"] = Programm.Bin;
+            var p = Process.Start(psi);
+            try
+            {
+                Programm.WarteAufPort(18788, 60);
+                Assert.Equal(200, Programm.Http("GET", "http://127.0.0.1:18788/", null, null, out string r));
+                Assert.Contains("Kein Bildschirm", File.ReadAllText(Path.Combine(home, ".local", "share", "AI-Spirit", "hintergrund.log")));
+                Assert.False(p.HasExited);
+            }
+            finally { try { p.Kill(); } catch { } }
+        }
     }
 }
