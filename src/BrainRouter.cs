@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
@@ -452,16 +451,7 @@ namespace ZenvaTra
                 KeyValuePair<bool, DateTime> v;
                 if (_ports.TryGetValue(port, out v) && (DateTime.Now - v.Value).TotalSeconds < 20) return v.Key;
             }
-            bool ok = false;
-            try
-            {
-                using (var c = new TcpClient())
-                {
-                    var ar = c.BeginConnect("127.0.0.1", port, null, null);
-                    ok = ar.AsyncWaitHandle.WaitOne(400) && c.Connected;
-                }
-            }
-            catch { ok = false; }
+            bool ok = SpiritLokalHeilen.Direkt(port);
             lock (_ports) _ports[port] = new KeyValuePair<bool, DateTime>(ok, DateTime.Now);
             return ok;
         }

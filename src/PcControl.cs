@@ -108,7 +108,7 @@ namespace ZenvaTra
             }
         }
 
-        static string Jpeg(Image img, int w, int h)
+        internal static string Jpeg(Image img, int w, int h)
         {
             using (Bitmap bmp = new Bitmap(w, h))
             {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -72,7 +70,8 @@ namespace ZenvaTra
                     {
                         using (Image img = Image.FromStream(new MemoryStream(File.ReadAllBytes(tmp))))
                         {
-                            r["_image_jpeg_b64"] = Jpeg(img); r["width"] = img.Width; r["height"] = img.Height;
+                            // Full size, so that tap coordinates are the phone's own pixels.
+                            r["_image_jpeg_b64"] = PcControl.Jpeg(img, img.Width, img.Height); r["width"] = img.Width; r["height"] = img.Height;
                         }
                     }
                     finally { try { File.Delete(tmp); } catch { } }
@@ -86,15 +85,6 @@ namespace ZenvaTra
         }
         static string Sauber(string s) { return Regex.Replace(s ?? "", @"[^\w.]", ""); }
         static string Zahl(Dictionary<string, object> a, string k) { int v; int.TryParse(BrainRouter.S(a, k), out v); return v.ToString(); }
-        static string Jpeg(Image img)
-        {
-            int w = Math.Min(1280, img.Width), h = (int)Math.Round(img.Height * ((double)w / img.Width));
-            using (Bitmap bmp = new Bitmap(w, h))
-            {
-                using (Graphics g = Graphics.FromImage(bmp)) { g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.DrawImage(img, 0, 0, w, h); }
-                using (var ms = new MemoryStream()) { bmp.Save(ms, ImageFormat.Jpeg); return Convert.ToBase64String(ms.ToArray()); }
-            }
-        }
         // The paired phone if it is online, else the first phone adb lists.
         static string Geraet(Dictionary<string, object> cfg)
         {

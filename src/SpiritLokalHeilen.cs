@@ -7,7 +7,7 @@ using System.Threading;
 namespace ZenvaTra {
   // Startet die lokale KI (LM Studio/Ollama) selbst wieder, wenn sie nicht laeuft - der Nutzer muss nichts tun
   public static class SpiritLokalHeilen {
-    private static bool Direkt(int port){
+    internal static bool Direkt(int port){
       try{ using(var c=new TcpClient()){ var r=c.BeginConnect("127.0.0.1",port,null,null); bool ok=r.AsyncWaitHandle.WaitOne(400) && c.Connected; return ok; } }catch{ return false; }
     }
     // laeuft auf dieser Maschine ein lokaler KI-Server (LM Studio 1234 / Ollama 11434)?

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -172,7 +171,7 @@ namespace ZenvaTra
         {
             try
             {
-                using (var c = new TcpClient()) { var ar = c.BeginConnect("127.0.0.1", 8798, null, null); if (ar.AsyncWaitHandle.WaitOne(300) && c.Connected) return; }
+                if (SpiritLokalHeilen.Direkt(8798)) return;
                 if (KokoroPy != null) MobileServer.DienstStarten(KokoroPy, KokoroServer);
             }
             catch { }
