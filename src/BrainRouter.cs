@@ -541,6 +541,7 @@ namespace ZenvaTra
             }
             else
             {
+                try { SpiritFragen.Beantworte(vault, q); } catch { }
                 // Answers without a model, first come first served.
                 Func<string>[] direkt = {
                     () => SpiritPersona.Befehl(q, vault),

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace ZenvaTra
@@ -15,6 +16,8 @@ namespace ZenvaTra
         static List<ChatRecord> _cache;
 
         static JavaScriptSerializer Ser() { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; }
+        // ' < > & stay as typed (the serializer writes \u0027 …), so the password scrub finds them.
+        static string WieGetippt(string json) { return Regex.Replace(json, @"(?<=(^|[^\\])(\\\\)*)\\u00(27|3c|3e|26)", m => ((char)Convert.ToInt32(m.Groups[3].Value, 16)).ToString(), RegexOptions.IgnoreCase); }
         static string Dir(string vault) { string d = Path.Combine(vault ?? "", "02_Spirit_Brain_Memory", "Chats"); Directory.CreateDirectory(d); return d; }
 
         public static string Short(string s, int max)
@@ -45,7 +48,7 @@ namespace ZenvaTra
             lock (_lock)
             {
                 string f = Path.Combine(Dir(vault), Path.GetFileName(c.Id) + ".json"), tmp = f + ".tmp";
-                File.WriteAllText(tmp, Ser().Serialize(c), new UTF8Encoding(false));
+                File.WriteAllText(tmp, WieGetippt(Ser().Serialize(c)), new UTF8Encoding(false));
                 if (File.Exists(f)) File.Replace(tmp, f, null); else File.Move(tmp, f);
                 _cacheAnzahl = -1;
             }

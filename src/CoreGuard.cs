@@ -330,7 +330,7 @@ namespace ZenvaTra {
             string low = (fileName ?? "").ToLowerInvariant();
             if (low.EndsWith(".log") || low.EndsWith(".jsonl") || low.EndsWith(".env") || low.EndsWith(".tmp")) return true;
             if (low.StartsWith("tb_") || low.Contains("tagebuch") || low.Contains("diary")) return true;
-            if (low.StartsWith("spirit_handbuch") || low.StartsWith("sicherheits_protokoll") || low.StartsWith("eintipp_") || low.StartsWith("api_keys") || low.StartsWith("spirit_engine_config") || low.StartsWith("handy_") || low.StartsWith("audit") || low.StartsWith("spirit_arbeitswissen") || low.StartsWith("spirit_gedaechtnis") || low.StartsWith("spirit_persoenlichkeit") || low.StartsWith("spirit_familie") || low.StartsWith("spirit_profil_vorschlag") || low.StartsWith("brain_import_") || low.StartsWith("claude_")) return true;
+            if (low.StartsWith("spirit_handbuch") || low.StartsWith("sicherheits_protokoll") || low.StartsWith("eintipp_") || low.StartsWith("api_keys") || low.StartsWith("spirit_engine_config") || low.StartsWith("handy_") || low.StartsWith("audit") || low.StartsWith("spirit_arbeitswissen") || low.StartsWith("spirit_gedaechtnis") || low.StartsWith("spirit_persoenlichkeit") || low.StartsWith("spirit_stil") || low.StartsWith("spirit_familie") || low.StartsWith("spirit_profil_vorschlag") || low.StartsWith("brain_import_") || low.StartsWith("claude_")) return true;
             if (Regex.IsMatch(low, @"^0\d_(handbuch|geheim_akte|feste_antworten|regelwerk|werkzeug_akte|oeffentlichkeit|rote_liste|recherche_bericht|pruefstand)")) return true;
             return low.Contains("config") && low.EndsWith(".json");
         }

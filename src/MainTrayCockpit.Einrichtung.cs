@@ -64,7 +64,7 @@ namespace ZenvaTra
             {
                 gefragt.Add(id);
                 f.Controls.Add(Look.L(frage, 20, y, 520, 22, 9.5f, false, Look.Muted));
-                var tb = Look.T(20, y + 22, 520, 26); f.Controls.Add(tb);
+                var tb = Look.T(20, y + 22, 520, 26); tb.Tag = id; f.Controls.Add(tb);
                 felder.Add(new KeyValuePair<string, TextBox>(frage, tb));
                 y += 66;
                 SpiritFragen.StarteEinzel(_vaultDir, id, Lang.De);
@@ -74,7 +74,7 @@ namespace ZenvaTra
             ok.Click += delegate
             {
                 foreach (var kv in felder)
-                    if (kv.Value.Text.Trim().Length > 0) SpiritGedaechtnis.AppendConfirmedFact(_vaultDir, kv.Key + " " + kv.Value.Text.Trim());
+                    if (kv.Value.Text.Trim().Length > 0) SpiritFragen.Beantworte(_vaultDir, kv.Value.Text, (string)kv.Value.Tag);
                 LogLine(Lang.T("Profile saved.", "Steckbrief gespeichert."));
                 f.Close();
             };

@@ -45,7 +45,7 @@ namespace ZenvaTra
             int code;
             switch (action)
             {
-                case "status": r["ok"] = true; r["device"] = dev; r["model"] = Model(); return r;
+                case "status": r["ok"] = true; r["device"] = dev; r["model"] = Model(dev); return r;
                 case "apps":
                     var apps = new List<string>();
                     foreach (string z in Run(s + "shell pm list packages -3", 20000, out code).Split('\n'))
@@ -135,12 +135,12 @@ namespace ZenvaTra
             }
             catch (Exception e) { return e.Message; }
         }
-        public static string Model()
+        public static string Model(string dev = null)
         {
             List<string> d = Devices();
             if (d.Count == 0) return null;
             int code;
-            string m = Run("-s " + d[0] + " shell getprop ro.product.model", 10000, out code).Trim();
+            string m = Run("-s " + (dev ?? d[0]) + " shell getprop ro.product.model", 10000, out code).Trim();
             return code == 0 && m.Length > 0 ? m : null;
         }
         public static bool Linked(Dictionary<string, object> cfg) { return BrainRouter.S(cfg, "phone_device").Length > 0; }

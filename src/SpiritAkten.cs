@@ -22,7 +22,7 @@ namespace ZenvaTra
         static readonly Random _rnd = new Random();
         const int TextMax = 6000, KurzMax = 2500;
 
-        static readonly Regex Geld = new Regex(@"\b((ü|ue)berweis\w*|(ü|ue)berweisung\w*|zahl\w*\s+.{0,40}\b(an|auf)\b|schick\w*\s+.{0,20}\d+\s*(€|euro|eur)\b|send\w*\s+.{0,20}(money|\$|€|\d+\s*(dollars?|euros?))|transfer\w*\s+.{0,30}(money|\d)|wire\s+money|pay\s+.{0,30}\bto\b)", RegexOptions.IgnoreCase);
+        static readonly Regex Geld = new Regex(@"^\W*((bitte|kannst du|k(ö|oe)nntest du|can you|please)\s+)?((ü|ue)berweis(e|en)?|(be)?zahl(e|en)?|transferier(e|en)?|transfer|wire|pay)\b.{0,60}\b(an|auf|to)\b|\b((ü|ue)berweis(e|en|t)?|(be)?zahl(e|en|t)?|schick\w*|send\w*|transfer\w*|wire|pay)\s+.{0,30}(\d+\s*(€|euro|eur|dollars?)\b|(€|\$)\s*\d+|\bgeld\b|\bmoney\b)", RegexOptions.IgnoreCase);
         const string GeldDe = "Geld bewege ich nie allein – Überweisungen und Zahlungen machst du selbst, zum Beispiel in deiner Bank-App. Ich helfe dir gern beim Vorbereiten.";
         const string GeldEn = "I never move money on my own – transfers and payments are yours to do, for example in your banking app. I'm happy to help you prepare them.";
 

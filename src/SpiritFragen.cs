@@ -103,6 +103,27 @@ namespace ZenvaTra
             return t;
         }
 
+        // The owner's next chat reply to a question marked "gefragt" (the latest, or the given id) becomes its answer.
+        public static bool Beantworte(string vault, string antwort, string id = null)
+        {
+            antwort = (antwort ?? "").Trim();
+            if (antwort.Length == 0) return false;
+            string frage;
+            lock (_lock)
+            {
+                var d = Laden(vault);
+                Dictionary<string, object> e = null;
+                foreach (var x in d.Values)
+                    if (Status(x) == "gefragt" && (id != null ? BrainRouter.S(x, "id") == id : e == null || string.CompareOrdinal(BrainRouter.S(x, "datum"), BrainRouter.S(e, "datum")) >= 0)) e = x;
+                if (e == null) return false;
+                e["status"] = "beantwortet"; e["antwort"] = antwort; e["datum"] = DateTime.Now.ToString("s");
+                Speichern(vault, d);
+                frage = BrainRouter.S(e, "de");
+            }
+            SpiritGedaechtnis.AppendConfirmedFact(vault, frage + " " + antwort);
+            return true;
+        }
+
         // {id, question, answer}
         public static IEnumerable<string[]> Beantwortete(string vault, bool de)
         {

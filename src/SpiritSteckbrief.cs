@@ -22,7 +22,7 @@ namespace ZenvaTra
             new[] { "Wohnort", @"\bich (wohne|lebe) (in|im)\s+(?<x>[A-ZÄÖÜ][\wäöüß\-]+(\s+[A-ZÄÖÜ][\wäöüß\-]+)?)", "Der Besitzer wohnt in {0}." },
             new[] { "Arbeit", @"\bich arbeite (als|bei)\s+(?<x>[^.,!?\n]{3,60})", "Der Besitzer arbeitet {1} {0}." },
             new[] { "Familie", @"\bmein(e)?\s+(?<r>frau|mann|tochter|sohn|schwester|bruder|mutter|vater|freundin|freund)\s+hei(ß|ss)t\s+(?<x>[A-ZÄÖÜ][\wäöüß]+)", "Der Besitzer hat eine Bezugsperson ({1}) namens {0}." },
-            new[] { "Termine", @"\b(mein geburtstag ist am|ich habe am|ich bin am)\s+(?<x>\d{1,2}\.\s*(\d{1,2}\.|[A-ZÄÖÜ][a-zäöü]+))", "Der Besitzer hat am {0} Geburtstag." },
+            new[] { "Termine", @"\b(mein geburtstag ist am\s+(?<x>\d{1,2}\.\s*(\d{1,2}\.|[A-ZÄÖÜ][a-zäöü]+))|ich habe am\s+(?<x>\d{1,2}\.\s*(\d{1,2}\.|[A-ZÄÖÜ][a-zäöü]+))\s+geburtstag|ich bin am\s+(?<x>\d{1,2}\.\s*(\d{1,2}\.|[A-ZÄÖÜ][a-zäöü]+))(\s*\d{4})?\s+geboren)", "Der Besitzer hat am {0} Geburtstag." },
             new[] { "Interessen", @"\b(mein hobby ist|meine hobbys sind|ich spiele gern|ich spiele gerne)\s+(?<x>[^.,!?\n]{3,60})", "Der Besitzer mag {0}." },
             new[] { "Vorlieben", @"\b(ich liebe|ich mag|mein lieblings\w+ ist)\s+(?<x>[^.,!?\n]{3,60})", "Der Besitzer mag {0}." } };
 

@@ -28,12 +28,14 @@ namespace ZenvaTra
             }
             if (dateien.Count == 0) return Lang.T("No Takeout file found.", "Keine Takeout-Datei gefunden.");
             Dictionary<string, object> sim = null;
+            Exception err = null;
             var fertig = new ManualResetEvent(false);
-            var t = new Thread(delegate () { try { sim = SpiritBrainImport.ImportiereDateien(vault, cfg, dateien.ToArray()); } catch { } finally { fertig.Set(); } });
+            var t = new Thread(delegate () { try { sim = SpiritBrainImport.ImportiereDateien(vault, cfg, dateien.ToArray()); } catch (Exception ex) { err = ex; } finally { fertig.Set(); } });
             t.IsBackground = true; t.Start();
             while (!fertig.WaitOne(1000))
                 if (progress != null) { int total; int done = SpiritBrainImport.Fortschritt(out total); progress(Lang.T("Importing … ", "Lese ein … ") + done + "/" + total); }
             foreach (string z in temp) try { File.Delete(z); } catch { }
+            if (err != null) return Lang.T("The import failed: ", "Der Import ist fehlgeschlagen: ") + err.Message;
             if (sim == null) return Lang.T("Another import is running - please try again in a moment.", "Gerade läuft schon ein Import - bitte gleich noch einmal.");
             var zaehler = sim["zaehler"] as Dictionary<string, int> ?? new Dictionary<string, int>();
             var fehler = sim["fehler"] as List<string> ?? new List<string>();

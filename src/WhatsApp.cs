@@ -93,9 +93,12 @@ namespace ZenvaTra
         public static string SendApproved(string target, string vaultDir)
         {
             var z = Ziel(target);
-            string phone = BrainRouter.S(z, "phone"), text = BrainRouter.S(z, "text");
+            string phone = BrainRouter.S(z, "phone"), text = BrainRouter.S(z, "text"), wer = BrainRouter.S(z, "to");
+            if (phone.Length == 0 && wer.Length > 0) phone = Nummer(vaultDir, wer);
             string msg;
-            if (!Installed())
+            if (Installed() && phone.Length == 0)
+                msg = Lang.T("I need a phone number for " + wer + " (it is not in your imported contacts).", "Für " + wer + " brauche ich eine Telefonnummer (sie steht nicht in deinen importierten Kontakten).");
+            else if (!Installed())
                 msg = phone.Length > 0 ? Lang.T("WhatsApp is not on this PC - send it from your phone: ", "WhatsApp ist nicht auf diesem PC - schick es vom Handy: ") + "https://wa.me/" + phone + "?text=" + Uri.EscapeDataString(text)
                     : Lang.T("WhatsApp is not installed on this PC.", "WhatsApp ist auf diesem PC nicht installiert.");
             else
@@ -111,6 +114,32 @@ namespace ZenvaTra
             }
             try { CoreGuard.AuditLog(vaultDir, "ROT", "whatsapp_send", msg); } catch { }
             return msg;
+        }
+        // The number of a contact by name, from the imported contacts (05_Brain_Import/Kontakte/<year>/<day>_Kontakte.md), newest first; "" if none.
+        static string Nummer(string vault, string name)
+        {
+            try
+            {
+                string d = Path.Combine(SpiritBrainImport.ImportRoot(vault), "Kontakte");
+                if (!Directory.Exists(d)) return "";
+                var dateien = new List<string>(Directory.GetFiles(d, "*_Kontakte.md", SearchOption.AllDirectories));
+                dateien.Sort((a, b) => string.CompareOrdinal(Path.GetFileName(b), Path.GetFileName(a)));
+                foreach (string f in dateien)
+                {
+                    bool drin = false;
+                    foreach (string z in File.ReadAllLines(f))
+                    {
+                        if (z.StartsWith("## ")) drin = z.Substring(3).Trim().Equals(name.Trim(), StringComparison.OrdinalIgnoreCase);
+                        else if (drin && z.StartsWith("- **Telefon:**"))
+                        {
+                            string n = Regex.Replace(z.Substring(14).Split(',', ';')[0], @"[^\d]", "");
+                            if (n.Length > 0) return n;
+                        }
+                    }
+                }
+            }
+            catch { }
+            return "";
         }
         public static Dictionary<string, object> Probe()
         {

@@ -69,6 +69,28 @@ namespace ZenvaTra.Tests
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(v, "05_Brain_Import", "ChatGPT"), "*.md", SearchOption.AllDirectories));
         }
 
+        // Only a request to move money is refused; questions about money reach the brain.
+        [Fact]
+        public void MoneyRuleRefusesRequestsNotQuestions()
+        {
+            Programm.Start(out string o, Programm.Umgebung(), "--ask-test", "Wann ist die Zahlung an die Versicherung fällig?");
+            Assert.DoesNotContain("Geld bewege ich nie", (string)Programm.Json(o)["answer"]);
+            Programm.Start(out o, Programm.Umgebung(), "--ask-test", "Überweise 200 Euro an meinen Vermieter.");
+            Assert.StartsWith("Geld bewege ich nie", (string)Programm.Json(o)["answer"]);
+        }
+
+        // The owner's next chat reply to an asked catalogue question becomes its answer, listed in the weekly review.
+        [Fact]
+        public void NextChatReplyAnswersTheAskedQuestion()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            Assert.Equal("Was isst du am liebsten?", SpiritFragen.StarteEinzel(v, "essen", true));
+            BrainRouter.Ask("Spaghetti Carbonara", null, v, new Dictionary<string, object> { { "gehirn", "lokal" } }, out string lbl);
+            Assert.Contains(SpiritWoche.Punkte(v, true), p => (string)p["id"] == "f:essen" && ((string)p["text"]).Contains("Spaghetti Carbonara"));
+            Assert.Contains("Spaghetti Carbonara", File.ReadAllText(Path.Combine(v, "02_Spirit_Brain_Memory", "spirit_gedaechtnis.md")));
+            Assert.True(SpiritFragen.AntwortZuruecknehmen(v, "essen"));
+        }
+
         // The rules: fixed answers, replacements, the proposal line's extra part, the "du" form.
         [Fact]
         public void FixedAnswersMatchThePatternInTheQuestionsLanguage()
