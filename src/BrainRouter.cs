@@ -57,8 +57,15 @@ namespace ZenvaTra
         }
         public static string Mode(Dictionary<string, object> cfg)
         {
+            // As the setup wizard reads it: no "gehirn" means cloud, any other value than cloud or claude_desktop local.
             string g = S(cfg, "gehirn");
-            return g == "lokal" || g == "claude_desktop" ? g : "cloud";
+            if (g.Length == 0) return "cloud";
+            return g == "cloud" || g == "claude_desktop" ? g : "lokal";
+        }
+        // Cloud first: cloud mode, or Claude Desktop mode with a cloud key (the cockpit window answers through it).
+        static bool CloudZuerst(Dictionary<string, object> cfg)
+        {
+            return Mode(cfg) == "cloud" || Mode(cfg) == "claude_desktop" && Key(cfg).Length > 0;
         }
         public static Dictionary<string, object> Cloud(Dictionary<string, object> cfg)
         {
@@ -75,7 +82,7 @@ namespace ZenvaTra
             // The active provider's key always stands in the store as well (not the Claude subscription).
             Dictionary<string, object> cl = Cloud(cfg);
             string p = S(cl, "anbieter"), k = S(cl, "api_key").Trim();
-            if (p.Length > 0 && k.Length > 0 && p != "claude_abo" && k != "abo" && !S(ks, p).Contains(k)) ks[p] = k;
+            if (p.Length > 0 && k.Length > 0 && p != "claude_abo" && k != "abo" && S(ks, p).Trim() != k) ks[p] = k;
             return ks;
         }
         public static string Provider(Dictionary<string, object> cfg)
@@ -254,7 +261,7 @@ namespace ZenvaTra
             {
                 url = basis + "/messages";
                 headers["x-api-key"] = key; headers["anthropic-version"] = "2023-06-01";
-                body["model"] = model; body["max_tokens"] = 2048;
+                body["model"] = model; body["max_tokens"] = 8192;   // required here; room for a whole page (the website builder's other paths allow 7000)
                 if (!string.IsNullOrEmpty(system)) body["system"] = system;
                 body["messages"] = Nachrichten(msgs, null, false);
             }
@@ -352,7 +359,7 @@ namespace ZenvaTra
             string err; string txt = null;
             var msgs = new List<string[]> { new[] { "user", user ?? "" } };
             bool nurLokal = Wahr(cfg, "nur_lokal");
-            if (!nurLokal && Mode(cfg) == "cloud")
+            if (!nurLokal && CloudZuerst(cfg))
                 foreach (string p in Reihenfolge(cfg))
                 {
                     txt = Call(p, p == Provider(cfg) ? Key(cfg) : S(KeyStore(cfg), p).Trim(), p == Provider(cfg) ? Model(cfg) : "", system, msgs, cfg, out err);
@@ -370,15 +377,24 @@ namespace ZenvaTra
             string prompt = S(args, "prompt"); if (prompt.Length == 0) prompt = S(args, "query");
             if (prompt.Trim().Length == 0) { r["ok"] = false; r["error"] = "Kein Prompt angegeben."; return r; }
             if (Key(cfg).Length == 0 && p != "claude_abo") { r["ok"] = false; r["error"] = "Kein Cloud-API-Schluessel hinterlegt."; return r; }
+            // Same daily limit and counter as Orchester.AskCloud; ziel picks that family's provider when its key is stored.
+            int limit = 50; try { limit = Convert.ToInt32(Cloud(cfg)["tageslimit"]); } catch { }
+            if (Orchester.CloudZaehler(vault, false) >= limit) { r["ok"] = false; r["error"] = "Tageslimit von " + limit + " Cloud-Anfragen erreicht."; return r; }
+            string ziel = S(args, "ziel").ToLowerInvariant();
+            if (ziel != "claude" && ziel != "gemini" && ziel != "chatgpt") ziel = "standard";
+            string zp = ziel == "claude" ? "anthropic" : ziel == "chatgpt" ? "openai" : ziel, key = Key(cfg), model = Model(cfg);
+            if (zp != "standard" && zp != p && S(KeyStore(cfg), zp).Trim().Length > 0) { p = zp; key = S(KeyStore(cfg), zp).Trim(); model = ModelSuggestions(zp)[0]; }
+            if (zp != p) ziel = "standard";
             int maskiert;
             string geschickt = CoreGuard.MaskSensitiveText(prompt, vault, out maskiert);
             string err;
-            string txt = Call(p, Key(cfg), Model(cfg), "Du arbeitest im Team mit anderen KIs ueber die lokale Spirit Core Engine. Platzhalter wie [SPIRIT_IBAN_1] niemals veraendern. Antworte knapp.",
+            Orchester.CloudZaehler(vault, true);
+            string txt = Call(p, key, model, "Du arbeitest im Team mit anderen KIs ueber die lokale Spirit Core Engine. Platzhalter wie [SPIRIT_IBAN_1] niemals veraendern. Antworte knapp.",
                 new List<string[]> { new[] { "user", geschickt } }, cfg, out err);
-            r["modell"] = Model(cfg); r["ok"] = txt != null;
+            r["modell"] = model; r["ok"] = txt != null;
             if (txt == null) { r["error"] = err; return r; }
-            try { CoreGuard.AuditLog(vault, "GELB", "spirit_ask_cloud_ai", p + " via " + Model(cfg) + " (getarnt)"); } catch { }
-            r["ziel"] = "standard"; r["getarnt"] = geschickt != prompt; r["answer"] = CoreGuard.UnmaskText(txt, vault);
+            try { CoreGuard.AuditLog(vault, "GELB", "spirit_ask_cloud_ai", ziel + " via " + model + " (getarnt)"); } catch { }
+            r["ziel"] = ziel; r["getarnt"] = geschickt != prompt; r["answer"] = CoreGuard.UnmaskText(txt, vault);
             return r;
         }
 
@@ -579,7 +595,7 @@ namespace ZenvaTra
                 bool nurLokal = Wahr(cfg, "nur_lokal");
                 string err = null;
                 var trace = new List<string>();
-                if (!nurLokal && Mode(cfg) == "cloud")
+                if (!nurLokal && CloudZuerst(cfg))
                     foreach (string p in Reihenfolge(cfg))
                     {
                         bool aktiv = p == Provider(cfg);

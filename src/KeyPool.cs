@@ -3,9 +3,8 @@ using System.Collections.Generic;
 
 namespace ZenvaTra
 {
-    // Rotation of cloud keys after 429/401/402/403. A provider's pool: its key-store entry (several keys
-    // may stand there, separated by commas, semicolons or spaces), cloud_ai.api_key when it is the
-    // active provider, and voice_groq_key for Groq. Cooled keys are kept in memory.
+    // Rotation of cloud keys after 429/401/402/403. A provider's pool: its key-store entry (one key, as
+    // BrainRouter sends it), cloud_ai.api_key when it is the active provider, and voice_groq_key for Groq. Cooled keys are kept in memory.
     public static class KeyPool
     {
         public static Dictionary<string, object> Cfg;   // set by BrainLibrary.For; may be null
@@ -45,8 +44,7 @@ namespace ZenvaTra
             if (BrainRouter.Provider(cfg) == provider) roh.Add(BrainRouter.S(BrainRouter.Cloud(cfg), "api_key"));
             if (provider == "groq") roh.Add(BrainRouter.S(cfg, "voice_groq_key"));
             foreach (string r in roh)
-                foreach (string k in r.Split(new[] { ',', ';', ' ', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries))
-                    if (!l.Contains(k)) l.Add(k);
+                if (r.Trim().Length > 0 && !l.Contains(r.Trim())) l.Add(r.Trim());
             return l;
         }
         public static string Next(string provider, string currentKey)

@@ -177,7 +177,7 @@ namespace ZenvaTra
 
         // ---- Cloud-KI (Teil II.1) ------------------------------------------
 
-        private static int CloudZaehler(string vaultDir, bool erhoehen)
+        internal static int CloudZaehler(string vaultDir, bool erhoehen)
         {
             string datei = Path.Combine(vaultDir, "02_Spirit_Brain_Memory", "cloud_nutzung.json");
             string heute = DateTime.Now.ToString("yyyy-MM-dd");

@@ -46,9 +46,9 @@ namespace ZenvaTra
                     var fehler = p.StandardError.ReadToEndAsync();
                     byte[] ein = new UTF8Encoding(false).GetBytes(sb.ToString());
                     p.StandardInput.BaseStream.Write(ein, 0, ein.Length); p.StandardInput.Close();
-                    string aus = p.StandardOutput.ReadToEnd();
+                    var aus = p.StandardOutput.ReadToEndAsync();
                     if (!p.WaitForExit(300000)) { try { p.Kill(); } catch { } err = Lang.T("Claude took too long", "Claude hat zu lange gebraucht"); return null; }
-                    var o = new JavaScriptSerializer { MaxJsonLength = 1 << 26 }.Deserialize<Dictionary<string, object>>(aus);
+                    var o = new JavaScriptSerializer { MaxJsonLength = 1 << 26 }.Deserialize<Dictionary<string, object>>(aus.Result);
                     string r = BrainRouter.S(o, "result").Trim();
                     if (r.Length == 0 || BrainRouter.S(o, "is_error").ToLowerInvariant() == "true") { err = r.Length > 0 ? r : fehler.Result.Trim(); return null; }
                     return r;

@@ -44,7 +44,7 @@ namespace ZenvaTra
                 tools.Add(new Dictionary<string, object> { { "type", "function" }, { "function", new Dictionary<string, object> {
                     { "name", d["name"] }, { "description", BrainRouter.S(d, "description") }, { "parameters", d.ContainsKey("inputSchema") ? d["inputSchema"] : new Dictionary<string, object> { { "type", "object" } } } } } });
             }
-            var msgs = new List<object>(BrainRouter.Nachrichten(history, system, brain == "lokal" && BrainRouter.NoSystemRole(model)));
+            var msgs = new List<object>(BrainRouter.Nachrichten(history, system, BrainRouter.NoSystemRole(model)));
             for (int runde = 0; runde < Runden; runde++)
             {
                 var body = new Dictionary<string, object> { { "model", model }, { "messages", msgs.ToArray() }, { "tools", tools.ToArray() }, { "tool_choice", "auto" } };

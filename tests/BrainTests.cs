@@ -64,7 +64,10 @@ namespace ZenvaTra.Tests
             Programm.Start(out o, Programm.Umgebung(v), "--ask-test", "Wie heisst die Hauptstadt von Peru");
             j = Programm.Json(o);
             Assert.Equal("Groq · llama-3.3-70b-versatile", j["label"]);
-            Assert.Contains("Hauptstadt von Peru", (string)j["answer"]);
+            // Claude Desktop mode: the window answers through the cloud key when one is set.
+            Programm.Setze(v, new Dictionary<string, object> { { "gehirn", "claude_desktop" } });
+            Programm.Start(out o, Programm.Umgebung(v), "--ask-test", "Wie heisst die Hauptstadt von Peru");
+            Assert.Equal("Groq · llama-3.3-70b-versatile", Programm.Json(o)["label"]);
         }
 
         [Fact]
@@ -94,14 +97,16 @@ namespace ZenvaTra.Tests
         public void McpAsksTheLocalAndTheCloudAi()
         {
             string v = LokalerTresor();
-            Programm.Setze(v, new Dictionary<string, object> { { "cloud_ai", new Dictionary<string, object> { { "anbieter", "groq" }, { "api_key", "gut1" } } } });
-            string ein = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"spirit_ask_local_ai\",\"arguments\":{\"query\":\"Wo war ich im Urlaub?\"}}}\n"
-                       + "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"spirit_ask_cloud_ai\",\"arguments\":{\"prompt\":\"Hallo Wolke\"}}}\n";
+            Programm.Setze(v, new Dictionary<string, object> { { "cloud_ai", new Dictionary<string, object> { { "anbieter", "groq" }, { "api_key", "gut1" }, { "tageslimit", 1 } } } });
+            string wolke = "{\"jsonrpc\":\"2.0\",\"id\":2,\"method\":\"tools/call\",\"params\":{\"name\":\"spirit_ask_cloud_ai\",\"arguments\":{\"prompt\":\"Hallo Wolke\"}}}\n";
+            string ein = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"tools/call\",\"params\":{\"name\":\"spirit_ask_local_ai\",\"arguments\":{\"query\":\"Wo war ich im Urlaub?\"}}}\n" + wolke + wolke;
             Programm.Start(out string o, Programm.Umgebung(v), ein, null, false, "--mcp");
             var zeilen = o.Trim().Split('\n');
-            Assert.Contains("Engadin", zeilen[0]);
-            Assert.Contains("Hallo Wolke", zeilen[1]);
-            Assert.DoesNotContain("isError\":true", o);
+            Assert.Contains("Urlaub im Engadin", zeilen[0]);
+            Assert.Contains("llama-3.3-70b-versatile", zeilen[1]);
+            Assert.DoesNotContain("isError\":true", zeilen[1]);
+            // One past the daily limit is refused.
+            Assert.Contains("Tageslimit von 1", zeilen[2]);
         }
 
         // The rules Ask rests on, in the program's own process.
@@ -132,12 +137,12 @@ namespace ZenvaTra.Tests
             var cfg = new Dictionary<string, object>();
             var cl = BrainRouter.Cloud(cfg);
             cl["anbieter"] = "groq"; cl["api_key"] = "falsch"; cl["api_basis"] = "http://127.0.0.1:9/api/v1";
-            BrainRouter.KeyStore(cfg)["groq"] = "falsch,gut2";
+            cfg["gehirn"] = "cloud"; cfg["voice_groq_key"] = "gut2";
             KeyPool.Cfg = cfg;
             Environment.SetEnvironmentVariable("SPIRIT_KI_URL", KiServer.Url);
-            string err;
-            // The stale OpenRouter address is not used for Groq; the refused key gives way to the next one.
-            Assert.Equal("OK", BrainRouter.Test("groq", "falsch", "", out err));
+            // The stale OpenRouter address is not used for Groq (the stand-in refuses the key, so it cools);
+            // the refused key gives way to the next one.
+            Assert.NotNull(BrainRouter.Plain("Antworte kurz.", "Hallo", Programm.NeuerOrdner("vault"), cfg));
             Assert.True(KeyPool.Cooled("falsch"));
             Assert.Null(KeyPool.Next("groq", "gut2"));
         }

@@ -3,7 +3,8 @@
 calls, /api/v0/models), Ollama (/api/tags, /api/ps, /api/chat) and, reached through SPIRIT_KI_URL, the
 cloud APIs (OpenAI-compatible chat, Anthropic /v1/messages, Gemini :generateContent).
 No language model runs here: each answer is computed from the request (the last user message, the
-tools offered, a tool result). Keys: requests that carry a key must use one of --keys.
+tools offered, a tool result). Keys: requests that carry a key must use one of --keys. A reply is cut to the
+request's token limit (max_tokens, maxOutputTokens; about four characters a token), as the real APIs do.
 
     python3 stubs/ki-server/ki_server.py --port 1234 --port 11434 --keys KEY1,KEY2
 """
@@ -112,6 +113,13 @@ def answer(system, msgs, tools):
     return "Stand-in: " + q.strip()[:400], None
 
 
+def cut(text, limit):
+    """(text, True) when the reply is longer than the token limit allows."""
+    if text and limit and len(text) > int(limit) * 4:
+        return text[:int(limit) * 4], True
+    return text, False
+
+
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -160,6 +168,7 @@ class Handler(BaseHTTPRequestHandler):
             msgs = req.get("messages") or []
             system = "\n".join(text_of(m.get("content")) for m in msgs if m.get("role") == "system")
             text, call = answer(system, msgs, req.get("tools"))
+            text, gekappt = cut(text, req.get("max_tokens") or req.get("max_completion_tokens"))
             if p == "/api/chat":
                 return self.send(200, {"model": req.get("model", MODEL), "message": {"role": "assistant", "content": text or ""}, "done": True})
             if call:
@@ -167,21 +176,21 @@ class Handler(BaseHTTPRequestHandler):
                        "function": {"name": call[0], "arguments": json.dumps(call[1], ensure_ascii=False)}}]}
                 reason = "tool_calls"
             else:
-                msg, reason = {"role": "assistant", "content": text}, "stop"
+                msg, reason = {"role": "assistant", "content": text}, "length" if gekappt else "stop"
             return self.send(200, {"id": "standin", "object": "chat.completion", "model": req.get("model") or MODEL,
                                    "choices": [{"index": 0, "message": msg, "finish_reason": reason}],
                                    "usage": {"prompt_tokens": 0, "completion_tokens": 0, "total_tokens": 0}})
         if p.endswith("/messages"):
             msgs = req.get("messages") or []
-            text, _ = answer(text_of(req.get("system")), msgs, None)
+            text, gekappt = cut(answer(text_of(req.get("system")), msgs, None)[0], req.get("max_tokens"))
             return self.send(200, {"id": "standin", "type": "message", "role": "assistant", "model": req.get("model"),
-                                   "content": [{"type": "text", "text": text}], "stop_reason": "end_turn"})
+                                   "content": [{"type": "text", "text": text}], "stop_reason": "max_tokens" if gekappt else "end_turn"})
         if p.endswith(":generateContent"):
             system = " ".join(x.get("text", "") for x in (req.get("systemInstruction") or {}).get("parts", []))
             msgs = [{"role": "assistant" if c.get("role") == "model" else "user",
                      "content": " ".join(x.get("text", "") for x in c.get("parts", []))} for c in req.get("contents") or []]
-            text, _ = answer(system, msgs, None)
-            return self.send(200, {"candidates": [{"content": {"role": "model", "parts": [{"text": text}]}, "finishReason": "STOP"}]})
+            text, gekappt = cut(answer(system, msgs, None)[0], (req.get("generationConfig") or {}).get("maxOutputTokens"))
+            return self.send(200, {"candidates": [{"content": {"role": "model", "parts": [{"text": text}]}, "finishReason": "MAX_TOKENS" if gekappt else "STOP"}]})
         self.send(404, {"error": {"message": "not found: " + p}})
 
 
