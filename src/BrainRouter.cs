@@ -151,7 +151,7 @@ namespace ZenvaTra
         // ------------------------------------------------------------------
         // HTTP
         // ------------------------------------------------------------------
-        static string Umleiten(string url)
+        internal static string Umleiten(string url)
         {
             string basis = Environment.GetEnvironmentVariable("SPIRIT_KI_URL");
             if (string.IsNullOrEmpty(basis) || url == null) return url;

@@ -76,9 +76,54 @@ namespace ZenvaTra.Tests
             Assert.Equal("eleven", Tts.Resolve(cfg, null));
             cfg["svc_elevenlabs_on"] = "0";
             Assert.Equal("win", Tts.Resolve(cfg, null));
-            Assert.NotNull(Tts.Select(cfg, "gemini:Puck", null, null));
             Assert.Null(Tts.Select(cfg, "win", null, null));
             Assert.Equal("win", cfg["tts_voice"]);
+        }
+
+        // A voice of each kind speaks: WAV audio made from the text (here by the stand-ins' espeak-ng).
+        static void Spricht(Dictionary<string, object> cfg, string stimme)
+        {
+            byte[] wav = Tts.Make("Guten Morgen, hier spricht Spirit.", cfg, stimme, 1.0, out string format, out double sek, out string engine);
+            Assert.True(wav != null, Tts.LastError);
+            Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(wav, 0, 4));
+            Assert.True(sek > 1, sek.ToString());
+        }
+
+        [Fact]
+        public void GeminiVoiceSpeaksWithItsKeyAndAWrongKeyIsRefused()
+        {
+            KiServer.Sicher();
+            System.Environment.SetEnvironmentVariable("SPIRIT_KI_URL", KiServer.Url);
+            Spricht(new Dictionary<string, object> { { "tts_gemini_key", "gut1" } }, "gemini:Kore");
+            Assert.NotNull(Tts.TestKey("gemini", "falsch"));
+            Assert.Null(Tts.Make("Hallo", new Dictionary<string, object> { { "tts_gemini_key", "falsch" } }, "gemini:Kore", 1.0, out string f, out double s, out string e));
+        }
+
+        [Fact]
+        public void OpenAiVoiceSpeaksWithItsKey()
+        {
+            KiServer.Sicher();
+            System.Environment.SetEnvironmentVariable("SPIRIT_KI_URL", KiServer.Url);
+            Assert.Null(Tts.TestKey("openai", "gut2"));
+            Spricht(new Dictionary<string, object> { { "tts_openai_key", "gut2" } }, "openai:nova");
+        }
+
+        [Fact]
+        public void OfflineVoiceSpeaksThroughPiperOnceItIsInPlace()
+        {
+            string daten = Programm.NeuerOrdner("daten");
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", daten);
+            try
+            {
+                var cfg = new Dictionary<string, object>();
+                Assert.False(Tts.Usable(cfg, "piper:de_DE-thorsten-medium"));
+                string d = Path.Combine(daten, "ZenreVia", "piper");
+                Directory.CreateDirectory(d);
+                foreach (string f in Directory.GetFiles(Path.Combine(Programm.Wurzel, "stubs", "piper"))) File.Copy(f, Path.Combine(d, Path.GetFileName(f)));
+                Process.Start("chmod", "+x \"" + Path.Combine(d, "piper.exe") + "\"").WaitForExit();
+                Spricht(cfg, "piper:de_DE-thorsten-medium");
+            }
+            finally { System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); }
         }
 
         [Fact]

@@ -1,14 +1,16 @@
 #!/usr/bin/env python3
 """Stand-in for the AI servers Spirit talks to, on loopback: LM Studio (OpenAI-compatible /v1 with tool
 calls, /api/v0/models), Ollama (/api/tags, /api/ps, /api/chat) and, reached through SPIRIT_KI_URL, the
-cloud APIs (OpenAI-compatible chat, Anthropic /v1/messages, Gemini :generateContent).
+cloud APIs (OpenAI-compatible chat, Anthropic /v1/messages, Gemini :generateContent) and their speech routes
+(OpenAI /v1/audio/speech: WAV; Gemini generateContent with an AUDIO response: base64 16-bit PCM), whose
+audio espeak-ng speaks from the request's text.
 No language model runs here: each answer is computed from the request (the last user message, the
 tools offered, a tool result). Keys: requests that carry a key must use one of --keys. A reply is cut to the
 request's token limit (max_tokens, maxOutputTokens; about four characters a token), as the real APIs do.
 
     python3 stubs/ki-server/ki_server.py --port 1234 --port 11434 --keys KEY1,KEY2
 """
-import argparse, json, re, threading
+import argparse, base64, io, json, re, subprocess, threading, wave
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 MODEL = "standin-3b"
@@ -120,6 +122,12 @@ def cut(text, limit):
     return text, False
 
 
+def speak(text, voice):
+    """WAV bytes of the text, spoken by espeak-ng; German texts get the German voice."""
+    lang = "de" if re.search(r"[äöüß]|\b(ich|und|der|die|das|ist|nicht)\b", text, re.I) else "en"
+    return subprocess.run(["espeak-ng", "-v", lang, "--stdout", text], capture_output=True, check=True).stdout
+
+
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
 
@@ -144,8 +152,19 @@ class Handler(BaseHTTPRequestHandler):
             return True          # local servers take no key
         return key in KEYS
 
+    def send_bytes(self, data, ctype):
+        self.send_response(200)
+        self.send_header("Content-Type", ctype)
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
     def do_GET(self):
         p = self.path.split("?")[0]
+        if not self.key_ok():
+            return self.send(401, {"error": {"message": "Invalid API key"}})
+        if p.endswith("/v1beta/models"):
+            return self.send(200, {"models": [{"name": "models/gemini-2.5-flash-preview-tts"}, {"name": "models/gemini-2.5-flash"}]})
         if p.endswith("/v1/models"):
             return self.send(200, {"object": "list", "data": [{"id": MODEL, "object": "model"}]})
         if p == "/api/v0/models":
@@ -164,6 +183,21 @@ class Handler(BaseHTTPRequestHandler):
         p = self.path.split("?")[0]
         if not self.key_ok():
             return self.send(401, {"error": {"message": "Invalid API key"}})
+        if p.endswith("/audio/speech"):
+            wav = speak(req.get("input") or "", req.get("voice"))
+            if req.get("response_format") == "pcm":
+                with wave.open(io.BytesIO(wav)) as w:
+                    wav = w.readframes(w.getnframes())
+            print("speech openai %s %d bytes" % (req.get("voice"), len(wav)), flush=True)
+            return self.send_bytes(wav, "audio/wav")
+        if p.endswith(":generateContent") and "AUDIO" in ((req.get("generationConfig") or {}).get("responseModalities") or []):
+            text = " ".join(x.get("text", "") for c in req.get("contents") or [] for x in c.get("parts", []))
+            with wave.open(io.BytesIO(speak(text, None))) as w:
+                rate, pcm = w.getframerate(), w.readframes(w.getnframes())
+            voice = req["generationConfig"].get("speechConfig", {}).get("voiceConfig", {}).get("prebuiltVoiceConfig", {}).get("voiceName")
+            print("speech gemini %s %d bytes" % (voice, len(pcm)), flush=True)
+            return self.send(200, {"candidates": [{"content": {"role": "model", "parts": [{"inlineData": {
+                "mimeType": "audio/L16;codec=pcm;rate=%d" % rate, "data": base64.b64encode(pcm).decode()}}]}, "finishReason": "STOP"}]})
         if p.endswith("/chat/completions") or p == "/api/chat":
             msgs = req.get("messages") or []
             system = "\n".join(text_of(m.get("content")) for m in msgs if m.get("role") == "system")
