@@ -549,7 +549,7 @@ void ChatAppend(string who, string text)
             Shown += delegate
             {
                 // Only a real bool true counts as done. A missing value or any other type starts
-                // setup.
+                // setup, except in the UI preview.
                 bool done = _cfg.ContainsKey("setup_done") && _cfg["setup_done"] is bool && (bool)_cfg["setup_done"];
                 if (!done && !SpiritDev.On && !UiPreview)
                     BeginInvoke(new Action(ErsteEinrichtung));

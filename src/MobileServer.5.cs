@@ -111,8 +111,8 @@ public static partial class MobileServer {
                 }
                 File.AppendAllText(file, new JavaScriptSerializer().Serialize(item) + "\n", CoreGuard.Utf8NoBom);
             }
-            // lp is copied to a local first, so a concurrent change between the null check and the
-            // call cannot cause a null call.
+            // Changed is copied to a local first, so a concurrent change between the null check and
+            // the call cannot cause a null call.
             Action f = Changed;
             if (f != null) { try { f(); } catch {} }
         } catch {}

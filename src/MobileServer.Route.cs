@@ -67,7 +67,7 @@ namespace ZenvaTra
         static readonly Regex NutzZeile = new Regex(@"package=(\S+)\s+totalTimeUsed=""([\d:]+)""");   // a line of "dumpsys usagestats": group 1 package, group 2 [H:]MM:SS
         static DateTime _handyGeschaut = DateTime.MinValue;
 
-        // --- status questions (PcStatusAntwort); patterns open (match nothing) ---
+        // --- status questions (PcStatusAntwort) ---
         static readonly Regex PcFrageRx = new Regex(@"(?i)\b(pcs?|computer\w*|rechner\w*|laptops?|ger(ä|ae)te?n?|devices?|machines?)\b");     // a question about which PCs Spirit runs on / which are on
         static readonly Regex KiFrageRx = new Regex(@"(?i)\b(ki|ai|modell\w*|models?|gehirn|brain|llm|geheimnis|secret|prompt)\b");     // a question about the AI itself (model, ...)
         static readonly Regex StatusWortRx = new Regex(@"(?i)\b(l(ä|ae)uf\w*|running|online|offline|verbunden|connected|an|aus|on|off|eingeschaltet|wach)\b");  // status words (läuft, online, verbunden, an, aus)
@@ -98,7 +98,7 @@ namespace ZenvaTra
             // 1) Without a token: the app page, pairing with a one-time code, friends (their own
             //    token), and the window token for an own PC in the same Tailscale account.
             if (method == "GET" && (path == "/" || path == "/index.html"))
-            { Send(s, 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(MobileApp.Html)); return; }
+            { Send(s, 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(MobileApp.Seite())); return; }
             if (method == "GET" && path == "/face.png")
             { byte[] f = MobileApp.Face(); if (f == null) Json(s, 404, new Dictionary<string, object> { { "ok", false } }); else Send(s, 200, "image/png", f); return; }
             if (path == "/api/pair" && method == "POST") { Koppeln(s, Body(body)); return; }
@@ -108,7 +108,11 @@ namespace ZenvaTra
             {
                 if (!GleichesKonto(remoteAddr)) { Json(s, 403, new Dictionary<string, object> { { "ok", false } }); return; }
                 string pc = Str(Body(body), "name");
-                Json(s, 200, new Dictionary<string, object> { { "ok", true }, { "token", FernToken(pc.Length > 0 ? pc : remoteAddr) }, { "port", Port(_cfg) } });
+                var ft = new Dictionary<string, object> { { "ok", true }, { "token", FernToken(pc.Length > 0 ? pc : remoteAddr) }, { "port", Port(_cfg) } };
+                // The same addresses as the PC network's hallo message.
+                if (RelayEnabled(_cfg)) ft["fern_url"] = RelayUrl(_vault, _cfg);
+                try { string du = DirectUrl(_cfg); if (!string.IsNullOrEmpty(du)) ft["fern_direkt"] = du.TrimEnd('/') + "/"; } catch { }
+                Json(s, 200, ft);
                 return;
             }
             // 2) Every other route needs a paired device's token (a request forwarded from loopback gains nothing).
@@ -246,7 +250,7 @@ namespace ZenvaTra
                     {
                         var ids = new List<string>();
                         if (b.ContainsKey("ids") && b["ids"] is System.Collections.IEnumerable) foreach (object o in (System.Collections.IEnumerable)b["ids"]) ids.Add(Convert.ToString(o));
-                        HandyAppsSetzen(ids, "app");
+                        if (method == "POST") HandyAppsSetzen(ids, "app");
                         Json(s, 200, new Dictionary<string, object> { { "ok", true }, { "apps", HandyApps() } }); return;
                     }
                 case "/api/geraete":

@@ -161,7 +161,7 @@ namespace ZenvaTra
                     demo.Location = new Point(-4000, -4000);
                     demo.ShowInTaskbar = false;
                     demo.Show();
-                    // Each DoEvents lets pending layout and paint messages run, so DrawToBitmap
+                    // Each DoEvents lets pending layout and paint messages run, so Zeichnen
                     // captures the finished state rather than an empty frame.
                     Application.DoEvents();
                     if (args.Length > 3 && args[3] == "eingeklappt") demo.PreviewCollapse();

@@ -3,7 +3,7 @@
 /// update that a screen really renders.
 ///
 /// Uses PrintWindow() with PW_RENDERFULLCONTENT; if that fails, falls back
-/// to Control.DrawToBitmap().
+/// to Zeichnen (Control.DrawToBitmap(), under Mono a copy of the screen).
 /// </summary>
 using System;
 using System.Drawing;
@@ -79,7 +79,7 @@ namespace ZenvaTra {
                             got = false;
                         }
                         // Runs when PrintWindow returns false or throws, so the PNG gets the
-                        // DrawToBitmap result instead.
+                        // Zeichnen result instead.
                         if (!got) {
                             Zeichnen(f, bmp);
                         }

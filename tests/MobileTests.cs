@@ -40,7 +40,7 @@ namespace ZenvaTra.Tests
                 Assert.True((bool)start["ok"]);
                 string b = "http://127.0.0.1:18781", r;
                 Assert.Equal(200, Programm.Http("GET", b + "/", null, null, out r));
-                Assert.Contains("Spirit klug machen", r);
+                Assert.Contains("api/pair", r);
                 Assert.Equal(403, Programm.Http("POST", b + "/api/pair", null, "{\"code\":\"FALSCH12345\",\"name\":\"x\"}", out r));
                 Assert.Equal(200, Programm.Http("POST", b + "/api/pair", null, "{\"code\":\"" + start["code"] + "\",\"name\":\"Testhandy\"}", out r));
                 string tok = (string)J(r)["token"];
@@ -56,6 +56,74 @@ namespace ZenvaTra.Tests
                 Assert.Equal(200, Programm.Http("GET", b + "/api/benachrichtigungen?seit=0", tok, null, out r));
                 Assert.True((bool)J(r)["ok"]);
                 Assert.Equal(404, Programm.Http("GET", b + "/api/gibtsnicht", tok, null, out r));
+            }
+            finally { try { p.Kill(); } catch { } }
+        }
+
+        // Live from the cockpit: the PC's window opens the page with the token in the fragment (here the Edge
+        // stand-in runs the page's script); the page gets past pairing, reaches an authorised route and opens Live.
+        [Fact]
+        public void TokenWindowOpensThePageLoggedInAndLive()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            CoreGuard.EnsureVault(v);
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            cfg["mobile_port"] = "18786"; cfg["gehirn"] = "lokal";
+            Assert.True(string.IsNullOrEmpty(MobileServer.Start(v, cfg, null)));
+            string wd = Programm.NeuerOrdner("edge"), edge = Path.Combine(Programm.Wurzel, "stubs", "edge", "msedge.exe"), log = Path.Combine(wd, "fenster.log");
+            Directory.CreateDirectory(Path.Combine(wd, "Microsoft", "Edge", "Application"));
+            foreach (string ziel in new[] { "Microsoft\\Edge\\Application\\msedge.exe", "Microsoft/Edge/Application/msedge.exe" })
+                Process.Start(new ProcessStartInfo("ln", "-s \"" + edge + "\" '" + ziel + "'") { UseShellExecute = false, WorkingDirectory = wd }).WaitForExit();
+            Environment.SetEnvironmentVariable("SPIRIT_EDGE_LOG", log);
+            string alt = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = wd;
+            try { Assert.Null(SpiritAppFenster.Oeffnen(cfg, true)); }
+            finally { Environment.CurrentDirectory = alt; Environment.SetEnvironmentVariable("SPIRIT_EDGE_LOG", null); }
+            for (int i = 0; i < 150 && !File.Exists(log); i++) Thread.Sleep(100);
+            var seite = J(File.ReadAllText(log));
+            Assert.Equal("block", seite["app"]);
+            Assert.Contains("GET /api/status 200", ((System.Collections.ArrayList)seite["aufrufe"]).ToArray());
+            Assert.Equal("an", seite["liveSeite"]);
+        }
+
+        // A live turn through the routes the page uses: a recording (espeak-ng WAV) to /api/voice, the answer to /api/tts.
+        [Fact]
+        public void VoiceTurnHearsAnswersAndSpeaks()
+        {
+            string v = Programm.NeuerOrdner("vault"), home = Programm.NeuerOrdner("home");
+            Programm.Setze(v, new Dictionary<string, object> { { "gehirn", "lokal" } });
+            var psi = new ProcessStartInfo("sh", "\"" + Path.Combine(Programm.Wurzel, "stubs", "whisper", "install.sh") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            psi.EnvironmentVariables["HOME"] = home;
+            using (var w = Process.Start(psi)) w.WaitForExit();
+            string wav = Path.Combine(home, "frage.wav");
+            Process.Start(new ProcessStartInfo("espeak-ng", "-v en -w \"" + wav + "\" \"what is the weather today\"") { UseShellExecute = false }).WaitForExit();
+            var env = Programm.Umgebung(v); env["HOME"] = home;
+            var aus = new StringBuilder();
+            Process p = Programm.Hintergrund(env, aus, "--mobile-test", "18787", "60");
+            try
+            {
+                var start = Programm.Json(WarteAufJson(aus, p));
+                string b = "http://127.0.0.1:18787", r;
+                Programm.Http("POST", b + "/api/pair", null, "{\"code\":\"" + start["code"] + "\",\"name\":\"Testhandy\"}", out r);
+                string tok = (string)J(r)["token"];
+                var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(b + "/api/voice?id=");
+                req.Method = "POST"; req.ContentType = "audio/wav"; req.Headers["X-Spirit-Token"] = tok; req.Timeout = 120000;
+                byte[] ton = File.ReadAllBytes(wav);
+                using (var s = req.GetRequestStream()) s.Write(ton, 0, ton.Length);
+                using (var sr = new StreamReader(req.GetResponse().GetResponseStream())) r = sr.ReadToEnd();
+                var turn = J(r);
+                Assert.NotEmpty((string)turn["heard"]);
+                Assert.StartsWith("Local AI", (string)turn["brain"]);
+                var tts = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(b + "/api/tts");
+                tts.Method = "POST"; tts.ContentType = "application/json"; tts.Headers["X-Spirit-Token"] = tok;
+                byte[] text = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(new Dictionary<string, object> { { "text", turn["answer"] } }));
+                using (var s = tts.GetRequestStream()) s.Write(text, 0, text.Length);
+                using (var antwort = (System.Net.HttpWebResponse)tts.GetResponse())
+                {
+                    Assert.Equal("audio/wav", antwort.ContentType);
+                    var ms = new MemoryStream(); antwort.GetResponseStream().CopyTo(ms);
+                    Assert.Equal("RIFF", Encoding.ASCII.GetString(ms.ToArray(), 0, 4));
+                }
             }
             finally { try { p.Kill(); } catch { } }
         }
