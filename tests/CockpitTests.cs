@@ -189,24 +189,85 @@ namespace ZenvaTra.Tests
             }
         }
 
+        // The Telegram channel as the cockpit starts it, against the Bot API stand-in (stubs/telegram) reached as api.telegram.org.
+        static Process TelegramStandIn()
+        {
+            string d = Path.Combine(Programm.Wurzel, "stubs", "telegram");
+            using (var s = Process.Start(new ProcessStartInfo("sh", "\"" + Path.Combine(d, "setup.sh") + "\"") { UseShellExecute = false, RedirectStandardOutput = true })) s.WaitForExit();
+            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(d, "telegram_server.py") + "\" --token 12345:TEST --cert /tmp/spirit-telegram/api.crt --key /tmp/spirit-telegram/api.key") { UseShellExecute = false });
+            for (int i = 0; i < 50; i++) { try { using (var c = new System.Net.Sockets.TcpClient()) { c.Connect("127.0.0.2", 443); break; } } catch { Thread.Sleep(200); } }
+            return p;
+        }
+        static string Steuer(string weg, string json)
+        {
+            string r;
+            Programm.Http(json == null ? "GET" : "POST", "https://api.telegram.org/_control/" + weg, null, json, out r);
+            return r;
+        }
+        // What the bot sent to a chat, waiting until there are at least n entries.
+        static List<Dictionary<string, object>> Gesendet(long chat, int n)
+        {
+            var l = new List<Dictionary<string, object>>();
+            for (int i = 0; i < 100 && l.Count < n; i++)
+            {
+                if (i > 0) Thread.Sleep(200);
+                var alle = (System.Collections.ArrayList)new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Steuer("sent", null))["sent"];
+                l = alle.Cast<Dictionary<string, object>>().Where(x => x.ContainsKey("chat_id") && Convert.ToInt64(x["chat_id"]) == chat).ToList();
+            }
+            return l;
+        }
+
         [Fact]
-        public void TelegramButtonsObeyOnlyTheOwner()
+        public void TelegramOwnersTextIsAnsweredOthersAreIgnored()
+        {
+            KiServer.Sicher();
+            Environment.SetEnvironmentVariable("SPIRIT_KI_URL", KiServer.Url);
+            string v = Programm.NeuerOrdner("vault");
+            CoreGuard.EnsureVault(v);
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            cfg["gehirn"] = "lokal";
+            Process api = TelegramStandIn();
+            var tg = new TelegramSmartChannel(v, cfg, s => { });
+            try
+            {
+                tg.Start("12345:TEST", "");
+                Steuer("message", "{\"chat_id\":111,\"text\":\"Hallo\"}");
+                Assert.Contains("connected", (string)Gesendet(111, 1)[0]["text"]);
+                Assert.Equal("111", cfg["tg_owner_id"]);
+                Steuer("message", "{\"chat_id\":222,\"text\":\"Wie heisst du?\"}");
+                Steuer("message", "{\"chat_id\":111,\"text\":\"Wie heisst du?\"}");
+                Assert.Contains("Spirit", (string)Gesendet(111, 2)[1]["text"]);
+                Assert.Empty(Gesendet(222, 0));
+            }
+            finally { tg.Stop(); try { api.Kill(); } catch { } }
+        }
+
+        [Fact]
+        public void TelegramApprovalButtonsObeyOnlyTheOwner()
         {
             string v = Programm.NeuerOrdner("vault");
             CoreGuard.EnsureVault(v);
             var cfg = CoreGuard.LoadOrCreateConfig(v);
             cfg["ampel"] = "rot"; cfg["tg_owner_id"] = "42";
+            Process api = TelegramStandIn();
             var tg = new TelegramSmartChannel(v, cfg, s => { });
-            CoreGuard.ExecuteTool("spirit_request_red_action", new Dictionary<string, object> { { "operation", "pc_control" }, { "target", "Formular" } }, v, cfg);
-            string code = ((Dictionary<string, object>)cfg["pending_red_actions"]).Keys.Single();
-            MethodInfo knopf = typeof(TelegramSmartChannel).GetMethod("HandleButton", BindingFlags.Instance | BindingFlags.NonPublic);
-            Func<string, string, object[]> drueck = (von, data) => new object[] { new Dictionary<string, object> { { "id", "1" }, { "data", data }, { "from", new Dictionary<string, object> { { "id", von } } } } };
-            knopf.Invoke(tg, drueck("99", "day:" + code.TrimStart('#')));
-            Assert.True(((Dictionary<string, object>)cfg["pending_red_actions"]).ContainsKey(code));
-            Assert.False(PcControl.Active(v));
-            knopf.Invoke(tg, drueck("42", "day:" + code.TrimStart('#')));
-            Assert.False(((Dictionary<string, object>)cfg["pending_red_actions"]).ContainsKey(code));
-            Assert.Equal(23, PcControl.AllowedUntil(v).Hour);
+            try
+            {
+                tg.Start("12345:TEST", "");
+                CoreGuard.ExecuteTool("spirit_request_red_action", new Dictionary<string, object> { { "operation", "pc_control" }, { "target", "Formular" } }, v, cfg);
+                string code = ((Dictionary<string, object>)cfg["pending_red_actions"]).Keys.Single();
+                tg.AskApproval(code, "operate your PC", true);
+                var frage = Gesendet(42, 1)[0];
+                Assert.Contains("day:" + code, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(frage["reply_markup"]));
+                Steuer("press", "{\"chat_id\":99,\"message_id\":" + frage["message_id"] + ",\"data\":\"day:" + code + "\"}");
+                Assert.Contains("Not allowed", (string)Gesendet(42, 2)[1]["text"]);
+                Assert.True(((Dictionary<string, object>)cfg["pending_red_actions"]).ContainsKey(code));
+                Steuer("press", "{\"chat_id\":42,\"message_id\":" + frage["message_id"] + ",\"data\":\"day:" + code + "\"}");
+                Gesendet(42, 3);
+                Assert.False(((Dictionary<string, object>)cfg["pending_red_actions"]).ContainsKey(code));
+                Assert.Equal(23, PcControl.AllowedUntil(v).Hour);
+            }
+            finally { tg.Stop(); try { api.Kill(); } catch { } }
         }
 
         static object Feld(object o, string name) { return typeof(MainTrayCockpit).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o); }
