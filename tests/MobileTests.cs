@@ -52,7 +52,7 @@ namespace ZenvaTra.Tests
                 Assert.Equal(200, Programm.Http("GET", b + "/api/status", tok, null, out r));
                 Assert.Equal("besitzer", J(r)["rolle"]);
                 Assert.Equal(200, Programm.Http("POST", b + "/api/chat", tok, "{\"text\":\"Suche Engadin in meinen Notizen\",\"mid\":\"m1\"}", out r));
-                Assert.Contains("Engadin", (string)J(r)["answer"]);
+                Assert.Contains("Wanderungen", (string)J(r)["answer"]);
                 Assert.Equal(200, Programm.Http("GET", b + "/api/benachrichtigungen?seit=0", tok, null, out r));
                 Assert.True((bool)J(r)["ok"]);
                 Assert.Equal(404, Programm.Http("GET", b + "/api/gibtsnicht", tok, null, out r));

@@ -62,6 +62,7 @@ namespace ZenvaTra.Tests
             psi.EnvironmentVariables["SPIRIT_LICENSE_STATE_DIR"] = NeuerOrdner("lic");
             psi.EnvironmentVariables["HOME"] = NeuerOrdner("home");
             psi.EnvironmentVariables["SPIRIT_KI_URL"] = KiServer.Url;
+            LizenzServer.Umgebung(psi);
             psi.EnvironmentVariables["PATH"] = Path.Combine(Wurzel, "stubs", "adb") + ":" + Environment.GetEnvironmentVariable("PATH");
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             using (var p = Process.Start(psi))
@@ -86,6 +87,7 @@ namespace ZenvaTra.Tests
             psi.EnvironmentVariables["SPIRIT_LICENSE_STATE_DIR"] = NeuerOrdner("lic");
             psi.EnvironmentVariables["HOME"] = NeuerOrdner("home");
             psi.EnvironmentVariables["SPIRIT_KI_URL"] = KiServer.Url;
+            LizenzServer.Umgebung(psi);
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             var p = Process.Start(psi);
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (aus) aus.AppendLine(e.Data); };
@@ -146,6 +148,16 @@ namespace ZenvaTra.Tests
             using (r) using (var sr = new StreamReader(r.GetResponseStream(), Encoding.UTF8)) { antwort = sr.ReadToEnd(); return (int)r.StatusCode; }
         }
 
+        // A stand-in of stubs/ for this test run: it ends with the run (its stdin closes when the test process ends).
+        public static Process StandIn(string skript, string args, int port)
+        {
+            try { using (var c = new TcpClient()) { c.Connect("127.0.0.1", port); } throw new InvalidOperationException("127.0.0.1:" + port + " is taken; the tests start their own " + skript + " there."); }
+            catch (SocketException) { }
+            var p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Wurzel, "stubs", skript) + "\" " + args + " --ende-mit-stdin") { UseShellExecute = false, RedirectStandardInput = true });
+            WarteAufPort(port);
+            return p;
+        }
+
         public static void WarteAufPort(int port, int sekunden = 30)
         {
             DateTime ende = DateTime.Now.AddSeconds(sekunden);
@@ -166,14 +178,23 @@ namespace ZenvaTra.Tests
 
         public static void Sicher()
         {
-            lock (L)
-            {
-                if (_p != null && !_p.HasExited) return;
-                try { using (var c = new TcpClient()) { c.Connect("127.0.0.1", 1234); return; } } catch { }
-                _p = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Programm.Wurzel, "stubs", "ki-server", "ki_server.py") + "\" --port 1234 --port 11434 --keys gut1,gut2") { UseShellExecute = false });
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { _p.Kill(); } catch { } };
-                Programm.WarteAufPort(1234);
-            }
+            lock (L) if (_p == null || _p.HasExited) _p = Programm.StandIn(Path.Combine("ki-server", "ki_server.py"), "--port 1234 --port 11434 --keys gut1,gut2", 1234);
+        }
+    }
+
+    // The licence server stand-in (stubs/lizenz), also the source of the sale status (nothing on sale).
+    public static class LizenzServer
+    {
+        public const string Url = "http://127.0.0.1:18795";
+        static Process _p;
+        static readonly object L = new object();
+
+        public static void Umgebung(ProcessStartInfo psi)
+        {
+            lock (L) if (_p == null || _p.HasExited) _p = Programm.StandIn(Path.Combine("lizenz", "lizenz_server.py"), "--port 18795", 18795);
+            psi.EnvironmentVariables["SPIRIT_LIZENZ_URL"] = Url;
+            psi.EnvironmentVariables["SPIRIT_VERKAUF_URL"] = Url + "/verkauf.json";
+            psi.EnvironmentVariables["SPIRIT_VERKAUF_SOFORT"] = "1";
         }
     }
 }

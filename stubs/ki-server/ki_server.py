@@ -9,8 +9,9 @@ tools offered, a tool result). Keys: requests that carry a key must use one of -
 request's token limit (max_tokens, maxOutputTokens; about four characters a token), as the real APIs do.
 
     python3 stubs/ki-server/ki_server.py --port 1234 --port 11434 --keys KEY1,KEY2
+--ende-mit-stdin: exit when stdin closes (the process that started it has ended).
 """
-import argparse, base64, io, json, re, subprocess, threading, wave
+import argparse, base64, io, json, os, re, subprocess, sys, threading, wave
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 MODEL = "standin-3b"
@@ -234,7 +235,10 @@ def main():
     ap.add_argument("--port", type=int, action="append", help="port on 127.0.0.1 (repeat for several)")
     ap.add_argument("--keys", default="", help="comma-separated keys the cloud routes accept")
     ap.add_argument("--model", default=MODEL)
+    ap.add_argument("--ende-mit-stdin", action="store_true")
     a = ap.parse_args()
+    if a.ende_mit_stdin:
+        threading.Thread(target=lambda: (sys.stdin.read(), os._exit(0)), daemon=True).start()
     MODEL, KEYS = a.model, set(k for k in a.keys.split(",") if k)
     servers = [ThreadingHTTPServer(("127.0.0.1", p), Handler) for p in (a.port or [1234])]
     for s in servers[1:]:
