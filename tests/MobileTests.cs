@@ -90,14 +90,10 @@ namespace ZenvaTra.Tests
         [Fact]
         public void VoiceTurnHearsAnswersAndSpeaks()
         {
-            string v = Programm.NeuerOrdner("vault"), home = Programm.NeuerOrdner("home");
+            string v = Programm.NeuerOrdner("vault"), wav = Path.Combine(Programm.NeuerOrdner("wav"), "frage.wav");
             Programm.Setze(v, new Dictionary<string, object> { { "gehirn", "lokal" } });
-            var psi = new ProcessStartInfo("sh", "\"" + Path.Combine(Programm.Wurzel, "stubs", "whisper", "install.sh") + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.EnvironmentVariables["HOME"] = home;
-            using (var w = Process.Start(psi)) w.WaitForExit();
-            string wav = Path.Combine(home, "frage.wav");
             Process.Start(new ProcessStartInfo("espeak-ng", "-v en -w \"" + wav + "\" \"what is the weather today\"") { UseShellExecute = false }).WaitForExit();
-            var env = Programm.Umgebung(v); env["HOME"] = home;
+            var env = VoiceTests.MitWhisper(); env["SPIRIT_VAULT_ROOT"] = v;
             var aus = new StringBuilder();
             Process p = Programm.Hintergrund(env, aus, "--mobile-test", "18787", "60");
             try

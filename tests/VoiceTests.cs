@@ -7,7 +7,8 @@ namespace ZenvaTra.Tests
 {
     public class VoiceTests
     {
-        static Dictionary<string, string> MitWhisper()
+        // A fresh home with the whisper stand-in installed (stubs/whisper/install.sh).
+        internal static Dictionary<string, string> MitWhisper()
         {
             var env = Programm.Umgebung();
             string home = Programm.NeuerOrdner("home");
