@@ -209,7 +209,7 @@ namespace ZenvaTra.Tests
         }
 
         [Fact]
-        public void TelegramOwnersTextIsAnsweredOthersAreIgnored()
+        public void TelegramOwnersTextAndStandbyAreAnsweredOthersAreIgnored()
         {
             KiServer.Sicher();
             Environment.SetEnvironmentVariable("SPIRIT_KI_URL", KiServer.Url);
@@ -217,6 +217,8 @@ namespace ZenvaTra.Tests
             CoreGuard.EnsureVault(v);
             var cfg = CoreGuard.LoadOrCreateConfig(v);
             cfg["gehirn"] = "lokal";
+            string strom = Path.Combine(v, "strom.log");
+            Environment.SetEnvironmentVariable("SPIRIT_POWER_LOG", strom);
             Process api = TelegramStandIn();
             var tg = new TelegramSmartChannel(v, cfg, s => { });
             try
@@ -225,12 +227,17 @@ namespace ZenvaTra.Tests
                 Steuer("message", "{\"chat_id\":111,\"text\":\"Hallo\"}");
                 Assert.Contains("connected", (string)Gesendet(111, 1)[0]["text"]);
                 Assert.Equal("111", cfg["tg_owner_id"]);
+                // Standby goes to the powrprof stand-in, which records it; the program goes on answering.
+                Steuer("message", "{\"chat_id\":111,\"text\":\"standby\"}");
+                Assert.Equal("PC is going to standby.", (string)Gesendet(111, 2)[1]["text"]);
+                for (int i = 0; i < 50 && !File.Exists(strom); i++) Thread.Sleep(100);
+                Assert.Contains("SetSuspendState sleep", File.ReadAllText(strom));
                 Steuer("message", "{\"chat_id\":222,\"text\":\"Wie heisst du?\"}");
                 Steuer("message", "{\"chat_id\":111,\"text\":\"Wie heisst du?\"}");
-                Assert.Contains("Spirit", (string)Gesendet(111, 2)[1]["text"]);
+                Assert.Contains("Spirit", (string)Gesendet(111, 3)[2]["text"]);
                 Assert.Empty(Gesendet(222, 0));
             }
-            finally { tg.Stop(); try { api.Kill(); } catch { } }
+            finally { tg.Stop(); try { api.Kill(); } catch { } Environment.SetEnvironmentVariable("SPIRIT_POWER_LOG", null); }
         }
 
         [Fact]

@@ -45,6 +45,26 @@ namespace ZenvaTra.Tests
             Assert.False((bool)Programm.Json(o)["ok"]);
         }
 
+        // A recording turn through the winmm stand-in: without a microphone StartRecording says so; with one
+        // (SPIRIT_MIC_WAV) the saved recording is what Transcribe hears.
+        [Fact]
+        public void RecordingTurnIsHeardAndAMissingMicrophoneIsReported()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            string mikro = Path.Combine(v, "mikro.wav");
+            using (var p = Process.Start(new ProcessStartInfo("espeak-ng", "-v en-us -w \"" + mikro + "\" \"good morning, how are you today\"") { UseShellExecute = false })) p.WaitForExit();
+            System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(MitWhisper()["HOME"], ".local", "share"));
+            try
+            {
+                Assert.StartsWith("No microphone found (MCI", Voice.StartRecording(v));
+                System.Environment.SetEnvironmentVariable("SPIRIT_MIC_WAV", mikro);
+                Assert.Null(Voice.StartRecording(v));
+                string wav = Voice.StopRecording();
+                Assert.Contains("you", Voice.Transcribe(wav, new Dictionary<string, object>(), out string err));
+            }
+            finally { System.Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); System.Environment.SetEnvironmentVariable("SPIRIT_MIC_WAV", null); }
+        }
+
         // The table's rules: N never, A always, K only beside another known word; case of the first letter.
         [Fact]
         public void PronunciationRolesAndCaseHold()
