@@ -475,7 +475,7 @@ namespace ZenvaTra {
             // Both buttons are kept anchored to the right. The profile button sits 8 px from the
             // edge, and Live sits 8 px to its left.
             _kopf.Resize += delegate(Object s, EventArgs e) { _kopfProfil.Left = _kopf.ClientSize.Width - _kopfProfil.Width - 8; live.Left = _kopfProfil.Left - live.Width - 8; };
-            inhalt.Controls.Add(_kopf); _kopf.BringToFront();
+            inhalt.Controls.Add(_kopf); _kopf.SendToBack();
             // The header starts with the side menu hidden.
             MenuZeigen(false);
             // Das Menü schließt sich, sobald etwas ausgewählt wird …

@@ -329,8 +329,6 @@ namespace ZenvaTra
         {
             ShowInTaskbar = true;
             Show();
-            // Under Mono the taskbar switch builds the window anew; the header goes back above the chat.
-            if (_kopf != null) { _kopf.SendToBack(); _kopf.BringToFront(); }
             WindowState = FormWindowState.Normal;
             // Front erzwingen
             TopMost = true;
