@@ -132,9 +132,10 @@ namespace ZenvaTra {
             string cfgPath = System.IO.Path.Combine(vaultDir, "02_Spirit_Brain_Memory", "spirit_engine_config.json");
             JavaScriptSerializer ser = new JavaScriptSerializer(); ser.MaxJsonLength = 16777216;
             Dictionary<string, object> cfg = null;
+            bool loadFailed = false;
             if (System.IO.File.Exists(cfgPath))
             {
-                try { cfg = ser.Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(cfgPath, Encoding.UTF8)); } catch { cfg = null; }
+                try { cfg = ser.Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(cfgPath, Encoding.UTF8)); } catch { cfg = null; loadFailed = true; }
             }
             if (cfg == null) cfg = new Dictionary<string, object>();
 
@@ -160,7 +161,7 @@ namespace ZenvaTra {
 
             if (!cfg.ContainsKey("pending_red_actions") || !(cfg["pending_red_actions"] is Dictionary<string, object>)) { cfg["pending_red_actions"] = new Dictionary<string, object>(); needsSave = true; }
 
-            if (needsSave || !System.IO.File.Exists(cfgPath)) System.IO.File.WriteAllText(cfgPath, ser.Serialize(cfg), Utf8NoBom);
+            if (!loadFailed && (needsSave || !System.IO.File.Exists(cfgPath))) System.IO.File.WriteAllText(cfgPath, ser.Serialize(cfg), Utf8NoBom);
             return cfg;
         }
 
@@ -352,10 +353,8 @@ namespace ZenvaTra {
             JavaScriptSerializer ser = new JavaScriptSerializer();
             Dictionary<string, string> mapping = new Dictionary<string, string>();
             if (System.IO.File.Exists(mapPath)) {
-                try {
-                    Dictionary<string, object> loaded = ser.Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(mapPath, Encoding.UTF8));
-                    if (loaded != null) foreach (KeyValuePair<string, object> kv in loaded) if (kv.Value != null) mapping[kv.Key] = kv.Value.ToString();
-                } catch { }
+                Dictionary<string, object> loaded = ser.Deserialize<Dictionary<string, object>>(System.IO.File.ReadAllText(mapPath, Encoding.UTF8));
+                if (loaded != null) foreach (KeyValuePair<string, object> kv in loaded) if (kv.Value != null) mapping[kv.Key] = kv.Value.ToString();
             }
 
             Dictionary<string, string> rev = new Dictionary<string, string>();
