@@ -453,9 +453,8 @@ namespace ZenvaTra
             // Pay only on yes: a paid render never starts on the
             // model's word alone. Without the user's own confirmation Spirit names the
             // price, asks Yes/No, and only a real Ja turns the question into a creation.
-            // ("bestaetigt" is for exactly that confirmed second call.)
-            bool bestaetigt = args.ContainsKey("bestaetigt") && Convert.ToString(args["bestaetigt"]) == "1";
-            if (g.Paid && !bestaetigt)
+            // (The model's own arguments never count as that confirmation.)
+            if (g.Paid)
             {
                 string preis = Preis(g);
                 long fid = MobileServer.StelleFreigabe(vaultDir, Lang.T("Costs money: ", "Kostet Geld: ") + g.Name,
