@@ -60,13 +60,13 @@ namespace ZenvaTra
                 // dialog are restored through BeginInvoke.
                 System.Threading.ThreadPool.QueueUserWorkItem(delegate (object z) {
                     Dictionary<string, object> r = MobileServer.FreundAnnehmen(link);
-                    this.BeginInvoke(new Action(() => {
+                    try { this.BeginInvoke(new Action(() => {
                         this.Cursor = Cursors.Default;
                         // The result dictionary is expected to carry "ok", plus either "name" on
                         // success or "error" on failure.
                         MessageBox.Show(this, Convert.ToBoolean(r["ok"]) ? Lang.T("✓ You are now friends with ", "✓ Ihr seid jetzt befreundet: ") + Convert.ToString(r["name"]) : Convert.ToString(r["error"]), "AI Spirit");
                         Laden();
-                    }));
+                    })); } catch { }
                 });
             };
             // With docking, controls added later are laid out first. So the buttons get the bottom
