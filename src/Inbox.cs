@@ -273,10 +273,10 @@ namespace ZenvaTra
                 string ttl = Regex.Replace(it.Title.Length > 0 ? it.Title : "Eintrag", @"[\\/:*?""<>|#\[\]]", "").Trim();
                 if (ttl.Length > 60) ttl = ttl.Substring(0, 60);
                 string folder = Dir(vaultDir, cat);
-                // The file name is the capture time as yyyy-MM-dd_HHmm, then the title. Two items
-                // with the same minute and title get the same path, and WriteAllText replaces the
-                // first file.
+                // The file name is the capture time as yyyy-MM-dd_HHmm, then the title. If that
+                // name is already taken, a number is appended so the earlier file is kept.
                 string p = Path.Combine(folder, it.When.ToString("yyyy-MM-dd_HHmm") + " " + ttl + ".md");
+                for (int n = 2; File.Exists(p); n++) p = Path.Combine(folder, it.When.ToString("yyyy-MM-dd_HHmm") + " " + ttl + " (" + n + ").md");
                 string tag = cat == "idea" ? "idee" : cat == "task" ? "aufgabe" : "notiz";
                 string body = "---\ntags: [" + tag + ", spirit-eingang]\nquelle: " + (it.Source.Length > 0 ? it.Source : "Sprachnachricht") + "\nerstellt: " + it.When.ToString("yyyy-MM-dd HH:mm") + "\n---\n# "
                     + (it.Title.Length > 0 ? it.Title : ttl) + "\n\n" + (cat == "task" ? "- [ ] " : "") + it.Text + "\n";
