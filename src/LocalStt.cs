@@ -42,7 +42,12 @@ namespace ZenvaTra {
       "import numpy as np\n" +
       "from faster_whisper import WhisperModel\n" +
       "def make(dev):\n" +
-      "    m = WhisperModel(sys.argv[1] if dev == 'cuda' else (sys.argv[1] if sys.argv[1] in ('tiny', 'base', 'small') else 'base'), device=dev, compute_type='float16' if dev == 'cuda' else 'int8')\n" +
+      "    try:\n" +
+      "        m = WhisperModel(sys.argv[1] if dev == 'cuda' else (sys.argv[1] if sys.argv[1] in ('tiny', 'base', 'small') else 'base'), device=dev, compute_type='float16' if dev == 'cuda' else 'int8')\n" +
+      "    except Exception:\n" +
+      "        if dev == 'cuda':\n" +
+      "            raise\n" +
+      "        m = WhisperModel(sys.argv[1], device=dev, compute_type='int8')\n" +
       "    segs, _ = m.transcribe(np.zeros(16000, dtype=np.float32), beam_size=1)\n" +
       "    list(segs)\n" +
       "    return m\n" +
