@@ -20,6 +20,7 @@ namespace ZenvaTra
       // then.
       if (_connList == null) return;
       _connList.SuspendLayout();
+      for (int ci = _connList.Controls.Count - 1; ci >= 0; ci--) _connList.Controls[ci].Dispose();
       _connList.Controls.Clear();
       // Scrolling back to the top first keeps the running _connY offset in step with where rows
       // really land.
@@ -301,9 +302,20 @@ namespace ZenvaTra
                 // starts.
                 if (!ph.Enabled) return;
                 ph.Enabled = false;
-                string msg = PhoneLink.TryConnect();
-                ph.Enabled = true;
-                ((Control)phRow.Controls[2]).Text = msg;
+                ThreadPool.QueueUserWorkItem(delegate(object y)
+                {
+                  string msg = PhoneLink.TryConnect();
+                  try
+                  {
+                    BeginInvoke((Action)(() =>
+                    {
+                      if (phRow.IsDisposed || ph.IsDisposed || phRow.Controls != corr) return;
+                      ph.Enabled = true;
+                      ((Control)phRow.Controls[2]).Text = msg;
+                    }));
+                  }
+                  catch { }
+                });
               })); } catch { }
           });
 
