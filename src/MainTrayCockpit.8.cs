@@ -385,6 +385,8 @@ void ChatAppend(string who, string text)
                 string doneDir = Path.Combine(inDir, "_Done");
                 string outDir = Path.Combine(baseDir, "02_Results");
                 if (!Directory.Exists(inDir)) return;
+                Directory.CreateDirectory(outDir);
+                Directory.CreateDirectory(doneDir);
                 JavaScriptSerializer js = new JavaScriptSerializer();
                 foreach (string f in Directory.GetFiles(inDir, "*.*", SearchOption.TopDirectoryOnly))
                 {
