@@ -14,6 +14,8 @@ namespace ZenvaTra
     {
         #region Vault
 
+        int _vaultFillGen;
+
         void BuildVaultPage(Panel pg)
         {
             Panel ctl = Bar(46);
@@ -68,6 +70,7 @@ namespace ZenvaTra
             // "searching" text.
             _vaultList.Items.Clear(); _vaultPreview.Text = Lang.T("searching ...", "suche ...");
             string query = q;
+            int gen = ++_vaultFillGen;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 // Blank or whitespace-only input lists the 80 newest files; anything else runs a
@@ -79,6 +82,7 @@ namespace ZenvaTra
                 {
                     BeginInvoke((Action)(() =>
                     {
+                        if (gen != _vaultFillGen) return;
                         _vaultList.BeginUpdate();
                         foreach (string[] h in hits)
                         {
