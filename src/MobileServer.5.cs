@@ -430,7 +430,8 @@ public static partial class MobileServer {
         byte[] body = Encoding.UTF8.GetBytes(json ?? "{}");
         req.ContentType = "application/json";
         req.ContentLength = body.Length;
-        using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length);
+        try { using (Stream s = req.GetRequestStream()) s.Write(body, 0, body.Length); }
+        catch (WebException) { return null; }
         HttpWebResponse resp;
         try { resp = (HttpWebResponse)req.GetResponse(); }
         catch (WebException e) {
@@ -467,6 +468,8 @@ public static partial class MobileServer {
     // Freigaben: Rückfragen an das Handy, beantwortet mit Ja oder Nein
     public static string FreigabeFile(string vaultDir) { return Path.Combine(vaultDir ?? "", "02_Spirit_Brain_Memory", "handy_freigaben.jsonl"); }
 
+    static long _freigabeLast;
+
     public static long StelleFreigabe(string vaultDir, string title, string text, string aktion) {
         try {
             string vault = string.IsNullOrEmpty(vaultDir) ? _vault : vaultDir;
@@ -474,10 +477,11 @@ public static partial class MobileServer {
             string file = FreigabeFile(vault);
             long id;
             lock (_freigabeLock) {
-                // Unlike notes, approval ids are not bumped past the last one, so two requests in
-                // the same millisecond get the same id. FreigabeStatus returns the newest match,
-                // while BeantworteFreigabe changes every open line with that id.
+                // Like notes, approval ids are bumped to one past the last one, so two requests in
+                // the same millisecond get distinct ids.
                 id = DateTime.UtcNow.Ticks / 10000;
+                if (id <= _freigabeLast) id = _freigabeLast + 1;
+                _freigabeLast = id;
                 var item = new Dictionary<string, object> { { "id", id }, { "t", DateTime.Now.ToString("yyyy-MM-dd HH:mm") },
                     { "title", string.IsNullOrEmpty(title) ? "Freigabe" : title }, { "text", text ?? "" }, { "aktion", aktion ?? "" },
                     { "status", "offen" } };
