@@ -290,7 +290,8 @@ namespace ZenvaTra
                         // does not cause a new request every 3 s.
                         File.Delete(flag);
                         string code = NewPairCode();
-                        string root = RelayEnabled(_cfg) ? RelayUrl(_vault, _cfg).TrimEnd('/') : "127.0.0.1";
+                        var adr = Addresses();
+                        string root = RelayEnabled(_cfg) ? RelayUrl(_vault, _cfg).TrimEnd('/') : (adr.Count > 0 ? adr[0][1] : "127.0.0.1");
                         string url = PairUrl(root, code);
                         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AI-Spirit");
                         Directory.CreateDirectory(dir);
