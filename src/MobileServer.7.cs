@@ -19,7 +19,7 @@ namespace ZenvaTra {
               // The marker key makes the switch happen once only; after it is written, a later
               // change of the brain away from the subscription is left alone.
               if (_cfg.ContainsKey("claude_abo_umgestellt")) return;
-              if (BrainRouter.Provider(_cfg) == "claude_abo") return;     // schon so gewaehlt
+              if (BrainRouter.Provider(_cfg) == "claude_abo") { lock (_lock) { _cfg["claude_abo_umgestellt"] = DateTime.Now.ToString("s"); CoreGuard.SaveConfig(_vault, _cfg); } return; }     // schon so gewaehlt
               if (!SpiritClaudeAbo.Angemeldet(_vault)) return;
               if (SpiritClaudeAbo.Exe(_vault) == null) return;
               lock (_lock) {
