@@ -91,6 +91,7 @@ namespace ZenvaTra
             if (IPAddress.TryParse(host, out ip))
             {
                 if (IPAddress.IsLoopback(ip)) return "Private/lokale IP-Adressen sind gesperrt";
+                if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
                 byte[] b = ip.GetAddressBytes();
                 if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                 {
