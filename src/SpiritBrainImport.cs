@@ -1871,6 +1871,7 @@ namespace ZenvaTra
             for (int i = 0; i < allProposals.Count; i++) knownIds[allProposals[i].Id] = true;
 
             int added = 0;
+            List<BrainProfileProposal> newProposals = new List<BrainProfileProposal>();
             _done = 0;
             _total = Math.Max(1, mdFiles.Length);
             for (int fi = 0; fi < mdFiles.Length; fi++)
@@ -1948,6 +1949,7 @@ namespace ZenvaTra
                         proposal.Source = relSource;
                         proposal.Date = date;
                         allProposals.Add(proposal);
+                        newProposals.Add(proposal);
                         added++;
                     }
                 }
@@ -1959,7 +1961,19 @@ namespace ZenvaTra
                 Thread.Sleep(10);
             }
 
-            WriteAllProposals(vaultDir, allProposals);
+            lock (_sync)
+            {
+                // The file is read again so that decisions made during the scan are kept.
+                List<BrainProfileProposal> current = ReadAllProposals(vaultDir);
+                Dictionary<string, bool> currentIds = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+                for (int i = 0; i < current.Count; i++) currentIds[current[i].Id] = true;
+                for (int i = 0; i < newProposals.Count; i++)
+                {
+                    if (!currentIds.ContainsKey(newProposals[i].Id)) current.Add(newProposals[i]);
+                }
+                WriteAllProposals(vaultDir, current);
+                allProposals = current;
+            }
             int openCount = 0;
             for (int i = 0; i < allProposals.Count; i++) { if (allProposals[i].State == "open") openCount++; }
 
