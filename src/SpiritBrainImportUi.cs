@@ -23,6 +23,7 @@ namespace ZenvaTra
         public static void BuildPage(Form host, Panel pg, string vaultDir,
             Dictionary<string, object> cfg, Action<string> logLine)
         {
+            for (int i = pg.Controls.Count - 1; i >= 0; i--) pg.Controls[i].Dispose();
             pg.Controls.Clear();
             var outer = new Panel { Dock = DockStyle.Fill, BackColor = Look.Bg, AutoScroll = true };
             // Running y position for stacked panels: the 146 px action panel plus a 10 px gap,
