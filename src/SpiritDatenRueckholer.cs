@@ -201,8 +201,13 @@ public static class SpiritDatenRueckholer {
                 } catch { }
             }
         }
-        // The state is saved once after the loop, holding every key added in this pass.
-        Speichere(vault, stand);
+        // The state is reloaded and saved once after the loop, adding every key from this pass.
+        lock (_stLock) {
+            var aktuell = Lade(vault);
+            var liste = aktuell["handy"] as ArrayList;
+            foreach (object k in uebertr) if (!liste.Contains(k)) liste.Add(k);
+            Speichere(vault, aktuell);
+        }
         return stage;
     }
 
