@@ -186,8 +186,9 @@ namespace ZenvaTra {
             return new Dictionary<string, object> { { "ok", true }, { "knoten", knoten }, { "kanten", kanten }, { "gebaut", SpiritGraph.Gebaut.ToString("s") } };
         }
         public static Dictionary<string, object> Eintrag(string vault, Dictionary<string, object> cfg, string e) {
-            // Keys with three "|" parts belong to the KI brain, written as "area|kind|name".
-            if (e != null && e.Split('|').Length == 3) return EintragKI(vault, e);
+            // Keys with three "|" parts ("area|kind|name"), the owner node "ich" and category nodes
+            // "kat|name" belong to the KI brain.
+            if (e != null && (e.Split('|').Length == 3 || e == "ich" || e.StartsWith("kat|"))) return EintragKI(vault, e);
             SpiritGraph.Frisch(vault, cfg);
             // Using 3000 as the limit searches the whole selection, not just the part shown on the
             // phone.
