@@ -116,9 +116,9 @@ namespace ZenvaTra
               "projekte = konkrete Arbeitsprojekte/Produkte (max 3), personen = echte Menschen mit Namen (max 5, keine Firmen/Produkte), "+
               "themen = wichtige Themen in 1-2 Woertern auf Deutsch (max 4). Nur was wirklich in der Notiz steht; im Zweifel leere Liste.","Titel: "+titel+"\n\n"+txt,cfg,out via);
             if(string.IsNullOrEmpty(raw)) return null;
-            // A reply without any {...} still counts as AI-tagged, with an empty Bereich. The rule
-            // fallback below then fills Bereich, while the lists stay empty.
-            var m=Regex.Match(raw,@"\{[\s\S]*\}"); if(!m.Success) return new Notiz{Bereich="",Ki=true};
+            // A reply without any {...} is not AI-tagged; the rules fill Bereich, the lists stay
+            // empty, and the note is retried with the AI on a later run.
+            var m=Regex.Match(raw,@"\{[\s\S]*\}"); if(!m.Success) return new Notiz{Bereich=MitRegeln("",txt).Bereich,Ki=false};
             var n=new Notiz{Ki=true};
             try{ var d=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string,object>>(m.Value);
                 string b=Convert.ToString(d.ContainsKey("bereich")?d["bereich"]:"");
