@@ -208,7 +208,7 @@ namespace ZenvaTra
                     // added.
                     if (body.Length > 6000) { body = body.Substring(0, 6000) + " …"; }
                     res["ok"] = true; res["id"] = id;
-                    res["from"] = Header(payload, "From"); res["to"] = Header(payload, "To"); res["subject"] = Header(payload, "Subject"); res["date"] = Header(payload, "Date");
+                    res["from"] = Header(payload, "From"); res["to"] = Header(payload, "To"); res["subject"] = ScrubMail(Header(payload, "Subject"), cfg); res["date"] = Header(payload, "Date");
                     res["text"] = body;
                     // A failing audit log never fails the read.
                     try { CoreGuard.AuditLog(vaultDir, "GRUEN", "spirit_mail_read", Header(payload, "Subject")); } catch { }
@@ -231,7 +231,7 @@ namespace ZenvaTra
                         var mm = Ser.Deserialize<Dictionary<string, object>>(Http("https://gmail.googleapis.com/gmail/v1/users/me/messages/" + id + "?format=metadata&metadataHeaders=From&metadataHeaders=Subject&metadataHeaders=Date", "GET", null, null, tok));
                         var payload = mm.ContainsKey("payload") ? mm["payload"] as Dictionary<string, object> : null;
                         mails.Add(new Dictionary<string, object> {
-                            { "id", id }, { "from", Header(payload, "From") }, { "subject", Header(payload, "Subject") }, { "date", Header(payload, "Date") },
+                            { "id", id }, { "from", Header(payload, "From") }, { "subject", ScrubMail(Header(payload, "Subject"), cfg) }, { "date", Header(payload, "Date") },
                             { "preview", ScrubMail(WebUtility.HtmlDecode(S(mm, "snippet")), cfg) } });
                     }
                 }
