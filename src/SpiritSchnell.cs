@@ -291,9 +291,31 @@ namespace ZenvaTra
                 }
             }
 
+            // Rückfragen: endet Spirits letzte Antwort mit einer Frage, sind ja/nein/ok
+            // eine Antwort darauf – dann entscheidet die KI mit dem Verlauf.
+            bool nochGefragt = false;
+            // Only the most recent assistant turn counts. If there is no assistant turn at all, or
+            // history is null, nochGefragt stays false and the Floskeln still answer.
+            if (history != null) {
+                for (int i = history.Count - 1; i >= 0; --i) {
+                    if (history[i][0] == "assistant") {
+                        nochGefragt = (history[i][1] ?? "").TrimEnd().EndsWith("?");
+                        break;
+                    }
+                }
+            }
+            // Eine Floskel als Antwort auf Spirits Frage geht mit dem Verlauf an die KI,
+            // auch wenn eine der Regeln darauf passen würde.
+            if (nochGefragt) {
+                foreach (object[] rg in Floskeln)
+                {
+                    if (((Regex)rg[0]).IsMatch(q)) { return null; }
+                }
+            }
+
             // Regeln are tried in array order and the first match wins, so a specific pattern must
             // come before any broader one that would also match it. "Floskeln" are deliberately
-            // outside this loop, because they depend on the history check below.
+            // outside this loop, because they depend on the history check above.
             foreach (object[] rg in Regeln)
             {
                 Match m = ((Regex)rg[0]).Match(q);
@@ -320,19 +342,6 @@ namespace ZenvaTra
                 }
             }
 
-            // Rückfragen: endet Spirits letzte Antwort mit einer Frage, sind ja/nein/ok
-            // eine Antwort darauf – dann entscheidet die KI mit dem Verlauf.
-            bool nochGefragt = false;
-            // Only the most recent assistant turn counts. If there is no assistant turn at all, or
-            // history is null, nochGefragt stays false and the Floskeln still answer.
-            if (history != null) {
-                for (int i = history.Count - 1; i >= 0; --i) {
-                    if (history[i][0] == "assistant") {
-                        nochGefragt = (history[i][1] ?? "").TrimEnd().EndsWith("?");
-                        break;
-                    }
-                }
-            }
             // A bare "ja", "nein" or "ok" after Spirit asked something carries meaning only in
             // context, so it returns null below and goes to the model together with the history.
             if (!nochGefragt) {
