@@ -29,7 +29,7 @@ namespace ZenvaTra
         private static readonly System.Collections.Generic.HashSet<string> EnKurzWoerter = ErstelleMenge("yes", "no", "thanks", "thank", "please", "sure", "correct", "wrong", "none", "nothing", "sorry");
         /// <summary>
         /// An explicit request for a language overrides all word counting. These phrases are
-        /// matched as substrings of the lowercased text.
+        /// matched as whole words within the lowercased text.
         /// </summary>
         private static readonly string[] EnWuensche = new string[] { "auf englisch", "ins englische", "in english", "into english", "reply in english", "answer in english" };
         private static readonly string[] DeWuensche = new string[] { "auf deutsch", "ins deutsche", "in german", "into german", "reply in german", "answer in german" };
@@ -99,9 +99,15 @@ namespace ZenvaTra
         {
             for (int i = 0; i < muster.Length; i++)
             {
-                if (textKlein.IndexOf(muster[i], System.StringComparison.Ordinal) >= 0)
+                int pos = textKlein.IndexOf(muster[i], System.StringComparison.Ordinal);
+                while (pos >= 0)
                 {
-                    return true;
+                    int ende = pos + muster[i].Length;
+                    if ((pos == 0 || !char.IsLetter(textKlein[pos - 1])) && (ende == textKlein.Length || !char.IsLetter(textKlein[ende])))
+                    {
+                        return true;
+                    }
+                    pos = textKlein.IndexOf(muster[i], pos + 1, System.StringComparison.Ordinal);
                 }
             }
             return false;
