@@ -116,13 +116,14 @@ namespace ZenvaTra
         {
             // Single pass with no parser. inStr tracks whether we are inside a string literal, so
             // braces, commas and colons inside values are copied untouched.
-            var sb = new StringBuilder(); int level = 0; bool inStr = false;
+            var sb = new StringBuilder(); int level = 0; bool inStr = false; bool esc = false;
             for (int i = 0; i < json.Length; i++)
             {
                 char c = json[i];
-                // A quote preceded by a backslash is treated as escaped. A value ending in an
-                // escaped backslash (\\") would flip inStr wrongly.
-                if (c == '"' && (i == 0 || json[i - 1] != '\\')) { inStr = !inStr; }
+                // A quote preceded by an unescaped backslash is treated as escaped. esc tracks
+                // whether the previous character inside a string began an escape sequence.
+                if (c == '"' && !esc) { inStr = !inStr; }
+                esc = inStr && c == '\\' && !esc;
                 if (inStr) { sb.Append(c); continue; }
                 // Opening brackets raise the indent by two spaces. Empty arrays therefore print
                 // across two lines, e.g. "[\r\n  \r\n]".
