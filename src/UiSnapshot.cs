@@ -54,6 +54,7 @@ namespace ZenvaTra {
         public static int Run(string outPng, Form f) {
             f.StartPosition = FormStartPosition.CenterScreen;
             f.TopMost = true;
+            bool failed = false;
             Timer t = new Timer();
             t.Interval = 1500; // Let controls lay out and images load first.
             t.Tick += delegate {
@@ -85,7 +86,7 @@ namespace ZenvaTra {
                         }
                         bmp.Save(outPng, ImageFormat.Png);
                     }
-                } catch { }
+                } catch { failed = true; }
                 // A dialog still open over the window (the first-run setup) is closed first, so that
                 // the exit reaches the main message loop and not only the dialog's own (Mono).
                 foreach (Form o in new System.Collections.Generic.List<Form>(Application.OpenForms.Cast<Form>())) if (o != f && o.Modal) o.Close();
@@ -94,7 +95,7 @@ namespace ZenvaTra {
             t.Start();
             // Blocks until Application.Exit in the tick handler ends the message loop.
             Application.Run(f);
-            return 0;
+            return failed ? 1 : 0;
         }
     }
 }
