@@ -459,7 +459,8 @@ namespace ZenvaTra
                     try
                     {
                         var d = Zugang(v);
-                        return "Deine Mails (" + S(d, "adresse") + ") sind schon verbunden ✓. Für ein anderes Postfach schreib mir einfach die neue Adresse.";
+                        _warte = "adresse"; _bis = DateTime.Now.AddMinutes(15);
+                        return "Deine Mails (" + S(d, "adresse") + ") sind schon eingerichtet. Zum Neu-Verbinden oder für ein anderes Postfach schreib mir einfach die Adresse.";
                     }
                     catch { }
                 }
