@@ -90,6 +90,14 @@ namespace ZenvaTra.Tests
             var j = Programm.Json(o);
             Assert.True((bool)j["ok"], (string)j["error"]);
             Assert.Contains("Sonnenbrot", File.ReadAllText((string)j["file"]));
+            // A paid image waits for the user's own Yes, also when the model's arguments say
+            // "bestaetigt"; two questions asked at once are answered apart.
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            var bild = new Dictionary<string, object> { { "prompt", "Ein Leuchtturm am Meer" }, { "generator", "openai_image" }, { "bestaetigt", "1" } };
+            Assert.True((bool)Creator.Execute("spirit_create", bild, v, cfg)["needs_ok"]);
+            long a = MobileServer.StelleFreigabe(v, "Kostet Geld", "Bild", "bezahlt_erstellen"), b = MobileServer.StelleFreigabe(v, "Kostet Geld", "Video", "bezahlt_erstellen");
+            MobileServer.BeantworteFreigabe(v, a, "nein");
+            Assert.Equal("offen", MobileServer.FreigabeStatus(v, b));
         }
 
         [Fact]

@@ -69,13 +69,14 @@ namespace ZenvaTra.Tests
             Directory.CreateDirectory(drop);
             File.WriteAllText(Path.Combine(drop, "a.txt"), "Idee für eine Geschichte über einen Leuchtturm");
             File.WriteAllText(Path.Combine(drop, "b.txt"), "Milch kaufen und Oma anrufen");
+            File.WriteAllText(Path.Combine(drop, "d.txt"), "Milch kaufen und Oma anrufen");
             File.WriteAllText(Path.Combine(drop, "c.txt"), "Die Hauptstadt von Peru ist Lima.");
             foreach (string f in Directory.GetFiles(drop)) File.SetLastWriteTime(f, DateTime.Now.AddMinutes(-2));
             var env = Programm.Umgebung(v); env["SPIRIT_GDRIVE_ROOT"] = g;
             string ziel = Programm.NeuerOrdner("ziel");
             Programm.Start(out string o, env, "--inbox-test", ziel);
-            Assert.Equal(3, Convert.ToInt32(Programm.Json(o)["sortiert"]));
-            Assert.Single(Directory.GetFiles(Path.Combine(ziel, "05_Spirit_Eingang", "Aufgaben")));
+            Assert.Equal(4, Convert.ToInt32(Programm.Json(o)["sortiert"]));
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(ziel, "05_Spirit_Eingang", "Aufgaben")).Length);
             Assert.Single(Directory.GetFiles(Path.Combine(ziel, "05_Spirit_Eingang", "Ideen_Buch_und_Story")));
         }
 
@@ -116,6 +117,17 @@ namespace ZenvaTra.Tests
             Assert.False(CoreGuard.IsPathAllowed(Path.Combine(v, "06_Diary", "2026-12-01.md"), v, cfg));
             Assert.False(CoreGuard.IsPathAllowed(v + "2/x.md", v, cfg));
             Assert.False(CoreGuard.IsPathAllowed("/etc/passwd", v, cfg));
+        }
+
+        [Fact]
+        public void AConfigThatCannotBeReadIsNotReplaced()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            CoreGuard.EnsureVault(v);
+            string f = Path.Combine(v, "02_Spirit_Brain_Memory", "spirit_engine_config.json");
+            File.WriteAllText(f, "{\"tg_bot_token\":\"12345:TEST\",\"allowed_folders\":[");
+            CoreGuard.LoadOrCreateConfig(v);
+            Assert.Equal("{\"tg_bot_token\":\"12345:TEST\",\"allowed_folders\":[", File.ReadAllText(f));
         }
 
         [Fact]
