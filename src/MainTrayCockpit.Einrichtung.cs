@@ -10,7 +10,7 @@ namespace ZenvaTra
 {
     public partial class MainTrayCockpit
     {
-        // Developer toggle on the Help page (MainTrayCockpit.7.cs).
+        // Developer toggle on the Help page (MainTrayCockpit.ApprovalsAndHelp.cs).
         void ShowNotice(string text)
         {
             try { _tray.ShowBalloonTip(3000, "AI Spirit", text, ToolTipIcon.Info); } catch { }
@@ -22,7 +22,7 @@ namespace ZenvaTra
             LayoutSide();
         }
 
-        // Actions of the first-run setup BaueEinrichtung (MainTrayCockpit.9.cs).
+        // Actions of the first-run setup BaueEinrichtung (MainTrayCockpit.SetupAndHeader.cs).
 
         // The vault location: without ziel the current vault is kept; with ziel the vault is set up
         // there, the settings are copied and the place is remembered for the next start.

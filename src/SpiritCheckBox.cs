@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace ZenvaTra
 {
-    // Check box drawn in Spirit's style: UserPaint, OnPaint -> SpiritBoxPaint.Draw (mind_window.cs).
+    // Check box drawn in Spirit's style: UserPaint, OnPaint -> SpiritBoxPaint.Draw (RoundButton.cs).
     public class SpiritCheckBox : CheckBox
     {
         private bool _hover;

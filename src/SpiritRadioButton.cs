@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace ZenvaTra
 {
-    // Radio button drawn in Spirit's style: UserPaint, OnPaint -> SpiritBoxPaint.Draw (mind_window.cs).
+    // Radio button drawn in Spirit's style: UserPaint, OnPaint -> SpiritBoxPaint.Draw (RoundButton.cs).
     public class SpiritRadioButton : RadioButton
     {
         private bool _hover;
