@@ -21,7 +21,7 @@ namespace ZenvaTra
         {
             internal sealed partial class GehirnWahl
             {
-                public void LokalKlick(object param0, EventArgs param1)
+                public void LokalKlick(object sender, EventArgs e)
                 {
                     BrainRouter.LocalStatus();
                     // LastLocalUp is read after the LocalStatus call above. If the local server is
@@ -29,7 +29,7 @@ namespace ZenvaTra
                     if (!BrainRouter.LastLocalUp) { try { Process.Start("https://lmstudio.ai/"); }catch{} s3.Text=Lang.T("Install LM Studio, then click again","LM Studio installieren, dann nochmal"); s3.ForeColor=Look.Muted; return; }
                     assistent.cockpit._cfg["gehirn"]="lokal"; CoreGuard.SaveConfig(assistent.cockpit._vaultDir,assistent.cockpit._cfg); s3.Text="✓ "+Lang.T("Ready","Fertig"); s3.ForeColor=Look.Mint; assistent.gehirnOk();
                 }
-                public void GoogleAnmelden(object param0)
+                public void GoogleAnmelden(object state)
                 {
                     string err;
                     var result = new CloudLoginResult();
@@ -50,7 +50,6 @@ namespace ZenvaTra
                     public EinrichtungsAssistent scope;
                     public string key;
                     public string model;
-                    public CloudLoginResult() {}
                     public void Apply()
                     {
                         // A null key means login did not finish, and the config is left untouched.
@@ -68,8 +67,7 @@ namespace ZenvaTra
             {
                 public EinrichtungsAssistent assistent;
                 public Label s;
-                public HandySeite() {}
-                public void QrZeigen(object param0, EventArgs param1)
+                public void QrZeigen(object sender, EventArgs e)
                 {
                     try { assistent.cockpit.PairMobileApp(); s.Text="✓"; } catch {}
                 }
