@@ -11,7 +11,7 @@ using System.Web.Script.Serialization;
 
 namespace ZenvaTra
 {
-    /// Spirit-Creations (v2.10): an image, a short video or a website. Works without a key where
+    /// Spirit-Creations: an image, a short video or a website. Works without a key where
     ///   possible (local_sdxl on the user's own GPU;
     ///   pollinations = one click, no key, internet only), otherwise the user's own
     ///   Google (Gemini/Veo) or OpenAI (gpt-image-1/Sora) key. Videos are polled until they are ready.

@@ -20,7 +20,7 @@ using System.Linq;
 namespace ZenvaTra {
  public static partial class MobileServer {
   private static bool FeedFreundRoute(Stream s, string path, Dictionary<string,object> b, string fid, string fn) {
-   // v2.45 Feed mit Medien und Kommentaren
+   // Feed mit Medien und Kommentaren
    if (path == "/api/freund/feed") {
     var posts = new List<object>();
     foreach (var p in FeedEigene(40)) { var lk = FeedLikes(p); posts.Add(new Dictionary<string,object>{
@@ -68,7 +68,7 @@ namespace ZenvaTra {
   /// the Windows user name.
   /// </summary>
   public static string MeinName() { try { if (_cfg.ContainsKey("besitzer_name") && Convert.ToString(_cfg["besitzer_name"]).Trim().Length>0) return Convert.ToString(_cfg["besitzer_name"]).Trim(); string g=Path.Combine(Path.Combine(_vault??"","02_Spirit_Brain_Memory"),"spirit_gedaechtnis.md"); if(File.Exists(g)){ var m=Regex.Match(File.ReadAllText(g,Encoding.UTF8),"Ich hei(ß|ss)e ([A-ZÄÖÜ][\\wäöüß]+)"); if(m.Success) return m.Groups[2].Value; } } catch {} return Environment.UserName; }
-  // v2.36 Was der Spirit-zu-Spirit-Chat erzählen darf (klein, selbst anpassbar). Anfangsvorschlag aus dem
+  // Was der Spirit-zu-Spirit-Chat erzählen darf (klein, selbst anpassbar). Anfangsvorschlag aus dem
   // Familienbuch: nur unproblematische Zeilen (keine ID/Telefon/Adresse/Kontakt), nie private Themen.
   public static string CommunityFreigabe() { string f=Path.Combine(Path.Combine(_vault??"","02_Spirit_Brain_Memory"),"community_freigabe.md");
    try { if(!File.Exists(f)){

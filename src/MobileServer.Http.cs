@@ -10,7 +10,7 @@ using System.IO.Compression;
 namespace ZenvaTra {
     public static partial class MobileServer {
 
-        // ALLJARVIS R53: Claude-Abo automatisch zum Hauptgehirn machen, sobald das Abo angemeldet ist
+        // Claude-Abo automatisch zum Hauptgehirn machen, sobald das Abo angemeldet ist
         // (kein Klick, keine Abfrage - die richtige Grundstellung von selbst). Ab jetzt arbeitet die ganze
         // App per Claude Abo; der Groq-Schluessel bleibt fuer Live im Spiegel erhalten. Einmalig.
         static void ClaudeAboUmschalten() {
@@ -139,7 +139,7 @@ namespace ZenvaTra {
                 try {
                   // Reset for every request, because this static value would otherwise carry over
                   // between requests on pool threads.
-                  BrainRouter.LokalWunsch = null; // R24: lokal/cloud nur von der gewaehlten Spur leiten
+                  BrainRouter.LokalWunsch = null; // lokal/cloud nur von der gewaehlten Spur leiten
                   Lang.SetRequest(q.ContainsKey("ul") ? q["ul"] : ""); // 20B: Sprache der Anfrage aus "ul"
                   Route(s, method, pure, q, h, body, remoteAddr);
                 } finally { Lang.SetRequest(""); }
@@ -161,7 +161,7 @@ namespace ZenvaTra {
             return false;
         }
 
-        // ---- Direktverbindung (Phase 34D/52): robuste URL ermitteln, NIE per Handshake-Versuch raten ----
+        // ---- Direktverbindung: robuste URL ermitteln, NIE per Handshake-Versuch raten ----
         public static string DirectUrl(Dictionary<string, object> cfg) { // asynchron ermitteln (Cache 5 min)
             // Returns the cached value at once and refreshes in the background, so the first call
             // after a cache expiry still gets the old URL (or null); the new result shows up on a

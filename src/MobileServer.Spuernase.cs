@@ -16,7 +16,7 @@ using System.IO.Compression;
 namespace ZenvaTra
 {
     // ============================================================
-    // Handy-Zugang (0.4): Besitzer meldet sich per Name+Pin an -> Token,
+    // Handy-Zugang: Besitzer meldet sich per Name+Pin an -> Token,
     // Assistant bedient dieselbe DataBridge wie der lokale PC.
     // ============================================================
     public static partial class MobileServer
@@ -394,7 +394,7 @@ namespace ZenvaTra
                 var folge = new List<string>(BrainRouter.Reihenfolge(_cfg));
                 string erster0 = BrainRouter.Provider(_cfg);
                 if (folge.Contains(erster0)) { folge.Remove(erster0); folge.Insert(0, erster0); }
-                // v0.4.6g: sichtbare Reihenfolge = die, die Spirit benutzt (aktive zuerst, dann nach Pfeilen)
+                // Sichtbare Reihenfolge = die, die Spirit benutzt (aktive zuerst, dann nach Pfeilen)
                 liste.Sort(delegate (object x, object y)
                 {
                     var dx = (Dictionary<string, object>)x; var dy = (Dictionary<string, object>)y;
@@ -464,7 +464,7 @@ namespace ZenvaTra
             // A token of 10 characters or fewer is treated as not connected.
             bool tg = _cfg != null && _cfg.ContainsKey("tg_bot_token") && Convert.ToString(_cfg["tg_bot_token"]).Length > 10;
             erw.Add(Zeile("telegram", "Telegram", tg, tg ? Lang.T("Connected ✓", "Verbunden ✓") : Lang.T("Not connected", "Nicht verbunden")));
-            // v0.4.22 (2026-07-16): WhatsApp wird vollstaendig von Spirit selbst verwaltet. Die Zeile zeigt nur
+            // WhatsApp wird vollstaendig von Spirit selbst verwaltet. Die Zeile zeigt nur
             // den ECHTEN Zustand.
             {
                 bool wa = false; bool waRun = false;
@@ -493,7 +493,7 @@ namespace ZenvaTra
             }
             r["social"] = erw;
 
-            // ---- KI-Toolkit (v0.4.23, 2026-07-16): Claude Desktop + Gemini CLI - Spirit als deren Gedaechtnis ----
+            // ---- KI-Toolkit: Claude Desktop + Gemini CLI - Spirit als deren Gedaechtnis ----
             var ki = new List<object>();
             {
                 bool cd = false, cdok = false;

@@ -199,7 +199,7 @@ namespace ZenvaTra {
                             }
                             if (chatId != OwnerChatId) continue;
 
-                            // NEU: Sprachnachricht vom Handy - erst in Text wandeln, dann normal weiter (auch im Eingang)
+                            // Sprachnachricht vom Handy - erst in Text wandeln, dann normal weiter (auch im Eingang)
                             Dictionary<string, object> voice = msg.ContainsKey("voice") ? msg["voice"] as Dictionary<string, object>
                                 : (msg.ContainsKey("audio") ? msg["audio"] as Dictionary<string, object> : null);
                             if (text.Length == 0 && voice != null && voice.ContainsKey("file_id")) {
@@ -209,7 +209,7 @@ namespace ZenvaTra {
                                 text = spoken;
                             }
 
-                            // NEU: Eingang aus dem Handy - von Telegram direkt sortiert
+                            // Eingang aus dem Handy - von Telegram direkt sortiert
                             string ingPfx; bool ing = Inbox.Prefix(text, out ingPfx) != null, voiceGot = voice != null;
                             if (Inbox.Enabled(_cfg) && text.Length > 0 && (voiceGot || ing) && !text.ToLowerInvariant().StartsWith("freigabe ")) {
                                 string cat = Inbox.Classify(text, _vaultDir, _cfg, out double inConf, out string inRule);
