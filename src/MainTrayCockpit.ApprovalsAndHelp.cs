@@ -120,7 +120,7 @@ namespace ZenvaTra
                 // starts nothing until the window resets.
                 if (verClicks == 7)
                 {
-                    SpiritDev.Toggle(_cfg, _vaultDir, out LongLatency.Changed);
+                    SpiritDev.Toggle(_cfg, _vaultDir, out _);
                     string much = Lang.T("Developer mode: ON - Telegram and APK tubing are back.", "Entwickler-Modus: AN - Telegram und APK-Schlauch sind wieder da.");
                     if (!SpiritDev.On) much = Lang.T("Developer mode: off.", "Entwickler-Modus: aus.");
                     LogLine(much); ShowNotice(much); RebuildChatButtons();
