@@ -100,7 +100,7 @@ namespace ZenvaTra
             Button toChat = Look.B(Lang.T("Still stuck? Ask Spirit", "Noch Fragen? Spirit fragen"), 0, 8, 260, Color.FromArgb(2, 132, 199));
             toChat.Click += delegate
             {
-                ShowPage(0);
+                ShowPage(PG_CHAT);
                 int i = _helpList.SelectedIndex;
                 // Takes the question of the selected help item as a chat starter; with no
                 // selection the chat box is emptied.

@@ -127,7 +127,7 @@ namespace ZenvaTra
             }
             // Button highlighting only applies while the home page is shown, so switching chats
             // from another page does not mark the chat buttons as active.
-            bool home = _pages != null && _pages[0].Visible;
+            bool home = _pages != null && _pages[PG_CHAT].Visible;
             if (_btnZwilling != null)
             {
                 _btnZwilling.ForeColor = (zw && home) ? Color.FromArgb(196, 181, 253) : Look.Muted;

@@ -211,7 +211,7 @@ namespace ZenvaTra
         // ===== Statusleiste + Online-Schalter (immer sichtbar, ganz oben) =====
         private void BuildStatusStrip()
         {
-            var strip = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = System.Drawing.Color.FromArgb(PG_LOG, 17, 34) };
+            var strip = new Panel { Dock = DockStyle.Top, Height = 46, BackColor = System.Drawing.Color.FromArgb(10, 17, 34) };
             strip.Paint += (s, e) =>
             {
                 // Draws a 1-pixel bottom border; the pen is disposed after each paint.
@@ -233,7 +233,7 @@ namespace ZenvaTra
             _ampelBtns = new Button[] { amp3, btnOnline };
             // Fill is added before the right-docked panel so the chip row takes only the width
             // left over.
-            _statusFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = strip.BackColor, WrapContents = false, Padding = new Padding(PG_LOG, 13, 0, 0) };
+            _statusFlow = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = strip.BackColor, WrapContents = false, Padding = new Padding(10, 13, 0, 0) };
             strip.Controls.Add(_statusFlow);
             strip.Controls.Add(right);
             this.Controls.Add(strip);
@@ -312,7 +312,7 @@ namespace ZenvaTra
                 {
                     var hl = new Label { AutoSize = true, Font = new System.Drawing.Font("Segoe UI", 8.5f), Text = "👋 " + Convert.ToString(h["name"]) + Lang.T(" can help you", " kann dir helfen"), ForeColor = Look.Muted, Margin = new Padding(0, 0, 18, 0), Cursor = Cursors.Hand };
                     // Helper labels open the connections page on group 2.
-                    hl.Click += (s, e) => { _connGroup = 2; ShowPage(7); };
+                    hl.Click += (s, e) => { _connGroup = 2; ShowPage(PG_CONN); };
                     _statusFlow.Controls.Add(hl);
                 }
                 _statusFlow.ResumeLayout();

@@ -17,23 +17,23 @@ namespace ZenvaTra
         private static bool NavVisible(int i)
         {
             if (SpiritDev.On) return true;
-            return i == 0 || i == 1 || i == 4 || i == 7 || i == 8 || i == 9 || i == PG_LOG;
+            return i == PG_CHAT || i == PG_TASKS || i == PG_VAULT || i == PG_CONN || i == PG_SET || i == PG_HELP || i == PG_LOG;
         }
         /// <summary>
-        /// Main entries are always listed under the fixed top buttons. Index 3 joins them only in
+        /// Main entries are always listed under the fixed top buttons. The studio page joins them only in
         /// developer mode.
         /// </summary>
         private static bool NavMain(int i)
         {
-            return i == 7 || i == 8 || i == 9 || (SpiritDev.On && i == 3);
+            return i == PG_CONN || i == PG_SET || i == PG_HELP || (SpiritDev.On && i == PG_STUDIO);
         }
         /// <summary>
-        /// Extra entries are listed only when the "more" section is open. Index 0 is left out
-        /// because the chat page is reached through the new-chat button.
+        /// Extra entries are listed only when the "more" section is open. The chat page is left out
+        /// because it is reached through the new-chat button.
         /// </summary>
         private static bool NavExtra(int i)
         {
-            return SpiritDev.On && !NavMain(i) && i != 0;   // im Entwickler-Modus alle weiteren Seiten ausser Chat
+            return SpiritDev.On && !NavMain(i) && i != PG_CHAT;   // im Entwickler-Modus alle weiteren Seiten ausser Chat
         }
 
         // Ein Nav-Knopf in der Seitenleiste
@@ -181,20 +181,20 @@ namespace ZenvaTra
                 _navButtons[i].BackColor = (i == idx) ? Color.FromArgb(20, 32, 62) : Color.FromArgb(9, 15, 30);
                 _navButtons[i].ForeColor = (i == idx) ? Look.Cyan : Look.Muted;
             }
-            if (_btnNewChat != null) { _btnNewChat.ForeColor = (idx == 0) ? Look.Cyan : Look.Muted;
-                _btnNewChat.BackColor = (idx == 0) ? Color.FromArgb(20, 32, 62) : Color.FromArgb(9, 15, 30); }
+            if (_btnNewChat != null) { _btnNewChat.ForeColor = (idx == PG_CHAT) ? Look.Cyan : Look.Muted;
+                _btnNewChat.BackColor = (idx == PG_CHAT) ? Color.FromArgb(20, 32, 62) : Color.FromArgb(9, 15, 30); }
             // The new-chat button stands for page 0 and is highlighted with it. The twin button is
             // reset whenever another page is shown.
-            if (idx == 0) ZwUi();
+            if (idx == PG_CHAT) ZwUi();
             else if (_btnZwilling != null) { _btnZwilling.ForeColor = Look.Muted; _btnZwilling.BackColor = Color.FromArgb(9, 15, 30); }
-            if (idx == 7) RefreshConnections();
-            if (idx == 1) RefreshTasks();
-            if (idx == 3) RefreshStudio();
+            if (idx == PG_CONN) RefreshConnections();
+            if (idx == PG_TASKS) RefreshTasks();
+            if (idx == PG_STUDIO) RefreshStudio();
             // The vault list is filled only while it is still empty, so returning to the page
             // keeps the current list.
-            if (idx == 4 && _vaultList != null && _vaultList.Items.Count == 0) VaultFill(null);
-            if (idx == 5) RefreshDiary();
-            if (idx == 2) RefreshCreate();
+            if (idx == PG_VAULT && _vaultList != null && _vaultList.Items.Count == 0) VaultFill(null);
+            if (idx == PG_DIARY) RefreshDiary();
+            if (idx == PG_CREATE) RefreshCreate();
             RefreshStatus();
         }
 
@@ -215,7 +215,7 @@ namespace ZenvaTra
             zb.Height = 36;
             // The form is looked up at click time, because the button has no form while it is
             // being built in this static method.
-            zb.Click += (s, ev) => { MainTrayCockpit f = zb.FindForm() as MainTrayCockpit; if (f != null) f.ShowPage(0); };
+            zb.Click += (s, ev) => { MainTrayCockpit f = zb.FindForm() as MainTrayCockpit; if (f != null) f.ShowPage(PG_CHAT); };
             pg.Controls.Add(zb);
             zb.BringToFront();
         }
@@ -230,7 +230,7 @@ namespace ZenvaTra
             l.TextAlign = ContentAlignment.MiddleLeft;
             Button zb = Look.B(Lang.T("‹  Chat", "‹  Chat"), 0, 6, 110, Color.FromArgb(30, 41, 59));
             zb.Height = 36;
-            zb.Click += (s, ev) => { MainTrayCockpit f = zb.FindForm() as MainTrayCockpit; if (f != null) f.ShowPage(0); };
+            zb.Click += (s, ev) => { MainTrayCockpit f = zb.FindForm() as MainTrayCockpit; if (f != null) f.ShowPage(PG_CHAT); };
             l.Controls.Add(zb);
             pg.Controls.Add(l);
             return l;

@@ -20,7 +20,7 @@ namespace ZenvaTra
             m.Items.Add(new ToolStripMenuItem("✨  Spirit  –  " + Lang.T("your assistant", "dein Assistent"), null, delegate { ProfilSpirit(); }));
             m.Items.Add(new ToolStripMenuItem("👤  " + IchSpirit() + "  –  " + Lang.T("your digital copy", "deine digitale Kopie"), null, delegate {
                 _profFreund = null;   // zurueck zum eigenen Spirit
-                ShowPage(0);
+                ShowPage(PG_CHAT);
                 StartZwillingChat();  // Zwilling = du selbst, immer verfuegbar
                 KopfFarbe();
                 _chatInput.Focus();
@@ -68,7 +68,7 @@ namespace ZenvaTra
         void ProfilSpirit()
         {
             _profFreund = null;
-            ShowPage(0);
+            ShowPage(PG_CHAT);
             StartNewChat();
             KopfFarbe();
             _chatInput.Focus();
@@ -78,7 +78,7 @@ namespace ZenvaTra
         {
             _profFreund = id;
             _profFreundName = name;
-            ShowPage(0);
+            ShowPage(PG_CHAT);
             _chatFlow.Controls.Clear();
             // The twin banner belongs to the own-copy chat and is hidden while talking to a
             // friend.

@@ -346,7 +346,7 @@ namespace ZenvaTra
             };
             scroll.Controls.Add(DevOnly(devList, btnC)); scroll.Controls.Add(nInfo);
             var btnSmart = Look.B(Lang.T("🧠 Make Spirit smart", "🧠 Spirit klug machen"), 270, ny + 92, 230, Color.FromArgb(2, 132, 199));
-            btnSmart.Click += delegate { ShowPage(6); };
+            btnSmart.Click += delegate { ShowPage(PG_IMPORTS); };
             scroll.Controls.Add(btnSmart);
             var btnDrafts = Look.B(Lang.T("✓ Profile suggestions", "✓ Profil-Vorschläge"), 508, ny + 92, 215, Color.FromArgb(124, 58, 237));
             btnDrafts.Click += delegate

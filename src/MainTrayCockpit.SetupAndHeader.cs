@@ -199,7 +199,7 @@ namespace ZenvaTra {
                         Color.FromArgb(219, 39, 119), delegate(Object s, EventArgs e) { StartZwillingChat(); _chatInput.Focus(); });
                     karte(Lang.T("✨  Or: have a chat with your Spirit", "✨  Oder: unterhalte dich mit deinem Spirit"),
                         Lang.T("Ask anything in your own words – Spirit answers from your own notes and your hundreds of imported chats.", "Frag ihn alles – Spirit antwortet aus deinen eigenen Notizen und deinen vielen übernommenen Chats."),
-                        Color.FromArgb(2, 132, 199), delegate(Object s, EventArgs e) { ShowPage(0); _chatInput.Focus(); });
+                        Color.FromArgb(2, 132, 199), delegate(Object s, EventArgs e) { ShowPage(PG_CHAT); _chatInput.Focus(); });
                     return;
                 }
                 // seite == 6: der weniger wichtige Rest – erst nach allem einrichten
@@ -226,7 +226,7 @@ namespace ZenvaTra {
             zurueck.Click += delegate(Object s, EventArgs e) { if (seite > 0) { seite = seite - 1; zeigen(); } };
             // The running flag is cleared however the dialog closes, and the app returns to the
             // chat page. A failure on the way there is ignored.
-            f.FormClosed += delegate(Object s, FormClosedEventArgs e) { _einrichtungLaeuft = false; try { ShowPage(0); _chatInput.Focus(); } catch { } };
+            f.FormClosed += delegate(Object s, FormClosedEventArgs e) { _einrichtungLaeuft = false; try { ShowPage(PG_CHAT); _chatInput.Focus(); } catch { } };
             zeigen();
             return f;
         }
@@ -271,7 +271,7 @@ namespace ZenvaTra {
                 Lang.T("Your digital copy answers like you would - from your own notes, chats and mails.", "Deine digitale Kopie antwortet so, wie du antworten würdest – aus deinen eigenen Notizen, Chats und Mails."));
             // This label is kept in a field so that ShowMySpirit can update it later.
             _myProzent = Look.L("", 16, 64, 400, 20, 9.5f, true, Color.FromArgb(196, 181, 253)); ds.Controls.Add(_myProzent);
-            mehr(ds, Lang.T("Open chat", "Chat öffnen"), 16, delegate(Object s, EventArgs e) { ShowPage(0); StartZwillingChat(); _chatInput.Focus(); });
+            mehr(ds, Lang.T("Open chat", "Chat öffnen"), 16, delegate(Object s, EventArgs e) { ShowPage(PG_CHAT); StartZwillingChat(); _chatInput.Focus(); });
             // Wissenskarte + Obsidian
             Panel wis = karte(Lang.T("✱  Your brain", "✱  Dein Gehirn"),
                 Lang.T("Everything Spirit knows, linked automatically: people, topics, tags. Your diary is never read.", "Alles, was Spirit weiß – automatisch verknüpft: Personen, Themen, Tags. Dein Tagebuch wird nie gelesen."));
@@ -280,8 +280,8 @@ namespace ZenvaTra {
             // Deine Dateien
             Panel da = karte(Lang.T("▤  Your documents", "▤  Deine Unterlagen"),
                 Lang.T("Your data vault: notes, documents, memory and imports - everything stays on this PC.", "Dein Datentresor: Notizen, Dokumente, Gedächtnis und Importe – alles bleibt auf diesem PC."));
-            mehr(da, Lang.T("Memory & files", "Gedächtnis & Dateien"), 16, delegate(Object s, EventArgs e) { ShowPage(4); });
-            mehr(da, Lang.T("Imports", "Importe"), 226, delegate(Object s, EventArgs e) { ShowPage(6); });
+            mehr(da, Lang.T("Memory & files", "Gedächtnis & Dateien"), 16, delegate(Object s, EventArgs e) { ShowPage(PG_VAULT); });
+            mehr(da, Lang.T("Imports", "Importe"), 226, delegate(Object s, EventArgs e) { ShowPage(PG_IMPORTS); });
             // The path is wrapped in quotes so that folders with spaces open correctly in
             // Explorer.
             mehr(da, Lang.T("Open folder", "Ordner öffnen"), 436, delegate(Object s, EventArgs e) { try { Process.Start("explorer.exe", "\"" + _vaultDir + "\""); } catch { } });
@@ -292,9 +292,9 @@ namespace ZenvaTra {
             // Weiteres
             Panel wt = karte(Lang.T("⇄  Connections & settings", "⇄  Verbindungen & Einstellungen"),
                 Lang.T("Phone, AI brain, voice, mail and more.", "Handy, KI-Gehirn, Stimme, Mail und mehr."));
-            mehr(wt, Lang.T("Connections", "Verbindungen"), 16, delegate(Object s, EventArgs e) { ShowPage(7); });
-            mehr(wt, Lang.T("Settings", "Einstellungen"), 226, delegate(Object s, EventArgs e) { ShowPage(8); });
-            mehr(wt, Lang.T("Help", "Hilfe"), 436, delegate(Object s, EventArgs e) { ShowPage(9); });
+            mehr(wt, Lang.T("Connections", "Verbindungen"), 16, delegate(Object s, EventArgs e) { ShowPage(PG_CONN); });
+            mehr(wt, Lang.T("Settings", "Einstellungen"), 226, delegate(Object s, EventArgs e) { ShowPage(PG_SET); });
+            mehr(wt, Lang.T("Help", "Hilfe"), 436, delegate(Object s, EventArgs e) { ShowPage(PG_HELP); });
         }
 
         private void ObsidianOeffnen() {
@@ -334,7 +334,7 @@ namespace ZenvaTra {
                 f.Width = 640; f.Height = 500; f.StartPosition = FormStartPosition.CenterParent; f.BackColor = Look.Bg;
                 // Erklärung – NICHT „Aufräumen“, sondern Backup in einfach + Hinweis auf den Datei-Ordner
                 f.Controls.Add(Look.L(Lang.T("Spirit backs up your data automatically every day – the last 14 days are kept. Nothing is ever deleted.",
-                    "Spirit sichert deine Daten jeden Tag von selbst – die letzten 14 Tage bleiben. Gelöscht wird nie etwas."), 14, PG_LOG, 600, 40, 9.5f, false, Look.Muted));
+                    "Spirit sichert deine Daten jeden Tag von selbst – die letzten 14 Tage bleiben. Gelöscht wird nie etwas."), 14, 10, 600, 40, 9.5f, false, Look.Muted));
                 ListBox lb = new ListBox(); lb.SetBounds(14, 54, 596, 300);
                 lb.BackColor = Look.Panel; lb.ForeColor = Color.White; lb.Font = new Font("Segoe UI", 10.5f); f.Controls.Add(lb);
                 List<Dictionary<string, object>> eintr = new List<Dictionary<string, object>>();
@@ -466,7 +466,7 @@ namespace ZenvaTra {
                 // If a friend profile is active, this switches back to the user's own Spirit so
                 // the digital copy does the talking.
                 if (_profFreund != null) { ProfilSpirit(); }       // die digitale Kopie REDET diesmal
-                ShowPage(0);
+                ShowPage(PG_CHAT);
                 if (_chkSpeak != null) { _chkSpeak.Checked = true; }
                 // ToggleMic toggles, so it is called only when recording is not already running.
                 if (!Voice.Recording) { ToggleMic(); }

@@ -135,7 +135,7 @@ namespace ZenvaTra
             Button pipe = Look.B(Lang.T("Diary pipeline ▶", "Tagebuch-Pipeline ▶"), 430, 8, 200, System.Drawing.Color.FromArgb(124, 58, 237));
             // Switches to page 3 and selects the pipeline whose `Id` is "diary". If there is none,
             // the studio selection stays unchanged.
-            pipe.Click += delegate { ShowPage(3); for (int i = 0; i < _pipes.Count; i++) if (_pipes[i].Id == "diary") _studioList.SelectedIndex = i; };
+            pipe.Click += delegate { ShowPage(PG_STUDIO); for (int i = 0; i < _pipes.Count; i++) if (_pipes[i].Id == "diary") _studioList.SelectedIndex = i; };
             ctl.Controls.Add(save); ctl.Controls.Add(xl); ctl.Controls.Add(pipe);
             // `_diaryText` fills the space left after the bottom-docked button bar.
             right.Controls.Add(_diaryText); right.Controls.Add(ctl);
