@@ -156,7 +156,7 @@ namespace ZenvaTra
                     string tokenF = null;
                     int portF = 0;
                     string fehlerF = "";
-                    foreach (int ap in new int[] { 8793, 8790 })
+                    foreach (int ap in new int[] { 8793, MobileServer.DefaultPort })
                     {
                         try
                         {
