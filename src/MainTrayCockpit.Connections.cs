@@ -284,7 +284,7 @@ namespace ZenvaTra
               BeginInvoke((Action)(() =>
               {
                 if (phRow.IsDisposed || phRow.Controls != corr) return;
-                ((Control)phRow.Controls[2]).Text = linked ? Lang.T("Android-Spirit is connected - the app is active on it.", "Android-Spirit ist verbunden - die App ist auf ihm aktiv.") : Lang.T("Not connected - open apps, websites, fill in forms (you confirm payments).", "Nicht verbunden - Apps, Webseiten öffnen, Formulare ausfüllen (Zahlungen bestätigst du).");
+                phRow.Controls[2].Text = linked ? Lang.T("Android-Spirit is connected - the app is active on it.", "Android-Spirit ist verbunden - die App ist auf ihm aktiv.") : Lang.T("Not connected - open apps, websites, fill in forms (you confirm payments).", "Nicht verbunden - Apps, Webseiten öffnen, Formulare ausfüllen (Zahlungen bestätigst du).");
                 ((Button)phRow.Controls[3]).Text = linked ? Lang.T("Disconnect", "Trennen") : Lang.T("Connect with QR", "Mit QR verbinden");
               }));
             }
@@ -296,7 +296,7 @@ namespace ZenvaTra
               BeginInvoke((Action)(() =>
               {
                 if (phRow.IsDisposed || phRow.Controls != corr) return;
-                if (up) { ((Control)phRow.Controls[2]).Text = Lang.T("Android-Spirit is active on the phone - you can give commands.", "Android-Spirit ist auf dem Handy aktiv - du kannst Befehle geben."); return; }
+                if (up) { phRow.Controls[2].Text = Lang.T("Android-Spirit is active on the phone - you can give commands.", "Android-Spirit ist auf dem Handy aktiv - du kannst Befehle geben."); return; }
                 Button ph = (Button)phRow.Controls[3];
                 // A disabled button means a connect attempt is already under way, so no second one
                 // starts.
@@ -311,7 +311,7 @@ namespace ZenvaTra
                     {
                       if (phRow.IsDisposed || ph.IsDisposed || phRow.Controls != corr) return;
                       ph.Enabled = true;
-                      ((Control)phRow.Controls[2]).Text = msg;
+                      phRow.Controls[2].Text = msg;
                     }));
                   }
                   catch { }

@@ -69,13 +69,12 @@ namespace ZenvaTra
             // Old hits are cleared at once, so results from an earlier query never sit next to the
             // "searching" text.
             _vaultList.Items.Clear(); _vaultPreview.Text = Lang.T("searching ...", "suche ...");
-            string query = q;
             int gen = ++_vaultFillGen;
             ThreadPool.QueueUserWorkItem(delegate
             {
                 // Blank or whitespace-only input lists the 80 newest files; anything else runs a
                 // search capped at 60 hits.
-                var hits = string.IsNullOrEmpty(query) || query.Trim().Length == 0 ? VaultSearch.Recent(_vaultDir, _cfg, 80) : VaultSearch.Search(query, _vaultDir, _cfg, 60);
+                var hits = string.IsNullOrEmpty(q) || q.Trim().Length == 0 ? VaultSearch.Recent(_vaultDir, _cfg, 80) : VaultSearch.Search(q, _vaultDir, _cfg, 60);
                 // `BeginInvoke` throws if the window handle is gone, for example when the form
                 // closed during the search. The result is then dropped on purpose.
                 try
