@@ -1948,7 +1948,6 @@ namespace ZenvaTra
                         proposal.Fact = fact;
                         proposal.Source = relSource;
                         proposal.Date = date;
-                        allProposals.Add(proposal);
                         newProposals.Add(proposal);
                         added++;
                     }
