@@ -405,6 +405,8 @@ public static partial class MobileServer {
 
     internal static Dictionary<string, object> CfgRef { get { return _cfg; } }
     internal static string VaultRef { get { return _vault; } }
+    // SpiritPush changes and saves the shared config under this lock too.
+    internal static object CfgLock { get { return _lock; } }
 
     internal static bool DeviceKnown(string hash) {
         try {

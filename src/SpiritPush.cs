@@ -12,7 +12,8 @@ namespace ZenvaTra {
     // Der Desktop meldet die Handy-Adressen bei unserem Dienst an; wenn etwas wichtig ist,
     // schickt er das über den Dienst aufs Handy.
     public static class SpiritPush {
-        private static readonly object _lock = new object();
+        // The tokens live in the phone server's config, so its lock guards them too.
+        private static readonly object _lock = MobileServer.CfgLock;
         private static volatile bool _run;
         private static volatile bool _registered;
         private static long _frgSeen;
