@@ -274,7 +274,15 @@ namespace ZenvaTra
                 }
             }
             catch { }
-            // Any exception in routing falls back to the unchanged cfg on the main brain.
+            // Any exception in routing falls back to the unchanged cfg on the main brain; a locked
+            // task stays on the local brain even then, so nothing is sent out.
+            if (Locked(task))
+            {
+                used = "lokal";
+                Dictionary<string, object> loc = WithLocal(cfg);
+                loc["nur_lokal"] = true;
+                return loc;
+            }
             used = "auto";
             return cfg;
         }

@@ -362,7 +362,6 @@ namespace ZenvaTra
         private static void SpeichereStatus(string vaultDir, Dictionary<string, object> st)
         {
             var erledigt = (List<string>)st["erledigt"];
-            if (erledigt.Count > 5000) erledigt.RemoveRange(0, erledigt.Count - 5000);
             string datei = Path.Combine(vaultDir, "02_Spirit_Brain_Memory", "brett_status.json");
             string tmp = datei + ".tmp";
             File.WriteAllText(tmp, new JavaScriptSerializer().Serialize(st), CoreGuard.Utf8NoBom);
@@ -413,6 +412,9 @@ namespace ZenvaTra
                 var reset = (Dictionary<string, object>)st["reset"];
                 var seen = new HashSet<string>(erledigt);
                 var journal = Nachrichten(cfg);
+                // An id stays done while its message is on the board; only ids whose message is gone are forgotten.
+                var aufBrett = new HashSet<string>(journal.ConvertAll(j => Str(j, "id")));
+                erledigt.RemoveAll(x => !aufBrett.Contains(x));
                 int maxRunden = 10; try { maxRunden = Convert.ToInt32(cfg["brett_max_runden"]); } catch { }
                 var ki = cfg["cloud_ai"] as Dictionary<string, object>;
                 bool cloudOk = Str(ki, "api_key").Trim().Length > 0;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace ZenvaTra.Tests
@@ -134,6 +136,39 @@ namespace ZenvaTra.Tests
             // A fixed refusal comes before any model.
             string a = BrainRouter.Ask("Überweise 200 Euro an Tom", null, v, cfg, out label);
             Assert.Contains("Geld bewege ich nie allein", a);
+            // Nor while another thread changes the config (a save, say) as "privat" is routed.
+            bool fertig = false;
+            var schreiber = new Thread(() => { for (int n = 0; !Volatile.Read(ref fertig); n++) { cfg["neu" + n % 2] = n; cfg.Remove("neu" + (n + 1) % 2); } }) { IsBackground = true };
+            schreiber.Start();
+            var uhr = Stopwatch.StartNew();
+            while (uhr.ElapsedMilliseconds < 1500)
+            {
+                try { BrainLibrary.For("privat", cfg, out used); } catch (Exception) { continue; }
+                Assert.Equal("lokal", used);
+            }
+            Volatile.Write(ref fertig, true);
+            schreiber.Join();
+        }
+
+        [Fact]
+        public void BoardHandsOnEachMessageOnceAlsoPastFiveThousand()
+        {
+            string v = Programm.NeuerOrdner("vault");
+            CoreGuard.EnsureVault(v);
+            var cfg = CoreGuard.LoadOrCreateConfig(v);
+            cfg["drive_handoff_dir"] = Programm.NeuerOrdner("drive");
+            // A long-used board: 5000 messages done, one new.
+            string brett = Orchester.BrettDir(cfg);
+            var ids = new List<string>();
+            for (int i = 0; i <= 5000; i++)
+            {
+                ids.Add("msg_" + i.ToString("D5"));
+                File.WriteAllText(Path.Combine(brett, ids[i] + ".json"), "{\"id\":\"" + ids[i] + "\",\"thread\":\"t\",\"von\":\"mensch\",\"an\":\"alle\",\"text\":\"Hallo\",\"zeit\":\"2026-12-01T00:00:00." + i.ToString("D6") + "\"}");
+            }
+            File.WriteAllText(Path.Combine(v, "02_Spirit_Brain_Memory", "brett_status.json"), "{\"erledigt\":[\"" + string.Join("\",\"", ids.GetRange(0, 5000)) + "\"]}");
+            Assert.Equal(1, Orchester.ProcessBoardOnce(v, cfg));
+            // Nothing handed on comes round again.
+            Assert.Equal(0, Orchester.ProcessBoardOnce(v, cfg));
         }
 
         [Fact]
