@@ -412,9 +412,10 @@ namespace ZenvaTra
                 var reset = (Dictionary<string, object>)st["reset"];
                 var seen = new HashSet<string>(erledigt);
                 var journal = Nachrichten(cfg);
-                // An id stays done while its message is on the board; only ids whose message is gone are forgotten.
-                var aufBrett = new HashSet<string>(journal.ConvertAll(j => Str(j, "id")));
-                erledigt.RemoveAll(x => !aufBrett.Contains(x));
+                // Eine Id bleibt erledigt, solange ihre Nachricht auf dem Brett liegt; vergessen wird nur, was dort fehlt.
+                var aufBrett = new HashSet<string>();
+                foreach (var nachricht in journal) aufBrett.Add(Str(nachricht, "id"));
+                erledigt.RemoveAll(delegate(string x) { return !aufBrett.Contains(x); });
                 int maxRunden = 10; try { maxRunden = Convert.ToInt32(cfg["brett_max_runden"]); } catch { }
                 var ki = cfg["cloud_ai"] as Dictionary<string, object>;
                 bool cloudOk = Str(ki, "api_key").Trim().Length > 0;
